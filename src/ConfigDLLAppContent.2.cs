@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
-using System.Windows.Forms;
 using System.Globalization;
 using System.Collections.Concurrent;
 

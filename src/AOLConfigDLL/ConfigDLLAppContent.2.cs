@@ -4,7 +4,6 @@ using System;
 using System.Reflection;
 using static AOLUtils.Debug;
 using System.Linq;
-using System.Windows.Forms;
 using LocalizationProperties = AOLLocalization.Properties;
 
 namespace AOLConfigDLL

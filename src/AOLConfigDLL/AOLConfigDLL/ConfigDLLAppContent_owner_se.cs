@@ -673,9 +673,5 @@ namespace AOLConfigDLL
             return sResult;
         }
 
-        private static string EscapeSqlText(string sText)
-        {
-            return sText == null ? null : sText.Replace("'", "''");
-        }
     }
 }

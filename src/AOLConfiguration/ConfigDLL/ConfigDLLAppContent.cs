@@ -826,9 +826,5 @@ namespace AOLConfigDLL
         /// </summary>
         /// <param name="sText">The text.</param>
         /// <returns>System.String.</returns>
-        private static string EscapeSqlText(string sText)
-        {
-            return sText == null ? null : sText.Replace("'", "''");
-        }
     }
 }

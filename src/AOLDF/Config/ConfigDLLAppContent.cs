@@ -7,11 +7,6 @@ namespace AOLConfigDLL
 {
     public partial class ConfigDLLAppContent : AOLUtils.ClientAppContent
     {
-        private static string EscapeSqlText(string sValue)
-        {
-            return sValue == null ? "" : sValue.Replace("'", "''");
-        }
-
         private static string SetIncludeFlags(string sModelName, AOLUtils.ModelTypeEnum iModelType)
         {
             string sRslt = "";

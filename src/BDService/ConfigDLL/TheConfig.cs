@@ -1628,7 +1628,7 @@ namespace AOLConfigDLL
             String strError = "";
             try
             {               
-                ConfigDLLAppContent.m_AOLDCOM = ((AOLServiceDLL.TheAOLDCOM)(System.Activator.GetObject(
+                ConfigDLLAppContent.m_AOLDCOM = ((AOLServiceDLL.TheAOLDCOM)(TheAOLDCOM.GetObject(
                     System.Type.GetType("AOLServiceDLL.TheAOLDCOM,AOLServiceDLL"), //namespace + "." + the instantiable class name + ","  + assembly name
                    "tcp://" + HostName + ":" + iTCPPort.ToString() + "/AOLService")));
                 if (ConfigDLLAppContent.m_AOLDCOM == null)

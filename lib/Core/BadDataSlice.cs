@@ -1,0 +1,9 @@
+namespace AOLUtils
+{
+    // A row of table BadDataSlices: a time slice whose data are bad
+    public class BadDataSlice : AOLRecord
+    {
+        public int AutoID;
+        public AOLField Name, StartTime, EndTime;
+    }
+}

@@ -1,0 +1,9 @@
+namespace AOLUtils
+{
+    // A row of table PatternMatchs: a match of pattern PatternID found in the data of tag TID
+    public class PatternMatch : AOLRecord
+    {
+        public int AutoID, PatternID, TID;
+        public AOLField StartTime, EndTime;
+    }
+}

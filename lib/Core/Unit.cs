@@ -1,0 +1,9 @@
+namespace AOLUtils
+{
+    // A row of table Units
+    public class Unit : AOLRecord
+    {
+        public int UID, TypeID;
+        public AOLField Name, Factor, Offset, IsBaseUnits, Removable, UsedInAPlus, NameInHYSYS, NameInACM, NameInEDR;
+    }
+}
