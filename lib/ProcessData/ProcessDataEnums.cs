@@ -12,8 +12,8 @@ namespace AOLUtils
     // Tags.TagType values seen by the data conditioning (same numbering as TagTypeEnum).
     public enum eAOLTagType : short { eFormulaTag = (short)TagTypeEnum.Formula }
 
-    // Tags.TagType values of the signal, average output and steady-state output tags.
-    public enum eAOLTagTypes : short { gcllTAGS_SIGNAL = 6, gcllTAGS_AVGPV = 7, gcllTAGS_SSPV = 8 }
+    // Tags.TagType values of the signal, average output and steady-state output tags (after eTagType 1..7 and TagTypeEnum 8, 9).
+    public enum eAOLTagTypes : short { gcllTAGS_SIGNAL = 10, gcllTAGS_AVGPV = 11, gcllTAGS_SSPV = 12 }
 
     // Indexes into the client's time-stamp array of the tags views.
     public enum eAOLTimestampField
@@ -23,8 +23,8 @@ namespace AOLUtils
     }
 
     // Tags.ValueDataType: 2 = number, 4 = string (as the CIM-IO reads ask for them).
-    public enum eAOLValueType : short { eTypeFloat = 2, eTypeString = 4 }
+    public enum eAOLValueType : short { eTypeString = 4 }
 
-    // DCS tag kinds of the tag filter (TagTypes bit mask 1, 2, 4, ... 64).
-    public enum eTagType : short { Digital = 1, Analog = 2, PIDOutSP = 3, DigiOut = 4, MultiStateOut = 5, AnalogOut = 6, Other = 7 }
+    // Plant tag kinds (Tags.TagType 1..7; Analog = 1 as UpdateDBForImportOfAverageDatasets has it), filtered by the TagTypes bit mask.
+    public enum eTagType : short { Analog = 1, Digital = 2, PIDOutSP = 3, DigiOut = 4, MultiStateOut = 5, AnalogOut = 6, Other = 7 }
 }

@@ -18,9 +18,9 @@ namespace AOLUtils
         public bool OutputToIMD, ValidationOption, TrendOn, IncludeForDCRun;
         public double ManualInputValue, LowerPlotScale, UpperPlotScale, TestValue, LowLimit, UpperLimit, SSTol, SSTrendTol, LightFilter, HeavyFilter, OverrideValue;
 
-        // IfNotGood: what a value that is not good becomes
         const short TagTypeEnumFormula = (short)TagTypeEnum.Formula, TagType_DoNothing = (short)TagTypeEnum.DoNothing;
-        public const short IfNotGoodKeepBad = 0, IfNotGoodLastGood = 1, IfNotGoodOverrideValue = 2, IfNotGoodOverrideTag = 3, IfNotGoodManualValue = 4;
+        // IfNotGood: what a value that is not good becomes (0: it stays bad)
+        public const short IfNotGoodLastGood = 1, IfNotGoodOverrideValue = 2, IfNotGoodOverrideTag = 3, IfNotGoodManualValue = 4;
 
         List<TagRawDataPoint> m_lstRaw = new List<TagRawDataPoint>();
         List<Tuple<DateTime, DateTime>> m_lstExcludedRange = new List<Tuple<DateTime, DateTime>>();

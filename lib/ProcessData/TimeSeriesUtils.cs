@@ -7,8 +7,8 @@ namespace AOLUtils
     public static class TimeSeriesUtils
     {
         // Normalizes a tag's raw values (DataUtils.NormalizedTagValue) and cuts them into straight segments: a segment
-        // grows while its least-squares line fits with a mean squared residual within fTolerance2 and each new point
-        // lies within fTolerance of the line. Per point: the segment's slope K (per minute) and value B at its start,
+        // grows while its least-squares line fits with a mean squared residual within fTolerance2 and every point
+        // within fTolerance. Per point: the segment's slope K (per minute) and value B at its start,
         // the state (1 first point of a segment, 0 inside, -1 bad quality) and the characteristic: 'S' steady
         // (the segment changes by no more than fTolerance), 'I' increasing, 'D' decreasing, 'B' bad.
         public static string FilterNoiseForATag(string sTagName, float fNormalizationThreshold, float fAbsoluteTolerance, float fRelativeTolerance,
@@ -45,8 +45,11 @@ namespace AOLUtils
                         Fit(c, sx, sy, sxx, sxy, syy, out double a0, out double b0, out _);
                         if (c >= 2 && Math.Abs(y - a0 - b0 * x) > fTolerance) break;
                         Add(x, y, 1, ref c, ref sx, ref sy, ref sxx, ref sxy, ref syy);
-                        Fit(c, sx, sy, sxx, sxy, syy, out _, out _, out double dMse);
-                        if (dMse > fTolerance2)
+                        Fit(c, sx, sy, sxx, sxy, syy, out double a1, out double b1, out double dMse);
+                        bool bFits = dMse <= fTolerance2;
+                        for (int i = s; bFits && i <= e + 1; i++)
+                            bFits = Math.Abs(lstNormalized[i] - a1 - b1 * (lstTimeStamp[i] - lstTimeStamp[s]).TotalMinutes) <= fTolerance;
+                        if (!bFits)
                         {
                             Add(x, y, -1, ref c, ref sx, ref sy, ref sxx, ref sxy, ref syy);
                             break;

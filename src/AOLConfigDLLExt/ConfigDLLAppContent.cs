@@ -381,7 +381,7 @@ namespace AOLConfigDLL
             {
                 lock (_objLocked)
                 {
-                    var strDirForEachTag = AppContentBase.ProjectTopDir + "\\RawData\\TagValues";
+                    var strDirForEachTag = AppContentBase.ProjectTopDir + "/RawData/TagValues";
                     if (!Directory.Exists(strDirForEachTag))
                         Directory.CreateDirectory(strDirForEachTag);
 
