@@ -1,13 +1,16 @@
 // The host's part, as the product's service does it: open a project on TheConfig, then call one member.
-// usage: AOLConfigHost [-p password] [-n projectName] <projectFolder> <Member> [arg ...]
+// usage: AOLConfigHost [-p password] [-n projectName] [-s port] <projectFolder> <Member> [arg ...] [+ <Member> [arg ...]] ...
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using AOLConfigDLL;
+using AOLUtils;
 
 public static class Host
 {
@@ -15,29 +18,54 @@ public static class Host
 
     public static int Run(string[] args, TextWriter w)
     {
-        string sPw = "", sName = null;
+        string sPw = "", sName = null, sPort = null;
         int i = 0;
         for (; i + 1 < args.Length && args[i].StartsWith("-"); i += 2)
-            if (args[i] == "-p") sPw = args[i + 1]; else if (args[i] == "-n") sName = args[i + 1];
+            if (args[i] == "-p") sPw = args[i + 1]; else if (args[i] == "-n") sName = args[i + 1]; else if (args[i] == "-s") sPort = args[i + 1];
         if (args.Length - i < 2)
         {
-            w.WriteLine("usage: AOLConfigHost [-p password] [-n projectName] <projectFolder> <Member> [arg ...]");
+            w.WriteLine("usage: AOLConfigHost [-p password] [-n projectName] [-s port] <projectFolder> <Member> [arg ...] [+ <Member> [arg ...]] ...");
             return 2;
         }
         string sFolder = Path.GetFullPath(args[i]);
         Directory.CreateDirectory(sFolder);
         TheConfig oConfig = new TheConfig();
+        // -s: the host also plays the AOL service, offering its TheAOLDCOM at that port (SendCfgObjToSvc reaches it)
+        if (sPort != null) AOLServiceDLL.TheAOLDCOM.Register(new AOLServiceDLL.TheAOLDCOM(), long.Parse(sPort), "AOLService");
         oConfig.ProjectPath = sFolder;
         oConfig.ProjectPassword = sPw;
         oConfig.ProjectName = sName ?? new DirectoryInfo(sFolder).Name;
-        string[] argv = args.Skip(i + 2).ToArray();
-        try { return Call(oConfig, args[i + 1], argv, w); }
-        finally { ConfigDLLAppContent.CloseCfgDBCn(); }
+        // several calls in one run are separated by "+"; "Wait n" lets n seconds pass (clients calling over time)
+        List<string> lstArg = args.Skip(i + 1).Append("+").ToList();
+        try
+        {
+            for (int k = lstArg.IndexOf("+"), iRet = 0; k > 0; lstArg.RemoveRange(0, k + 1), k = lstArg.IndexOf("+"))
+                if (lstArg[0] == "Wait" && k == 2) Thread.Sleep((int)(double.Parse(lstArg[1], CultureInfo.InvariantCulture) * 1000));
+                else if ((iRet = Call(oConfig, lstArg[0], lstArg.GetRange(1, k - 1).ToArray(), w)) != 0) return iRet;
+            return 0;
+        }
+        finally
+        {
+            // the service stops: its cleanup cycle ends and the configuration shuts down
+            ConfigDLLAppContent.m_CfgTimerEnabled = false;
+            ConfigDLLAppContent.m_CfgCycleThread?.Interrupt();
+            ConfigDLLAppContent.m_CfgCycleThread?.Join();
+            CfgCycle.ShutdownCfg();
+        }
     }
 
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)
     {
-        foreach (object oTarget in new object[] { oConfig, TheConfig.m_ConfigDLLAppContent })
+        IEnumerable<object> targets = new object[] { oConfig, TheConfig.m_ConfigDLLAppContent };
+        int iDot = sMember.IndexOf('.');
+        if (iDot > 0) // a member of a field or property: m_CIMIODeviceGroup.RefreshCollection
+        {
+            string sHead = sMember.Substring(0, iDot);
+            sMember = sMember.Substring(iDot + 1);
+            targets = targets.Select(o => (object)o.GetType().GetField(sHead, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)?.GetValue(o)
+                ?? o.GetType().GetProperty(sHead, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)?.GetValue(o)).Where(o => o != null).ToList();
+        }
+        foreach (object oTarget in targets)
         {
             Type t = oTarget.GetType();
             PropertyInfo p = t.GetProperty(sMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
@@ -66,11 +94,15 @@ public static class Host
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
-    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig.
+    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig,
+    // an ICallBackAgent one that prints the task's messages, a client's AOLClientForConfig is given by its process id.
     public static object Convert(string s, Type t, TheConfig oConfig)
     {
         if (s == "null") return null;
         if (t.IsInterface && t.IsInstanceOfType(oConfig)) return oConfig;
+        if (t == typeof(ICallBackAgent)) return new CallBackAgent(Console.WriteLine);
+        if (t == typeof(AOLClientForConfig)) return new AOLClientForConfig { PID = int.Parse(s) };
+        if (t.IsArray && t.GetArrayRank() == 2) return Array.CreateInstance(t.GetElementType(), 0, 0);
         if (t == typeof(string) || t == typeof(object)) return s;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t.IsArray) return ToArray(s, t.GetElementType(), oConfig);
@@ -100,6 +132,11 @@ public static class Host
             w.WriteLine(sLabel + dt.TableName + " (" + dt.Rows.Count + " rows)");
             w.WriteLine(string.Join("\t", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
             foreach (DataRow r in dt.Rows) w.WriteLine(string.Join("\t", r.ItemArray.Select(Text)));
+        }
+        else if (o is Array a2 && a2.Rank == 2)
+        {
+            w.WriteLine(sLabel + "(" + a2.GetLength(0) + " x " + a2.GetLength(1) + ")");
+            for (int r = 0; r < a2.GetLength(0); r++) w.WriteLine("  " + string.Join("\t", Enumerable.Range(0, a2.GetLength(1)).Select(c => Text(a2.GetValue(r, c)))));
         }
         else if (o is DataSet ds) foreach (DataTable d in ds.Tables) Print(w, sLabel, d);
         else if (o is IDictionary dic)

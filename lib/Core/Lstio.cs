@@ -19,8 +19,8 @@ namespace AOLUtils
         }
 
         // read the tag sBuf names: a float value (iDataType 2) or a text value (otherwise), its quality (first letter is
-        // the CIM-IO code) and, unless iValOnly, its description and units when setup asks for them (CimioAGDesc 146,
-        // CimioAGUnits 147); iErr != 0 when the device or tag is not there or the value is not a number
+        // the CIM-IO code; none is bad) and, unless iValOnly, its description and units when setup asks for them (CimioAGDesc 146,
+        // CimioAGUnits 147: the attribute's name, or a flag); iErr != 0 when the device or tag is not there or the value is not a number
         public static void apo_lstvtg(string sBuf, short iDataType, ref string sDesc, ref string sUnits, ref float fVal, ref string sCVal,
             ref string sQuality, int iValOnly, GetAValueCallback xGetAValue, ref int iErr)
         {
@@ -29,7 +29,7 @@ namespace AOLUtils
             if (arr.Length == 5 && PlantDataFile.Read(out PlantDataFile xFile) == "" && xFile.IsDevice(arr[0])) xTag = xFile.FindTag(arr[0], arr[4]);
             iErr = xTag == null ? 1 : 0;
             if (xTag == null) return;
-            sQuality = xTag.Quality == "" ? "G" : xTag.Quality;
+            sQuality = xTag.Quality == "" ? "B" : xTag.Quality;
             if (iDataType != 2) sCVal = xTag.Value;
             else if (!float.TryParse(xTag.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out fVal)) iErr = 2;
             if (iValOnly != 0 || xGetAValue == null) return;
@@ -42,7 +42,8 @@ namespace AOLUtils
             short iType = 0;
             object o = null;
             xGetAValue(1, iAttribID, 0, 1, 0f, "", ref iType, ref o);
-            return o is bool b ? b : o != null && !(o is DBNull) && double.TryParse(Convert.ToString(o, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double d) && d != 0;
+            string s = o is DBNull ? "" : Convert.ToString(o, CultureInfo.InvariantCulture) ?? "";
+            return o is bool b ? b : double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d) ? d != 0 : s.Trim() != "";
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 namespace AOLUtils
 {
     // The client's object registered with the configuration service (StartConfig); the service polls StillAlife.
+    // Reached in the client's process (PID): once that process is gone the call fails, as a remote call to it would.
     public class AOLClientForConfig : MarshalByRefObject
     {
         public int PID { get; set; } = Environment.ProcessId;
@@ -12,12 +13,12 @@ namespace AOLUtils
         {
             try
             {
-                return !Process.GetProcessById(PID).HasExited;
+                if (!Process.GetProcessById(PID).HasExited) return true;
             }
             catch (ArgumentException)
             {
-                return false;
             }
+            throw new InvalidOperationException("The client (process " + PID + ") does not answer.");
         }
     }
 }

@@ -26,12 +26,13 @@ namespace AOLServiceDLL
             lock (m_dicRegistered) m_dicRegistered[iTCPPort + "/" + sObjectUri] = oDCOM;
         }
 
-        // Stands for Activator.GetObject: the object registered for the url's port and name, or null.
+        // Stands for Activator.GetObject: the object registered for the url's port and name on this machine, or null.
         public static object GetObject(Type oType, string sUrl)
         {
             Uri oUri = new Uri(sUrl);
-            TheAOLDCOM oDCOM;
-            lock (m_dicRegistered) m_dicRegistered.TryGetValue(oUri.Port + "/" + oUri.AbsolutePath.Trim('/'), out oDCOM);
+            TheAOLDCOM oDCOM = null;
+            if (oUri.IsLoopback || string.Equals(oUri.Host, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                lock (m_dicRegistered) m_dicRegistered.TryGetValue(oUri.Port + "/" + oUri.AbsolutePath.Trim('/'), out oDCOM);
             return oType.IsInstanceOfType(oDCOM) ? oDCOM : null;
         }
     }

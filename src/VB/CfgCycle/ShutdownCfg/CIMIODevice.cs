@@ -93,7 +93,7 @@ namespace AOLConfigDLL
 
 					CIMIODevice xCIMIODevice;
 
-					for (i = 0; i < ConfigDLLAppContent.m_arrDeviceInfo.GetLength(0); i++)
+					for (i = 0; i < ConfigDLLAppContent.m_arrDeviceInfo.GetLength(1); i++)
 					{
 						sCIMIODevice = ConfigDLLAppContent.m_arrDeviceInfo[0, i].ToUpper().Trim();
 						if (sCIMIODevice != "" && sCIMIODevice != "NONE")
