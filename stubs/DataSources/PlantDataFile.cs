@@ -6,7 +6,7 @@
 //   DATASOURCE<TAB><data source name>                     an ADSA data source (historian)
 //   TAG<TAB><device or data source><TAB><tag name><TAB><units><TAB><description><TAB><value><TAB><quality>
 //       value: a number for a numeric tag, any text for a string tag;
-//       quality: as the source reports it (Good, Suspect, Bad ...; its first letter is the CIM-IO quality code).
+//       quality: as the source reports it (Good, Suspect, Bad ...; its first letter is the CIM-IO quality code; none is bad).
 // Names are compared without regard to case. A tag that no TAG line names is not held: it is answered as not found.
 using System;
 using System.Collections.Generic;
