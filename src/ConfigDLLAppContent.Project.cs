@@ -51,20 +51,6 @@ namespace AOLConfigDLL
         }
 
         public static string GetCliRS(SqlConnection cn, string sSQL, out DataTable rs) => SQLDBUtils.GetCliRS(cn, sSQL, out rs);
-        public static string GetFileContent(string sFilePathName, out string sContent) => FileFolderUtils.GetFileContent(out sContent, sFilePathName);
-        // adds sContent at the end of the file: the report routines write their lines one by one
-        public static string PutFileContent(string sFilePathName, string sContent)
-        {
-            try
-            {
-                File.AppendAllText(sFilePathName, sContent);
-                return "";
-            }
-            catch (Exception ex)
-            {
-                return ex.Message + "\r\n" + ex.StackTrace + "\r\nRoutine=" + MethodBase.GetCurrentMethod().ReflectedType.Name + "." + MethodBase.GetCurrentMethod();
-            }
-        }
 
         // The data of one variable (lVID = its XID in the model's variable list) as GetXVarData gives a row:
         // XID, LongName, Units, Spec, BoundType, Value, UpperBound, LowerBound, StepBound, tab-separated, from the variable

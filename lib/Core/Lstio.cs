@@ -29,7 +29,7 @@ namespace AOLUtils
             if (arr.Length == 5 && PlantDataFile.Read(out PlantDataFile xFile) == "" && xFile.IsDevice(arr[0])) xTag = xFile.FindTag(arr[0], arr[4]);
             iErr = xTag == null ? 1 : 0;
             if (xTag == null) return;
-            sQuality = xTag.Quality == "" ? "G" : xTag.Quality;
+            sQuality = xTag.Quality == "" ? "B" : xTag.Quality; // no quality reported: not good
             if (iDataType != 2) sCVal = xTag.Value;
             else if (!float.TryParse(xTag.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out fVal)) iErr = 2;
             if (iValOnly != 0 || xGetAValue == null) return;

@@ -27,7 +27,8 @@ namespace AOLUtils
         public static Dictionary<string, string> m_dicDataFileDBName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Tables linked from another database file (CreateAttachedJetTable): table -> (external file, external table).
         public static Dictionary<string, Tuple<string, string>> m_dicLinkedTable = new Dictionary<string, Tuple<string, string>>(StringComparer.OrdinalIgnoreCase);
-        public static string[] m_ConfigTables = { "Tags", "Variables", "Models", "Sections", "SigTIDs", "SigTIDMIDs", "DCRuns", "Snapshots", "ResultSets",
+        // cleared by ClearConfig; the signal list SigTIDs stays, so that the signal tags can be added again (AddSignalTags)
+        public static string[] m_ConfigTables = { "Tags", "Variables", "Models", "Sections", "SigTIDMIDs", "DCRuns", "Snapshots", "ResultSets",
             "RunSequences", "ModelRunInputs", "Forms", "ImageDisplay", "GridDisplay", "FormDynamicModelBaseline", "Journals", "ReadSupScripts", "CaseScripts",
             "XFiles", "Patterns", "PatternTags", "BadDataSlices", "BadDataSliceTags", "ChangeLogs", "TagVals" };
         public const string kDTFormat = "yyyy-MM-dd HH:mm:ss.fff";

@@ -25,6 +25,7 @@ namespace AOLUtils
         public static short[] m_arrVariablesCfgTimeStampIndex = new short[0];
         public static short[] m_arrDCRunsCfgTimeStampIndex = new short[0];
         public static short[] m_arrSetupCfgTimeStampIndex = new short[0];
+        public const int kSetupSlots = 70;
 
         private static readonly object m_oLock = new object();
         private static Dictionary<string, short> m_dicCfgTimeStampIndex = new Dictionary<string, short>(StringComparer.OrdinalIgnoreCase);
@@ -234,8 +235,10 @@ namespace AOLUtils
                 m_arrModelsCfgTimeStampIndex = IndexesOfTable("Models");
                 m_arrVariablesCfgTimeStampIndex = IndexesOfTable("Variables");
                 m_arrDCRunsCfgTimeStampIndex = IndexesOfTable("DCRuns");
-                m_arrSetupCfgTimeStampIndex = dicAOLTableInfo.TryGetValue("Setup", out AOLTableInfo tiSetup)
-                    ? tiSetup.lstFieldName.Select(f => GetCfgTimeStampIndex("Setup_" + f)).ToArray() : new short[0];
+                // the client keeps kSetupSlots Setup time stamps (GetSetup): a slot past the table's fields has none (-1) and never changes
+                m_arrSetupCfgTimeStampIndex = (dicAOLTableInfo.TryGetValue("Setup", out AOLTableInfo tiSetup)
+                    ? tiSetup.lstFieldName.Select(f => GetCfgTimeStampIndex("Setup_" + f)) : Enumerable.Empty<short>())
+                    .Concat(Enumerable.Repeat((short)-1, kSetupSlots)).Take(Math.Max(kSetupSlots, tiSetup?.lstFieldName.Count ?? 0)).ToArray();
             }
         }
 

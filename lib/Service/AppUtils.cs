@@ -33,11 +33,12 @@ namespace AOLUtils
             }
         }
 
+        // written in UTF-16, as GetAppSettings reads it
         public static string SaveAppSettings(string sFilePathName, string sContent)
         {
             try
             {
-                File.WriteAllText(sFilePathName, sContent);
+                File.WriteAllText(sFilePathName, sContent, System.Text.Encoding.Unicode);
                 return "";
             }
             catch (Exception ex)

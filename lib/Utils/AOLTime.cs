@@ -23,9 +23,10 @@ namespace AOLUtils
             return dtfi;
         }
 
+        // a time stamp that names a file once its ':' are replaced (SaveRTInfo): no '/'
         public static string AOLTimeStampEnUS()
         {
-            return DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff", AOLConstants.Culture_enUS);
+            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", AOLConstants.Culture_enUS);
         }
 
         public static string TimeAsFileFolderNameSuffix()

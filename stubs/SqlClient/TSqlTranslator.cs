@@ -16,6 +16,7 @@ namespace System.Data.SqlClient
             string s = Regex.Replace(sSql, "'(?:[^']|'')*'", m => { lstLit.Add(m.Value); return "\u0001" + (lstLit.Count - 1) + "\u0002"; });
             if (Regex.IsMatch(s, @"^\s*(EXEC|EXECUTE|sp_\w+|xp_\w+|USE|GO)\b", RO))
                 throw new SqlException("Unsupported T-SQL statement: " + sSql, null);
+            if (Regex.IsMatch(s, @"^\s*DBCC\s+SHRINKDATABASE\b", RO)) return "VACUUM";
             s = Regex.Replace(s, @"(?<![\w\]])N(?=\u0001)", "");
             // [db].[dbo].[T], db..T: this connection's catalog -> T; another registered catalog -> attached [db].T
             s = Regex.Replace(s, @"(?:\[([^\]]+)\]|\b([A-Za-z_]\w*))\s*\.\s*(?:\[dbo\]|dbo)?\s*\.\s*(?=[\[\w])", m =>
