@@ -106,6 +106,10 @@ public class SetupTests
             string s = HostRun.Call(p, "SvrValidate", "FI101", "2", "DEV1", "", "", "", "", "", "0", "", "0");
             Assert.Equal("12.5", Val(s, "Value"));
             Assert.Equal("1", Val(s, "Qual"));
+            Assert.Equal("", Val(s, "Description")); // the setup does not ask for descriptions
+            Assert.Equal("FI101", HostRun.Call(p, "GetTagCfgInfo", "7", "0", "true", "0", "").Split('\n')[0].Trim());
+            Exec(p, "UPDATE Setup SET CimioAGDesc = '1'");
+            Assert.Equal("Feed", Val(HostRun.Call(p, "SvrValidate", "FI101", "2", "DEV1", "", "", "", "", "", "0", "", "0"), "Description"));
             Assert.Equal("0", Val(HostRun.Call(p, "SvrValidate", "FI102", "2", "DEV1", "", "", "", "", "", "0", "", "0"), "Qual"));
         }
         finally { Environment.SetEnvironmentVariable("AOL_PLANT_DATA_FILE", null); }
