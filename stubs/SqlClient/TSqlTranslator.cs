@@ -1,5 +1,6 @@
 // Stands in for SQL Server's T-SQL dialect: turns the T-SQL forms the code sends into SQLite's. String literals are
-// kept as they are; statements SQLite cannot run (EXEC, stored procedures) throw SqlException with the statement.
+// kept as they are; statements SQLite cannot run (EXEC, stored procedures) throw SqlException with the statement;
+// DBCC SHRINKDATABASE becomes VACUUM.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
