@@ -45,16 +45,17 @@ public static class Host
             if (p != null && argv.Length == 1 && p.CanWrite) { p.SetValue(oTarget, Convert(argv[0], p.PropertyType, oConfig)); return 0; }
             FieldInfo f = t.GetField(sMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
             if (f != null && argv.Length == 0) { Print(w, "", f.GetValue(f.IsStatic ? null : oTarget)); return 0; }
-            MethodInfo m = t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .FirstOrDefault(x => x.Name == sMember && x.GetParameters().Count(q => !q.IsOut) == argv.Length);
-            if (m == null) continue;
-            ParameterInfo[] ps = m.GetParameters();
-            object[] vals = new object[ps.Length];
-            for (int k = 0, a = 0; k < ps.Length; k++)
+            // of the overloads taking that many arguments, the first whose arguments convert
+            MethodInfo m = null;
+            ParameterInfo[] ps = null;
+            object[] vals = null;
+            foreach (MethodInfo x in t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .Where(x => x.Name == sMember && x.GetParameters().Count(q => !q.IsOut) == argv.Length))
             {
-                Type pt = ps[k].ParameterType.IsByRef ? ps[k].ParameterType.GetElementType() : ps[k].ParameterType;
-                vals[k] = ps[k].IsOut ? null : Convert(argv[a++], pt, oConfig);
+                try { vals = Args(x.GetParameters(), argv, oConfig); } catch (Exception) { continue; }
+                m = x; ps = x.GetParameters(); break;
             }
+            if (m == null) continue;
             object oRet = m.Invoke(m.IsStatic ? null : oTarget, vals);
             if (m.ReturnType != typeof(void)) Print(w, "", oRet);
             for (int k = 0; k < ps.Length; k++)
@@ -63,6 +64,17 @@ public static class Host
         }
         w.WriteLine("No member " + sMember + " taking " + argv.Length + " argument(s).");
         return 2;
+    }
+
+    static object[] Args(ParameterInfo[] ps, string[] argv, TheConfig oConfig)
+    {
+        object[] vals = new object[ps.Length];
+        for (int k = 0, a = 0; k < ps.Length; k++)
+        {
+            Type pt = ps[k].ParameterType.IsByRef ? ps[k].ParameterType.GetElementType() : ps[k].ParameterType;
+            vals[k] = ps[k].IsOut ? null : Convert(argv[a++], pt, oConfig);
+        }
+        return vals;
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
@@ -80,9 +92,31 @@ public static class Host
             foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) l.Add(o);
             return l;
         }
+        if (t.IsGenericType && (typeof(IDictionary).IsAssignableFrom(t) || t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.IDictionary<,>)))
+        {
+            Type[] kv = t.GetGenericArguments();
+            IDictionary d = (IDictionary)Activator.CreateInstance(t.IsInterface ? typeof(System.Collections.Generic.Dictionary<,>).MakeGenericType(kv) : t);
+            foreach (string e in Split(s))
+                d[Convert(e.Substring(0, e.IndexOf('=')), kv[0], oConfig)] = Convert(Unwrap(e.Substring(e.IndexOf('=') + 1)), kv[1], oConfig);
+            return d;
+        }
+        if (t.FullName.StartsWith("System.ValueTuple`") || t.FullName.StartsWith("System.Tuple`"))
+            return Activator.CreateInstance(t, Split(Unwrap(s)).Select((x, k) => Convert(x, t.GetGenericArguments()[k], oConfig)).ToArray());
         if (t == typeof(DateTime)) return DateTime.Parse(s, CultureInfo.InvariantCulture);
         return System.Convert.ChangeType(s, Nullable.GetUnderlyingType(t) ?? t, CultureInfo.InvariantCulture);
     }
+
+    // dictionaries as k=v,k=v; a value that is itself a dictionary in braces {k=v,...}, a tuple in parentheses (a,b)
+    static string[] Split(string s)
+    {
+        System.Collections.Generic.List<string> l = new System.Collections.Generic.List<string>();
+        for (int i = 0, iStart = 0, iDepth = 0; i <= s.Length; i++)
+            if (i == s.Length || s[i] == ',' && iDepth == 0) { if (i > iStart) l.Add(s.Substring(iStart, i - iStart)); iStart = i + 1; }
+            else iDepth += "{(".IndexOf(s[i]) >= 0 ? 1 : "})".IndexOf(s[i]) >= 0 ? -1 : 0;
+        return l.ToArray();
+    }
+
+    static string Unwrap(string s) => s.Length > 1 && (s[0] == '{' || s[0] == '(') ? s.Substring(1, s.Length - 2) : s;
 
     static Array ToArray(string s, Type te, TheConfig oConfig)
     {
@@ -115,5 +149,8 @@ public static class Host
         else w.WriteLine(sLabel + Text(o));
     }
 
-    static string Text(object o) => o == null ? "null" : o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o.ToString();
+    // nested lists and dictionaries inline: [a, b], {k: v}
+    static string Text(object o) => o == null ? "null" : o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture)
+        : o is IDictionary d ? "{" + string.Join(", ", d.Keys.Cast<object>().Select(k => Text(k) + ": " + Text(d[k]))) + "}"
+        : o is IEnumerable en && !(o is string) ? "[" + string.Join(", ", en.Cast<object>().Select(Text)) + "]" : o.ToString();
 }

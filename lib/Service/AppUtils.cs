@@ -33,10 +33,12 @@ namespace AOLUtils
             }
         }
 
+        // Writes the settings file, making its folder (RawData ... of a new project) when missing.
         public static string SaveAppSettings(string sFilePathName, string sContent)
         {
             try
             {
+                CheckWorkDir(Path.GetDirectoryName(Path.GetFullPath(sFilePathName)));
                 File.WriteAllText(sFilePathName, sContent);
                 return "";
             }

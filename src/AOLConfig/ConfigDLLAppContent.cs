@@ -584,7 +584,7 @@ namespace AOLConfigDLL
                         SaveCache(tmpValue, leftPos + iOffset);
                     }
                     // >= 最左端， 表示给的目标位置大于或等于给定stream的最左端。
-                    if (targetValue.CompareTo(tmpValue) >= 0)
+                    if (targetValue.CompareTo(tmpValue) > 0)
                     {
                         break;
                     }

@@ -738,7 +738,7 @@ namespace AOLConfigDLL
                         File.Delete(sTagPath);
                         if (list_SavedLines.Count > 0)
                         {
-                            File.WriteAllLines(sTagPath, list_SavedLines.ToArray());
+                            File.WriteAllText(sTagPath, string.Join("\r\n", list_SavedLines) + "\r\n");
                         }
                     }//if (arrayTxtFiles.Contains(sTagPath))
                 }

@@ -276,7 +276,7 @@ namespace AOLConfigDLL
                             indexes[i] = 0;
                             foreach (var p in m_DicTimeStampsOnplot)
                             {
-                                if (p.Key > dt)
+                                if (p.Key >= dt)
                                 { break; }
                                 else
                                 { indexes[i]++; }
@@ -507,7 +507,7 @@ namespace AOLConfigDLL
                                 }
                                 if (lowerPos < upperPos)
                                 {
-                                    fs.Seek((long)(percentage * (upperPos - lowerPos)) / SingleRecordLength * SingleRecordLength, SeekOrigin.Begin);
+                                    fs.Seek((long)(lowerPos + percentage * (upperPos - lowerPos)) / SingleRecordLength * SingleRecordLength, SeekOrigin.Begin);
                                     fs.Read(b, 0, SingleRecordLength);
                                     timestamp = Convert.ToDateTime(Encoding.Default.GetString(b).Substring(0, TimestampRecordLength));
                                 }
