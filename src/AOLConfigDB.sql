@@ -44,7 +44,7 @@ CREATE TABLE IF NOT EXISTS [ButtonModel] ([ID] INTEGER PRIMARY KEY, [ButtonID] I
 CREATE TABLE IF NOT EXISTS [BadDataSlices] ([AutoID] INTEGER PRIMARY KEY, [Name] NVARCHAR(255) COLLATE NOCASE, [StartTime] FLOAT, [EndTime] FLOAT);
 CREATE TABLE IF NOT EXISTS [BadDataSliceTags] ([AutoID] INTEGER PRIMARY KEY, [SliceID] INT, [TID] INT);
 CREATE TABLE IF NOT EXISTS [Patterns] ([AutoID] INTEGER PRIMARY KEY, [Name] NVARCHAR(255) COLLATE NOCASE, [StartTime] FLOAT, [EndTime] FLOAT);
-CREATE TABLE IF NOT EXISTS [PatternTags] ([AutoID] INTEGER PRIMARY KEY, [PatternID] INT, [TID] INT);
+CREATE TABLE IF NOT EXISTS [PatternTags] ([AutoID] INTEGER PRIMARY KEY, [PatternID] INT, [TID] INT, [LinearizationTolerance] REAL, [SinglePointTolerance] REAL, [PatternPaddingFlexibility] REAL, [MaximumTimeRange] REAL, [MinHorizontalScaleSimilarity] REAL, [MinVerticalScaleSimilarity] REAL, [MinQualitativeSimilarity] REAL, [MinQuantitativeSimilarity] REAL, [MinOverall] REAL, [WeightHorizontalScale] REAL, [WeightVerticalScale] REAL, [WeightShapeQualitative] REAL, [WeightShapeQuantitative] REAL);
 CREATE TABLE IF NOT EXISTS [PatternMatchs] ([AutoID] INTEGER PRIMARY KEY, [PatternID] INT, [TID] INT);
 CREATE TABLE IF NOT EXISTS [TrainingObjects] ([AutoID] INTEGER PRIMARY KEY, [Name] NVARCHAR(255) COLLATE NOCASE);
 CREATE TABLE IF NOT EXISTS [TrainingObjTags] ([AutoID] INTEGER PRIMARY KEY, [TID] INT);

@@ -46,7 +46,8 @@ namespace AOLUtils
 
     public enum UOMSystemTypeEnum { EngineeringBase = 0 }
 
-    public enum TagDataType { Float = 0 }
+    // Tags.ValueDataType of a tag value: 2 a number (4 a string, eAOLValueType.eTypeString)
+    public enum TagDataType { Float = 2 }
 
     public enum MessageLevelEnum : short { mlTerse = 0 }
 }
