@@ -37,6 +37,7 @@ public static class Host
 
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)
     {
+        Exception exArg = null;
         foreach (object oTarget in new object[] { oConfig, TheConfig.m_ConfigDLLAppContent })
         {
             Type t = oTarget.GetType();
@@ -52,7 +53,7 @@ public static class Host
             foreach (MethodInfo x in t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
                 .Where(x => x.Name == sMember && x.GetParameters().Count(q => !q.IsOut) == argv.Length))
             {
-                try { vals = Args(x.GetParameters(), argv, oConfig); } catch (Exception) { continue; }
+                try { vals = Args(x.GetParameters(), argv, oConfig); } catch (Exception ex) { exArg = ex; continue; }
                 m = x; ps = x.GetParameters(); break;
             }
             if (m == null) continue;
@@ -62,6 +63,7 @@ public static class Host
                 if (ps[k].ParameterType.IsByRef) Print(w, ps[k].Name + " = ", vals[k]);
             return 0;
         }
+        if (exArg != null) throw exArg; // the member is there, an argument is not written as its type needs
         w.WriteLine("No member " + sMember + " taking " + argv.Length + " argument(s).");
         return 2;
     }
