@@ -38,9 +38,9 @@ public static class Host
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)
     {
         Exception exArg = null;
-        foreach (object oTarget in new object[] { oConfig, TheConfig.m_ConfigDLLAppContent })
+        foreach (object oTarget in new object[] { oConfig, TheConfig.m_ConfigDLLAppContent, typeof(TimestampOnplotClass) })
         {
-            Type t = oTarget.GetType();
+            Type t = oTarget as Type ?? oTarget.GetType(); // TimestampOnplotClass: its static members
             PropertyInfo p = t.GetProperty(sMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
             if (p != null && argv.Length == 0 && p.CanRead) { Print(w, "", p.GetValue(p.GetGetMethod().IsStatic ? null : oTarget)); return 0; }
             if (p != null && argv.Length == 1 && p.CanWrite) { p.SetValue(oTarget, Convert(argv[0], p.PropertyType, oConfig)); return 0; }

@@ -82,6 +82,8 @@ public class RawDataTests
         // an on-plot timestamp has its own index; beyond the last index comes the time just after the last one
         Assert.Contains("(4 items)\n  0\n  1\n  2\n  3", Call(p, "GetIndexesByTimestamps", "2026-11-30T08:03:00,2026-12-01T08:03:00,2026-12-01T09:00:00,2026-12-02T00:00:00").Replace("\r", ""));
         Assert.Contains("(2 items)\n  12/01/2026 10:03:00\n  12/01/2026 10:03:00", Call(p, "GetTimestampsByIndexes", "2,3").Replace("\r", ""));
+        Assert.Contains("index = 2", Call(p, "GetIndexByTimestamp", "2026-12-01T10:03:00"));
+        Assert.Contains("timestamp = 11/30/2026 08:03:00", Call(p, "GetTimestampByIndex", "0"));
     }
 
     [Fact]
@@ -94,6 +96,9 @@ public class RawDataTests
         Assert.Equal("1;1\r\n2026-12-01 09:00:00\r\n2026-12-01 11:00:00\r\n", File.ReadAllText(sList));
         // the second dataset deleted from both tags: off the plot timestamps and the dataset list
         Assert.Equal("", Call(p, "DeleteTagRawDataTXT", "FI101={2026-12-01T11:00:00=2026-12-01T11:00:00},TI102={2026-12-01T11:00:00=2026-12-01T11:00:00}").Trim());
+        Assert.Equal("1;1\r\n2026-12-01 09:00:00\r\n", File.ReadAllText(sList));
+        File.AppendAllText(sList, "2026-12-05 09:00:00\r\n");
+        Assert.Equal("", Call(p, "SynchWithTimeStampsOnplot").Trim());
         Assert.Equal("1;1\r\n2026-12-01 09:00:00\r\n", File.ReadAllText(sList));
         Assert.Contains("(1 items)\n  12/01/2026 09:00:00 = (G, 10.5)", Call(p, "ReadTagRawData", "FI101", "2026-12-01T00:00:00", "5").Replace("\r", ""));
         Assert.Equal("", Call(p, "DeleteTagRawDataTXT", "TI102").Trim());
