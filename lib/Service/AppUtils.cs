@@ -33,12 +33,13 @@ namespace AOLUtils
             }
         }
 
-        // written in UTF-16, as GetAppSettings reads it
+        // Writes the settings file, making its folder (RawData ... of a new project) when missing.
         public static string SaveAppSettings(string sFilePathName, string sContent)
         {
             try
             {
-                File.WriteAllText(sFilePathName, sContent, System.Text.Encoding.Unicode);
+                CheckWorkDir(Path.GetDirectoryName(Path.GetFullPath(sFilePathName)));
+                File.WriteAllText(sFilePathName, sContent); // one byte a character: TimestampOnplotClass seeks records by bytes
                 return "";
             }
             catch (Exception ex)

@@ -37,8 +37,10 @@ namespace AOLUtils
                 return string.Format(Resources.FileDoesNotExist, sPathName);
             try
             {
-                using (FileStream fs = new FileStream(sPathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (StreamReader sr = new StreamReader(fs, xEncoding, true))
+                byte[] arrByte = File.ReadAllBytes(sPathName);
+                // a UTF-16 file asked for but none there (no byte-order mark, no zero byte): the text is UTF-8
+                if (xEncoding is UnicodeEncoding && Array.IndexOf(arrByte, (byte)0) < 0 && !(arrByte.Length > 1 && arrByte[0] == 0xFF && arrByte[1] == 0xFE)) xEncoding = Encoding.UTF8;
+                using (StreamReader sr = new StreamReader(new MemoryStream(arrByte), xEncoding, true))
                     sContent = sr.ReadToEnd();
             }
             catch (Exception ex)
