@@ -2,11 +2,13 @@
 // usage: AOLConfigHost [-p password] [-n projectName] <projectFolder> <Member> [arg ...]
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using AOLConfigDLL;
 
 public static class Host
@@ -66,7 +68,8 @@ public static class Host
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
-    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig.
+    // lists, sets and arrays comma-separated, dictionaries as key=value;key=value, tuples as a|b|c,
+    // "null" for null, an interface that TheConfig implements gets TheConfig.
     public static object Convert(string s, Type t, TheConfig oConfig)
     {
         if (s == "null") return null;
@@ -80,6 +83,21 @@ public static class Host
             foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) l.Add(o);
             return l;
         }
+        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>))
+        {
+            object h = Activator.CreateInstance(t);
+            foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) t.GetMethod("Add").Invoke(h, new[] { o });
+            return h;
+        }
+        if (t.IsGenericType && typeof(IDictionary).IsAssignableFrom(t))
+        {
+            IDictionary d = (IDictionary)Activator.CreateInstance(t);
+            foreach (string e in s.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                d[Convert(e.Substring(0, e.IndexOf('=')), t.GetGenericArguments()[0], oConfig)] = Convert(e.Substring(e.IndexOf('=') + 1), t.GetGenericArguments()[1], oConfig);
+            return d;
+        }
+        if (typeof(ITuple).IsAssignableFrom(t))
+            return Activator.CreateInstance(t, s.Split('|').Zip(t.GetGenericArguments(), (x, tx) => Convert(x, tx, oConfig)).ToArray());
         if (t == typeof(DateTime)) return DateTime.Parse(s, CultureInfo.InvariantCulture);
         return System.Convert.ChangeType(s, Nullable.GetUnderlyingType(t) ?? t, CultureInfo.InvariantCulture);
     }

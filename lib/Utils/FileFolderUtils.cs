@@ -762,12 +762,14 @@ namespace AOLUtils
 
         private const string kTableSectionStart = "Table-", kSectionSeparator = "\r\n\r\n";
 
-        // The text tables of a dump (sFolder/<table>.txt) as one text of sections "Table-<table>" + lines, separated by
-        // a blank line; tables without a file are left out of arrTable. sDelimiter separates the fields within a line.
+        // The text tables of a dump (sFolder/<table>.txt) as one text: the header line (version, delimiter, culture, build), then
+        // sections "Table-<table>" + lines, separated by a blank line; tables without a file are left out of arrTable.
+        // sDelimiter separates the fields within a line.
         public static string GetWholeDump(string sFolder, ref string[] arrTable, string sDelimiter, out string textDB)
         {
             textDB = "";
-            List<string> lstTable = new List<string>(), lstSection = new List<string>();
+            List<string> lstTable = new List<string>(), lstSection = new List<string> { "Version=" + VersionHelper.InternalVersion + "\tDelimiter=" + sDelimiter
+                + "\tCulture=" + System.Threading.Thread.CurrentThread.CurrentCulture.Name + "\tBuildNumber=" + VersionHelper.BuildNumberInt.ToString(CultureInfo.InvariantCulture) };
             foreach (string t in arrTable)
             {
                 string sFile = Path.Combine(sFolder, t + ".txt");
