@@ -559,7 +559,7 @@ namespace AOLUtils
                 for (int i = 0; i < arrTable.Length; i++)
                 {
                     if (string.IsNullOrEmpty(arrTable[i])) continue;
-                    string sFile = Path.Combine(sDir, arrTable[i] + ".txt");
+                    string sFile = FileFolderUtils.FileInFolder(sDir, arrTable[i] + ".txt");
                     if (!File.Exists(sFile)) return string.Format(Resources.DumpedFileForTableTextNotFound, arrTable[i]);
                     string sTarget = (bIsTextTable ? "text" : "") + arrTable[i];
                     string sDelim = SchemaIniDelimiter(arrSchemaIni != null && i < arrSchemaIni.Length ? arrSchemaIni[i] : "", sDelimiter);

@@ -164,6 +164,8 @@ namespace AOLUtils
                 if (!float.TryParse(sVer, NumberStyles.Float, CultureInfo.InvariantCulture, out float fVer) || fVer > VersionHelper.InternalVersionInFloat)
                     return Err(String.Format(Resources.NotFound, "Version " + sVer), "PutDump");
                 List<string> lstLine = (sFileContent ?? "").Split(AOLConstants.StringArrayNewLine, StringSplitOptions.None).ToList();
+                int iTable = lstLine.FindIndex(l => l.Trim().Equals("Table-" + sTableName, StringComparison.OrdinalIgnoreCase));
+                lstLine.RemoveRange(0, iTable + 1); // a dump as GetDump gives it: header line, blank line, Table-<name>, table
                 if (lstLine.Count > 0 && lstLine[0].Trim().Equals(sTableName, StringComparison.OrdinalIgnoreCase))
                     lstLine.RemoveAt(0);
                 if (lstLine.Count == 0 || lstLine[0].Trim() == "")

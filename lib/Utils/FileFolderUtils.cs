@@ -88,6 +88,14 @@ namespace AOLUtils
             return sErr != "" ? null : sContent.Split(AOLConstants.StringArrayNewLine, StringSplitOptions.None);
         }
 
+        // A file of the folder by name, its case ignored as on the product's file system.
+        public static string FileInFolder(string sFolder, string sFileName)
+        {
+            string s = Path.Combine(sFolder, sFileName);
+            return File.Exists(s) || !Directory.Exists(sFolder) ? s
+                : Directory.EnumerateFiles(sFolder).FirstOrDefault(f => string.Equals(Path.GetFileName(f), sFileName, StringComparison.OrdinalIgnoreCase)) ?? s;
+        }
+
         private static string WriteLines(string sPathName, IEnumerable<string> lines)
         {
             return PutFileContent(sPathName, string.Join(AOLConstants.StringArrayNewLine[0], lines));
@@ -718,7 +726,8 @@ namespace AOLUtils
             return WriteLines(sFile, lines.Where((l, i) => i == 0 || (DateTime.TryParse(l.Trim(), AOLTime.RawdataDTFormat, DateTimeStyles.None, out DateTime dt) && hsOnplot.Contains(dt))).Append(""));
         }
 
-        // Conditioned-dataset lists of projects older than this version lack the PerHour and PerDay fields: add them as N.
+        // Conditioned-dataset lists of projects older than this version have 7 fields per dataset, without OutlierDetection and
+        // SmartSampling (before Explanation): they are added as U (not determined); the header, blank and heading lines stay.
         public static string AddTwoFieldsToConditionedDataSetList(float fVer, int iBuildNumber, string sProjectTopDir)
         {
             if (fVer > VersionHelper.InternalVersionInFloat || (fVer == VersionHelper.InternalVersionInFloat && iBuildNumber >= VersionHelper.BuildNumberInt))
@@ -734,7 +743,7 @@ namespace AOLUtils
                 string[] lines = ReadLines(sFile, out string sErr);
                 if (sErr != "")
                     return sErr;
-                sErr = WriteLines(sFile, lines.Select((l, i) => i >= 2 && l.Split(AOLConstants.CharArraySemicolon).Length == 5 ? l + ";N;N" : l));
+                sErr = WriteLines(sFile, lines.Select((l, i) => i >= 3 && l.Split(AOLConstants.CharArraySemicolon).Length == 7 ? l.Insert(l.LastIndexOf(';'), ";U;U") : l));
                 if (sErr != "")
                     return sErr;
             }
@@ -772,7 +781,7 @@ namespace AOLUtils
                 + "\tCulture=" + System.Threading.Thread.CurrentThread.CurrentCulture.Name + "\tBuildNumber=" + VersionHelper.BuildNumberInt.ToString(CultureInfo.InvariantCulture) };
             foreach (string t in arrTable)
             {
-                string sFile = Path.Combine(sFolder, t + ".txt");
+                string sFile = FileInFolder(sFolder, t + ".txt");
                 if (!File.Exists(sFile))
                     continue;
                 string sErr = GetFileContent(out string s, sFile);
