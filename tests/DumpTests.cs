@@ -81,6 +81,12 @@ public class DumpTests
         Assert.Contains("SIG1\t1\tFalse\t1", s);
         Assert.Contains("rsJournals =  (1 rows)", s);
         Assert.Contains("rsXFiles =  (1 rows)", s);
+        HostRun.Call(p2, "ExecuteNonQuery", Pw, "INSERT INTO Models (MID, ModelName) VALUES (4, 'M4')");
+        Assert.Equal("", HostRun.Call(p2, "AddCRJXRecordsForAModel", Pw, "M4").Trim());
+        Assert.Equal("", HostRun.Call(p2, "AddSigTIDMIDsRecordsForAModel", Pw, "M4").Trim());
+        s = HostRun.Call(p2, "GetCRJXandSigTIDMIDsRSs", Pw, "4");
+        Assert.Contains("SIG1\t1\tFalse\t4", s);
+        Assert.Contains("rsCaseScripts =  (1 rows)", s);
     }
 
     [Fact]
@@ -141,12 +147,20 @@ public class DumpTests
         File.WriteAllText(Path.Combine(sDir, "ConditionedDataSetList.txt"), "Version=37.0\tDelimiter=;\tCulture=\r\n\r\nDatasetName;TimeStamp\r\nD1;2026-01-01 00:00;Y;Y;N;N;ok");
         Assert.Equal("", HostRun.Call(p, "AddTwoFieldsToConditionedDataSetList", "37.0", "1").Trim());
         Assert.EndsWith("\r\nD1;2026-01-01 00:00;Y;Y;N;N;U;U;ok", File.ReadAllText(Path.Combine(sDir, "ConditionedDataSetList.txt")));
+        string s;
+        // a dump older than per-model scripts: its one record goes to every model
+        Assert.Contains("bNeedToAddMIDToCRJX = True", HostRun.Call(p, "PutWholeDump", Pw, "Imp", "CaseScripts", "Version=37.0\r\n\r\nTable-CaseScripts\r\nCase1;Case2\r\nc1;c2", ";", "37.0", "", ""));
+        HostRun.Call(p, "ExecuteNonQuery", Pw, "INSERT INTO Models (MID, ModelName) VALUES (3, 'M3')");
+        HostRun.Call(p, "Files2TextTables", "37.0", ";", Pw, "CaseScripts", "", "", "", "Imp", "false", "null");
+        Assert.Equal("", HostRun.Call(p, "AddMissingCRJXRecordsPostImport", "37.0", "true", Pw).Trim());
+        s = HostRun.Call(p, "GetCliRS", Pw, "SELECT MID, Case1 FROM CaseScripts").Replace("\r", "");
+        Assert.Contains("(2 rows)\nMID\tCase1\n1\tc1\n3\tc1", s);
         Assert.Equal("", HostRun.Call(p, "UpdateDBForImportOfAverageDatasets", Pw, "2").Trim());
         Assert.Contains("FI101\t120\tTrue", HostRun.Call(p, "GetCliRS", Pw, "SELECT TagName, AveragePeriod, AveragePeriodUserEntered FROM Tags"));
         Assert.Equal("", HostRun.Call(p, "ReinitializeBeforeImportingData").Trim());
         Assert.Equal("", HostRun.Call(p, "ExecuteUpdateOnLineCommand", p, "M1", "null").Split('\n')[0].Trim());
         File.WriteAllText(Path.Combine(p, "msg.txt"), "one\r\ntwo\r\nthree\r\n");
-        string s = HostRun.Call(p, "GetNewMessage", Path.Combine(p, "msg.txt"), "one", "2000-01-01T00:00:00");
+        s = HostRun.Call(p, "GetNewMessage", Path.Combine(p, "msg.txt"), "one", "2000-01-01T00:00:00");
         Assert.Contains("lstMessage = (2 items)\n  two\n  three", s.Replace("\r", ""));
     }
 

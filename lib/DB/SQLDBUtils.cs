@@ -850,23 +850,21 @@ namespace AOLUtils
                 + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").ToArray());
         }
 
-        // Dumps older than the per-model CRJX records had them without MID: they go to every model; then every model gets its records.
+        // Dumps older than the per-model CRJX records had one record each without MID (whatever MID the import gave it):
+        // it goes to every model; then every model gets its records.
         public static string AddMissingCRJXRecordsPostImport(float fVer, bool bNeedToAddMIDToCRJX, SqlConnection cn)
         {
             string sRet = GetCliRS(cn, "SELECT MID, ModelName FROM Models ORDER BY MID", out DataTable rsModels);
             if (sRet != "") return sRet;
             foreach (string t in bNeedToAddMIDToCRJX ? m_CRJXTables : new string[0])
             {
-                sRet = GetCliRS(cn, "SELECT * FROM " + t + " WHERE MID IS NULL OR MID = 0", out DataTable rs);
+                sRet = GetCliRS(cn, "SELECT * FROM " + t, out DataTable rs);
                 if (sRet != "") return sRet;
+                if (rs.Rows.Count == 0) continue;
                 DataTable rsNew = rs.Clone();
                 foreach (DataRow m in rsModels.Rows)
-                    foreach (DataRow r in rs.Rows)
-                    {
-                        DataRow n = rsNew.Rows.Add(r.ItemArray);
-                        n["MID"] = m["MID"];
-                    }
-                sRet = ExecuteNonQuery(cn, "DELETE FROM " + t + " WHERE MID IS NULL OR MID = 0");
+                    rsNew.Rows.Add(rs.Rows[0].ItemArray)["MID"] = m["MID"];
+                sRet = ExecuteNonQuery(cn, "DELETE FROM " + t);
                 if (sRet == "") sRet = InsertRows(cn, t, rsNew);
                 if (sRet != "") return sRet;
             }

@@ -830,7 +830,7 @@ namespace AOLUtils
                 arrRSCount[i] = Math.Max(0, lines.Length - 1);
                 string[] arrF = arrFlds[i].Split(new[] { sDelimiter }, StringSplitOptions.None);
                 string sTable = arrTable[i].ToUpperInvariant();
-                if (sTable == "CRJX" && !arrF.Contains("MID", StringComparer.OrdinalIgnoreCase))
+                if (SQLDBUtils.m_CRJXTables.Contains(arrTable[i], StringComparer.OrdinalIgnoreCase) && !arrF.Contains("MID", StringComparer.OrdinalIgnoreCase))
                     bNeedToAddMIDToCRJX = true;
                 if (sTable == "SIGTIDS" && !dicSection.ContainsKey("SIGTIDMIDS") && arrRSCount[i] > 0)
                     bNeedToSplitSigTIDs = true;
