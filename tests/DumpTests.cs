@@ -148,6 +148,14 @@ public class DumpTests
         Assert.Equal("", HostRun.Call(p, "AddTwoFieldsToConditionedDataSetList", "37.0", "1").Trim());
         Assert.EndsWith("\r\nD1;2026-01-01 00:00;Y;Y;N;N;U;U;ok", File.ReadAllText(Path.Combine(sDir, "ConditionedDataSetList.txt")));
         string s;
+        // an older Setup holds fields now of the RTO model; only the fields Setup still has are loaded
+        s = HostRun.Call(p, "PutWholeDump", Pw, "Imp", "Setup", "Version=37.0\r\n\r\nTable-Setup\r\nID;MessageLevel;RTOModelName;HistoryRoot\r\n1;2;M1;/h", ";", "37.0.5", "", "");
+        Assert.Contains("sRTOModelName = M1\n", s.Replace("\r", ""));
+        Assert.Contains("(HistoryRoot, /h)", s);
+        Assert.Contains("bCurVerMigrationOn = True", s);
+        Assert.Contains("iBuildNumberInDump = 5", s);
+        HostRun.Call(p, "Files2TextTables", "37.0", ";", Pw, "Setup", "", "", "", "Imp", "false", "Setup=ID,MessageLevel");
+        Assert.Contains("1\t2", HostRun.Call(p, "GetCliRS", Pw, "SELECT ID, MessageLevel FROM Setup"));
         // a dump older than per-model scripts: its one record goes to every model
         Assert.Contains("bNeedToAddMIDToCRJX = True", HostRun.Call(p, "PutWholeDump", Pw, "Imp", "CaseScripts", "Version=37.0\r\n\r\nTable-CaseScripts\r\nCase1;Case2\r\nc1;c2", ";", "37.0", "", ""));
         HostRun.Call(p, "ExecuteNonQuery", Pw, "INSERT INTO Models (MID, ModelName) VALUES (3, 'M3')");
