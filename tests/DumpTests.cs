@@ -121,6 +121,19 @@ public class DumpTests
     }
 
     [Fact]
+    public void DataConditioningRunInputIsDumpedInTheReadersOrder()
+    {
+        string p = MakeProject();
+        HostRun.Call(p, "ExecuteNonQuery", Pw, "UPDATE Tags SET Formula = '[2]*2' WHERE TID = 1");
+        HostRun.Call(p, "StartDataConditioningRun", "DC1", "", "d", "46366", "46367", "FI101,TI102", "1=true;2=true", "null", "null");
+        string s = File.ReadAllText(Path.Combine(p, "ConditionedData", "DC1", "InputForDCRun.txt"));
+        Assert.Equal(new[] { "SETUP", "TAGS", "SECTIONS", "BADDATASLICES", "BADDATASLICETAGS", "PATTERNS", "PATTERNTAGS", "PATTERNMATCHS", "UNITSTYPES", "UNITS" },
+            s.Split("\r\n\r\nTable-").Skip(1).Select(t => t.Split("\r\n")[0]));
+        Assert.Contains("\r\n1;FI101;;flow;;1;;;;Temperature;1;;C;1;", s);
+        Assert.Contains(";[TI102]*2;", s);
+    }
+
+    [Fact]
     public void TableDumpAndTagValuesAreTakenIn()
     {
         string p = MakeProject();
