@@ -102,6 +102,11 @@ public class DumpTests
         Assert.Contains("\t2\tFalse", HostRun.Call(p, "GetCliRS", Pw, "SELECT SIGNAME, TID, IsOutput FROM SigTIDs"));
         s = HostRun.Call(p, "CheckConflictsBeforePublish", Pw, "M1", "1", "FI101=FI101|1|IOP1|DS1", "null", "null", "");
         Assert.Contains("lstMessage = (0 items)", s);
+        HostRun.Call(p, "ExecuteNonQuery", Pw, "INSERT INTO SigTIDMIDs (SIGNAME, TID, IsOutput, MID) VALUES ('SIG2', 1, 1, 1)");
+        s = HostRun.Call(p, "CheckConflictsBeforePublish", Pw, "M1", "", "null", "null", "M1=SIG2=TI102|true", "");
+        Assert.Contains("Signal SIG2 now uses tag TI102 (was FI101).", s);
+        Assert.Contains("bMWSigTagRenamed = True", s);
+        Assert.Contains("M9 not found.", HostRun.Call(p, "CheckConflictsBeforePublish", Pw, "M9", "", "null", "null", "M9=SIG2=TI102|true", ""));
     }
 
     [Fact]
