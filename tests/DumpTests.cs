@@ -188,6 +188,7 @@ public class DumpTests
         File.WriteAllText(Path.Combine(p, "msg.txt"), "one\r\ntwo\r\nthree\r\n");
         s = HostRun.Call(p, "GetNewMessage", Path.Combine(p, "msg.txt"), "one", "2000-01-01T00:00:00");
         Assert.Contains("lstMessage = (2 items)\n  two\n  three", s.Replace("\r", ""));
+        Assert.Contains("lstMessage = (0 items)", HostRun.Call(p, "GetNewMessage", Path.Combine(p, "msg.txt"), "one", "2100-01-01T00:00:00"));
     }
 
     [Fact]

@@ -161,7 +161,8 @@ namespace AOLUtils
             string sRet = "";
             try
             {
-                if (!float.TryParse(sVer, NumberStyles.Float, CultureInfo.InvariantCulture, out float fVer) || fVer > VersionHelper.InternalVersionInFloat)
+                string[] arrVer = (sVer ?? "").Split('.'); // 38.0 or 38.0.<build>
+                if (!float.TryParse(arrVer.Length > 1 ? arrVer[0] + "." + arrVer[1] : arrVer[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float fVer) || fVer > VersionHelper.InternalVersionInFloat)
                     return Err(String.Format(Resources.NotFound, "Version " + sVer), "PutDump");
                 List<string> lstLine = (sFileContent ?? "").Split(AOLConstants.StringArrayNewLine, StringSplitOptions.None).ToList();
                 int iTable = lstLine.FindIndex(l => l.Trim().Equals("Table-" + sTableName, StringComparison.OrdinalIgnoreCase));
