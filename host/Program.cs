@@ -32,9 +32,10 @@ public static class Host
         oConfig.ProjectPath = sFolder;
         oConfig.ProjectPassword = sPw;
         oConfig.ProjectName = sName ?? new DirectoryInfo(sFolder).Name;
+        AOLUtils.SQLDBUtils.CreateRunInfoDB(oConfig.ProjectName, sFolder); // the service keeps the run-info database open too
         string[] argv = args.Skip(i + 2).ToArray();
         try { return Call(oConfig, args[i + 1], argv, w); }
-        finally { ConfigDLLAppContent.CloseCfgDBCn(); }
+        finally { ConfigDLLAppContent.CloseCfgDBCn(); AOLUtils.SQLDBUtils.CloseDBConnection(ref AOLUtils.RunInfoDBUtils.m_cnRunInfoDBSQL, true); }
     }
 
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)

@@ -10,13 +10,6 @@ namespace AOLUtils
     {
         public static SqlConnection m_cnRunInfoDBSQL = null;
 
-        // While a project is open its run-info database is connected (as the service has it): connected on first use.
-        static RunInfoDBUtils()
-        {
-            if (AppContentBase.ProjectTopDir != "")
-                SQLDBUtils.CreateRunInfoDB(AppContentBase.ProjectName, AppContentBase.ProjectTopDir);
-        }
-
         public static string SetTimeStamp(string sName)
         {
             string sRet = "";
