@@ -163,6 +163,8 @@ public class DumpTests
         string sDir = Path.Combine(p, "ConditionedData", "R1");
         Directory.CreateDirectory(sDir);
         File.WriteAllText(Path.Combine(sDir, "ConditionedDataSetList.txt"), "Version=37.0\tDelimiter=;\tCulture=\r\n\r\nDatasetName;TimeStamp\r\nD1;2026-01-01 00:00;Y;Y;N;N;ok");
+        Assert.Equal("", HostRun.Call(p, "AddTwoFieldsToConditionedDataSetList", "38.0", "1").Trim());
+        Assert.EndsWith(";N;N;ok", File.ReadAllText(Path.Combine(sDir, "ConditionedDataSetList.txt")));
         Assert.Equal("", HostRun.Call(p, "AddTwoFieldsToConditionedDataSetList", "37.0", "1").Trim());
         Assert.EndsWith("\r\nD1;2026-01-01 00:00;Y;Y;N;N;U;U;ok", File.ReadAllText(Path.Combine(sDir, "ConditionedDataSetList.txt")));
         string s;
