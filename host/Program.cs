@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using AOLConfigDLL;
 using AOLUtils;
 
@@ -35,6 +36,7 @@ public static class Host
         oConfig.ProjectPath = sFolder;
         oConfig.ProjectPassword = sPw;
         oConfig.ProjectName = sName ?? new DirectoryInfo(sFolder).Name;
+        SQLDBUtils.CreateRunInfoDB(oConfig.ProjectName, sFolder); // the service keeps the run-info database open too
         // several calls in one run are separated by "+"; "Wait n" lets n seconds pass (clients calling over time)
         List<string> lstArg = args.Skip(i + 1).Append("+").ToList();
         try
@@ -51,6 +53,7 @@ public static class Host
             ConfigDLLAppContent.m_CfgCycleThread?.Interrupt();
             ConfigDLLAppContent.m_CfgCycleThread?.Join();
             CfgCycle.ShutdownCfg();
+            SQLDBUtils.CloseDBConnection(ref RunInfoDBUtils.m_cnRunInfoDBSQL, true);
         }
     }
 
@@ -108,7 +111,7 @@ public static class Host
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
-    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig,
+    // lists, sets and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig,
     // an ICallBackAgent one that prints the task's messages, a client's AOLClientForConfig is given by its process id.
     public static object Convert(string s, Type t, TheConfig oConfig)
     {
@@ -126,6 +129,12 @@ public static class Host
             foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) l.Add(o);
             return l;
         }
+        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>))
+        {
+            object h = Activator.CreateInstance(t);
+            foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) t.GetMethod("Add").Invoke(h, new[] { o });
+            return h;
+        }
         if (t.IsGenericType && (typeof(IDictionary).IsAssignableFrom(t) || t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.IDictionary<,>)))
         {
             Type[] kv = t.GetGenericArguments();
@@ -140,12 +149,12 @@ public static class Host
         return System.Convert.ChangeType(s, Nullable.GetUnderlyingType(t) ?? t, CultureInfo.InvariantCulture);
     }
 
-    // dictionaries as k=v,k=v; a value that is itself a dictionary in braces {k=v,...}, a tuple in parentheses (a,b)
+    // lists as a,b; dictionaries as k=v,k=v; a value that is itself a dictionary in braces {k=v,...}, a tuple in parentheses (a,b)
     static string[] Split(string s)
     {
         System.Collections.Generic.List<string> l = new System.Collections.Generic.List<string>();
         for (int i = 0, iStart = 0, iDepth = 0; i <= s.Length; i++)
-            if (i == s.Length || s[i] == ',' && iDepth == 0) { if (i > iStart) l.Add(s.Substring(iStart, i - iStart)); iStart = i + 1; }
+            if (i == s.Length || s[i] == ',' && iDepth == 0) { if (s != "") l.Add(s.Substring(iStart, i - iStart)); iStart = i + 1; }
             else iDepth += "{(".IndexOf(s[i]) >= 0 ? 1 : "})".IndexOf(s[i]) >= 0 ? -1 : 0;
         return l.ToArray();
     }
@@ -154,7 +163,7 @@ public static class Host
 
     static Array ToArray(string s, Type te, TheConfig oConfig)
     {
-        string[] parts = s == "" ? new string[0] : s.Split(',');
+        string[] parts = Split(s);
         Array a = Array.CreateInstance(te, parts.Length);
         for (int k = 0; k < parts.Length; k++) a.SetValue(Convert(parts[k], te, oConfig), k);
         return a;
