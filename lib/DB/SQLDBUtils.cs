@@ -531,14 +531,14 @@ namespace AOLUtils
             }
         }
 
-        // Dumps the records of sCommand to <sWorkDir>\<sTableName>.txt (with schema.ini beside it).
+        // Dumps the records of sCommand to <sWorkDir>\<sTableName>.txt (with schema.ini beside it); [BBBBB] in sCommand names this database.
         public static string Table2TxtFileByCN(SqlConnection cn, string sTableName, string sSchemaIni, string sCommand, string sWorkDir, string sFileContentHeader)
         {
             try
             {
                 Directory.CreateDirectory(sWorkDir);
                 if (!string.IsNullOrEmpty(sSchemaIni)) File.WriteAllText(Path.Combine(sWorkDir, AOLConstants.kSchemaIni), sSchemaIni);
-                string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand;
+                string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand.Replace("[BBBBB]", "[" + cn.Database + "]");
                 return ExecuteExportTableInfo2TxtFile(cn, sSQL, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
             }
             catch (Exception ex)
