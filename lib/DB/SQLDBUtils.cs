@@ -843,11 +843,15 @@ namespace AOLUtils
 
         public static string[] m_CRJXTables = { "CaseScripts", "ReadSupScripts", "Journals", "XFiles" };
 
-        // One record per model in each of CaseScripts, ReadSupScripts, Journals, XFiles.
+        public static string[] m_ReadSupScriptNames = { "Read", "ParamRead", "VCRead" };
+
+        // One record per model in each of CaseScripts, Journals, XFiles; in ReadSupScripts one per model and read script.
         public static string AddCRJXRecordsForAModel(SqlConnection cn, string sModelName)
         {
-            return ExecuteCommands(cn, m_CRJXTables.Select(t => "INSERT INTO " + t + " (MID) SELECT MID FROM Models WHERE ModelName = '" + Q(sModelName)
-                + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").ToArray());
+            return ExecuteCommands(cn, m_CRJXTables.Where(t => t != "ReadSupScripts").Select(t => "INSERT INTO " + t + " (MID) SELECT MID FROM Models WHERE ModelName = '"
+                + Q(sModelName) + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").Concat(m_ReadSupScriptNames.Select(n => "INSERT INTO ReadSupScripts"
+                + " (MID, Name) SELECT MID, '" + n + "' FROM Models WHERE ModelName = '" + Q(sModelName) + "' AND MID NOT IN (SELECT MID FROM ReadSupScripts WHERE Name = '"
+                + n + "' AND MID IS NOT NULL)")).ToArray());
         }
 
         // Dumps older than the per-model CRJX records had them without MID: they go to every model; then every model gets its records.
