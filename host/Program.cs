@@ -74,6 +74,7 @@ public static class Host
         if (t == typeof(string) || t == typeof(object)) return s;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t.IsArray) return ToArray(s, t.GetElementType(), oConfig);
+        if (t == typeof(DataTable)) return ToDataTable(s);
         if (t.IsGenericType && typeof(IList).IsAssignableFrom(t))
         {
             IList l = (IList)Activator.CreateInstance(t);
@@ -90,6 +91,16 @@ public static class Host
         Array a = Array.CreateInstance(te, parts.Length);
         for (int k = 0; k < parts.Length; k++) a.SetValue(Convert(parts[k], te, oConfig), k);
         return a;
+    }
+
+    // a header line of column names, then one line per row, tab-separated: each row an added row
+    static DataTable ToDataTable(string s)
+    {
+        string[] lines = s.Replace("\r\n", "\n").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        DataTable dt = new DataTable();
+        foreach (string c in lines[0].Split('\t')) dt.Columns.Add(c);
+        foreach (string l in lines.Skip(1)) dt.Rows.Add(l.Split('\t').Select(v => v == "" ? (object)DBNull.Value : v).ToArray());
+        return dt;
     }
 
     // a DataTable as rows, lists and dictionaries item by item
@@ -110,7 +121,7 @@ public static class Host
         else if (o is IEnumerable en && !(o is string))
         {
             w.WriteLine(sLabel + "(" + en.Cast<object>().Count() + " items)");
-            foreach (object x in en) w.WriteLine("  " + Text(x));
+            foreach (object x in en) if (x is DataTable) Print(w, "  ", x); else w.WriteLine("  " + Text(x));
         }
         else w.WriteLine(sLabel + Text(o));
     }

@@ -53,12 +53,18 @@ namespace AOLUtils
             return "";
         }
 
-        // Makes the database file from the schema file when it does not exist yet (the log file is SQL Server's own and is not made here).
+        // Makes the database file from the schema file when it does not exist yet; SQL Server's log file, which SQLite does not
+        // use, is made empty (as SQL Server rebuilds a missing one) so that the code copying and deleting it finds it.
         public static string CreateSqlDBFromDBNameUExistingFiles(string sDBName, string sDataFilePathName, string sLogFilePathName)
         {
             string sRet = "";
             try
             {
+                if (!string.IsNullOrEmpty(sLogFilePathName) && !File.Exists(sLogFilePathName))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sLogFilePathName)));
+                    File.WriteAllBytes(sLogFilePathName, new byte[0]);
+                }
                 if (File.Exists(sDataFilePathName)) return "";
                 string sSchemaFile = Path.Combine(AppContext.BaseDirectory, "AOLConfigDB.sql");
                 if (!File.Exists(sSchemaFile)) return string.Format(Resources.RequiredFileDoesNotExist, sSchemaFile);
