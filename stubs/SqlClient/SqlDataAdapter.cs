@@ -22,7 +22,17 @@ namespace System.Data.SqlClient
             return Fill(dt);
         }
 
+        // As ADO.NET: a closed connection is opened for the call and closed again after it.
         public int Fill(DataTable dt)
+        {
+            SqlConnection cn = SelectCommand.Connection;
+            bool bOpened = cn != null && cn.State == ConnectionState.Closed;
+            if (bOpened) cn.Open();
+            try { return FillOpen(dt); }
+            finally { if (bOpened) cn.Close(); }
+        }
+
+        int FillOpen(DataTable dt)
         {
             using (SqlDataReader rd = SelectCommand.ExecuteReader())
             {
@@ -51,6 +61,15 @@ namespace System.Data.SqlClient
         public int Update(DataSet ds) => Update(ds.Tables[0]);
 
         public int Update(DataTable dt)
+        {
+            SqlConnection cn0 = SelectCommand.Connection;
+            bool bOpened = cn0 != null && cn0.State == ConnectionState.Closed;
+            if (bOpened) cn0.Open();
+            try { return UpdateOpen(dt); }
+            finally { if (bOpened) cn0.Close(); }
+        }
+
+        int UpdateOpen(DataTable dt)
         {
             if (m_CommandBuilder == null)
                 throw new InvalidOperationException("Update requires a valid InsertCommand, UpdateCommand and DeleteCommand when passed DataRow collection with new, modified or deleted rows.");

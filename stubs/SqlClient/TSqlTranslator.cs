@@ -1,5 +1,5 @@
 // Stands in for SQL Server's T-SQL dialect: turns the T-SQL forms the code sends into SQLite's. String literals are
-// kept as they are; statements SQLite cannot run (EXEC, stored procedures) throw SqlException with the statement.
+// kept as they are; DBCC SHRINKDATABASE/SHRINKFILE become VACUUM; statements SQLite cannot run (EXEC, stored procedures) throw SqlException with the statement.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
@@ -17,6 +17,7 @@ namespace System.Data.SqlClient
             if (Regex.IsMatch(s, @"^\s*(EXEC|EXECUTE|sp_\w+|xp_\w+|USE|GO)\b", RO))
                 throw new SqlException("Unsupported T-SQL statement: " + sSql, null);
             s = Regex.Replace(s, @"(?<![\w\]])N(?=\u0001)", "");
+            s = Regex.Replace(s, @"^\s*DBCC\s+SHRINK(?:DATABASE|FILE)\b.*$", "VACUUM", RO);
             // [db].[dbo].[T], db..T: this connection's catalog -> T; another registered catalog -> attached [db].T
             s = Regex.Replace(s, @"(?:\[([^\]]+)\]|\b([A-Za-z_]\w*))\s*\.\s*(?:\[dbo\]|dbo)?\s*\.\s*(?=[\[\w])", m =>
             {
