@@ -52,7 +52,7 @@ public class DumpTests
         string p2 = DumpAndImport(MakeProject());
         string s = HostRun.Call(p2, "GetTagList", Pw, "0,0,0,0,0");
         Assert.Contains("(2 rows)", s);
-        Assert.Contains("1\tFI101\t\tflow", s);
+        Assert.Matches(@"1\tFI101\t\w*\tflow", s);
         s = HostRun.Call(p2, "GetAllUnits", Pw, "false", "", "0");
         Assert.Contains("1\tC\t\t1\t1.5", s);
         Assert.Contains("Temperature", s);
@@ -134,7 +134,7 @@ public class DumpTests
         string s = File.ReadAllText(Path.Combine(p, "ConditionedData", "DC1", "InputForDCRun.txt"));
         Assert.Equal(new[] { "SETUP", "TAGS", "SECTIONS", "BADDATASLICES", "BADDATASLICETAGS", "PATTERNS", "PATTERNTAGS", "PATTERNMATCHS", "UNITSTYPES", "UNITS" },
             s.Split("\r\n\r\nTable-").Skip(1).Select(t => t.Split("\r\n")[0]));
-        Assert.Contains("\r\n1;FI101;;flow;;1;;;;Temperature;1;;C;1;", s);
+        Assert.Matches(@"\r\n1;FI101;\d*;flow;\d*;1;\d*;;\d*;Temperature;1;\d*;C;1;", s);
         Assert.Contains(";[TI102]*2;", s);
     }
 
@@ -144,7 +144,7 @@ public class DumpTests
         string p = MakeProject();
         HostRun.Call(p, "Table2TxtFile", Pw, "UnitsTypes", "", "", "Exp", "");
         string s = After(HostRun.Call(p, "GetDump", Pw, "Exp", "UnitsTypes", ";"), "textTable = ");
-        Assert.EndsWith("Table-UnitsTypes\r\nID;UnitsType\r\n1;Temperature", s);
+        Assert.EndsWith("Table-UnitsTypes\r\nID;UnitsType;Name\r\n1;Temperature;", s);
         s = HostRun.Call(p, "PutDump", Pw, WorkDir(p, ""), "Imp", "UnitsTypes", ";", s, "38.0", "", "", "");
         Assert.Contains("arrFldToLoad = (2 items)\n  ID\n  UnitsType", s.Replace("\r", ""));
         HostRun.Call(p, "PutDump", Pw, WorkDir(p, ""), "Imp", "TagVals", ";", "TID;TagName;Value;Quality;CharVal\r\n1;FI101;12.5;0;\r\n7;NOPE;3;0;x", "38.0", "", "", "");

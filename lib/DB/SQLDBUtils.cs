@@ -54,12 +54,18 @@ namespace AOLUtils
             return "";
         }
 
-        // Makes the database file from the schema file when it does not exist yet (the log file is SQL Server's own and is not made here).
+        // Makes the database file from the schema file when it does not exist yet; SQL Server's log file, which SQLite does not
+        // use, is made empty (as SQL Server rebuilds a missing one) so that the code copying and deleting it finds it.
         public static string CreateSqlDBFromDBNameUExistingFiles(string sDBName, string sDataFilePathName, string sLogFilePathName)
         {
             string sRet = "";
             try
             {
+                if (!string.IsNullOrEmpty(sLogFilePathName) && !File.Exists(sLogFilePathName))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sLogFilePathName)));
+                    File.WriteAllBytes(sLogFilePathName, new byte[0]);
+                }
                 if (File.Exists(sDataFilePathName)) return "";
                 string sSchemaFile = Path.Combine(AppContext.BaseDirectory, "AOLConfigDB.sql");
                 if (!File.Exists(sSchemaFile)) return string.Format(Resources.RequiredFileDoesNotExist, sSchemaFile);
@@ -532,14 +538,14 @@ namespace AOLUtils
             }
         }
 
-        // Dumps the records of sCommand to <sWorkDir>\<sTableName>.txt (with schema.ini beside it).
+        // Dumps the records of sCommand to <sWorkDir>\<sTableName>.txt (with schema.ini beside it); [BBBBB] in sCommand names this database.
         public static string Table2TxtFileByCN(SqlConnection cn, string sTableName, string sSchemaIni, string sCommand, string sWorkDir, string sFileContentHeader)
         {
             try
             {
                 Directory.CreateDirectory(sWorkDir);
                 if (!string.IsNullOrEmpty(sSchemaIni)) File.WriteAllText(Path.Combine(sWorkDir, AOLConstants.kSchemaIni), sSchemaIni);
-                string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand;
+                string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand.Replace("[BBBBB]", "[" + cn.Database + "]");
                 return ExecuteExportTableInfo2TxtFile(cn, sSQL, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
             }
             catch (Exception ex)
@@ -844,11 +850,15 @@ namespace AOLUtils
 
         public static string[] m_CRJXTables = { "CaseScripts", "ReadSupScripts", "Journals", "XFiles" };
 
-        // One record per model in each of CaseScripts, ReadSupScripts, Journals, XFiles.
+        public static string[] m_ReadSupScriptNames = { "Read", "ParamRead", "VCRead" };
+
+        // One record per model in each of CaseScripts, Journals, XFiles; in ReadSupScripts one per model and read script.
         public static string AddCRJXRecordsForAModel(SqlConnection cn, string sModelName)
         {
-            return ExecuteCommands(cn, m_CRJXTables.Select(t => "INSERT INTO " + t + " (MID) SELECT MID FROM Models WHERE ModelName = '" + Q(sModelName)
-                + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").ToArray());
+            return ExecuteCommands(cn, m_CRJXTables.Where(t => t != "ReadSupScripts").Select(t => "INSERT INTO " + t + " (MID) SELECT MID FROM Models WHERE ModelName = '"
+                + Q(sModelName) + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").Concat(m_ReadSupScriptNames.Select(n => "INSERT INTO ReadSupScripts"
+                + " (MID, Name) SELECT MID, '" + n + "' FROM Models WHERE ModelName = '" + Q(sModelName) + "' AND MID NOT IN (SELECT MID FROM ReadSupScripts WHERE Name = '"
+                + n + "' AND MID IS NOT NULL)")).ToArray());
         }
 
         // Dumps older than the per-model CRJX records had one record each without MID (whatever MID the import gave it):
