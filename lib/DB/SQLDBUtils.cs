@@ -518,7 +518,13 @@ namespace AOLUtils
             return InsertRows(cn, mInto.Groups[1].Value, rs, lstSrc, lstDest);
         }
 
+        // the query is given as the server's export command quotes it: '' stands for '
         public static string ExecuteExportTableInfo2TxtFile(SqlConnection cn, string sSQL, string sFilePathName, string sDelimiter, string sHeader)
+        {
+            return ExportQuery(cn, sSQL.Replace("''", "'"), sFilePathName, sDelimiter, sHeader);
+        }
+
+        static string ExportQuery(SqlConnection cn, string sSQL, string sFilePathName, string sDelimiter, string sHeader)
         {
             try
             {
@@ -539,7 +545,7 @@ namespace AOLUtils
                 Directory.CreateDirectory(sWorkDir);
                 if (!string.IsNullOrEmpty(sSchemaIni)) File.WriteAllText(Path.Combine(sWorkDir, AOLConstants.kSchemaIni), sSchemaIni);
                 string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand;
-                return ExecuteExportTableInfo2TxtFile(cn, sSQL, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
+                return ExportQuery(cn, sSQL, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
             }
             catch (Exception ex)
             {
