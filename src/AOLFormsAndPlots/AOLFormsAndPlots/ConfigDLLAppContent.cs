@@ -79,7 +79,7 @@ namespace AOLConfigDLL
                 if (!string.IsNullOrEmpty(strRet))
                     goto Finish;
 
-                sMsg = "SELECT MID FROM Models WHERE ApRunType = " + Convert.ToString(APlusRunType.OnLine) + " AND (ModelName LIKE '%.apwz' OR ModelName LIKE '%.apw' OR ModelName LIKE '%.bkp')";
+                sMsg = "SELECT MID FROM Models WHERE ApRunType = " + Convert.ToString((int)APlusRunType.OnLine) + " AND (ModelName LIKE '%.apwz' OR ModelName LIKE '%.apw' OR ModelName LIKE '%.bkp')";
                 oMID = DBNull.Value;
                 lock (m_cnCfgDBSQLLockObject)
                 {
@@ -304,7 +304,7 @@ namespace AOLConfigDLL
                     goto Finish;
 
                 sMsg = "SELECT MID FROM Models WHERE ApRunType = "
-                     + Convert.ToString(APlusRunType.OnLine) + " AND (ModelName LIKE '%.apwz'"
+                     + Convert.ToString((int)APlusRunType.OnLine) + " AND (ModelName LIKE '%.apwz'"
                      + " OR ModelName LIKE '%.apw' OR ModelName LIKE '%.bkp')";
                 oMID = DBNull.Value;
                 lock (m_cnCfgDBSQLLockObject)
