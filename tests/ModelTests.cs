@@ -1,0 +1,73 @@
+using System.IO;
+using Xunit;
+
+// Jobs 6, 7, 8: a small HYSYS model of the test's own, brought online, its variables added, listed and deleted, reports.
+public class ModelTests
+{
+    const string Model = "Solver.RunMode;Steady State\r\nFEED.Temperature;300;K;Temperature;MEAS;250;400\r\n"
+        + "FEED.Pressure;101325;Pa;Pressure;CONST\r\nFEED.MassFlow;10;kg/s;MassFlow;CALC\r\nREACTOR.Conversion;0.8;;;PARAM;0;1\r\n";
+    const string Fmt = "9.0\r\n4\r\n1 SQLCHAR 0 255 \";\" 1 Name \"\"\r\n2 SQLCHAR 0 255 \";\" 17 UnitsInModel \"\"\r\n"
+        + "3 SQLCHAR 0 255 \";\" 8 SpecType \"\"\r\n4 SQLCHAR 0 255 \"\\r\\n\" 5 XID \"\"\r\n";
+
+    // a project with model 1 (plant.hsc in <project>/Offline) brought online
+    public static string OnlineModel(string sModel = Model)
+    {
+        string p = HostRun.NewProject();
+        Directory.CreateDirectory(Path.Combine(p, "Offline"));
+        File.WriteAllText(Path.Combine(p, "Offline", "plant.hsc"), sModel);
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Models (MID, ModelName, ModelPath, OnLinePath, APRunType) VALUES (1, 'plant.hsc', '"
+            + Path.Combine(p, "Offline") + "', '" + Path.Combine(p, "Online") + "', 1)");
+        Assert.StartsWith("\nxObj = null", HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "1", "true", "100", "0", "false", "null").Replace("\r", ""));
+        return p;
+    }
+
+    public static string AddVars(string p, string sRows, int n) =>
+        HostRun.Call(p, "AddVariables", HostRun.Pw, "1", "1", n.ToString(), Fmt, "Name;UnitsInModel;SpecType;XID\r\n" + sRows, "c1");
+
+    [Fact]
+    public void OffToOnListsTheModelsVariables()
+    {
+        string p = OnlineModel();
+        Assert.True(File.Exists(Path.Combine(p, "Online", "plant_HYSYS_VarList.mdf")));
+        string s = HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "\"FEED\"", "", "-1", "9999", "c1");
+        Assert.Contains("4;2;Pressure;Pa;;", s);
+        Assert.Contains("%22FEED%22.Temperature", s);
+        Assert.DoesNotContain("Conversion", s);
+        s = HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "", "", "4", "9999", "c1");
+        Assert.Contains("%22REACTOR%22.Conversion", s);
+        Assert.DoesNotContain("FEED", s);
+    }
+
+    [Fact]
+    public void VariablesAreAddedOnceAndDeleted()
+    {
+        string p = OnlineModel();
+        Assert.Contains("nAdded = 2", AddVars(p, "%22FEED%22.Temperature;K;3;1\r\n%22REACTOR%22.Conversion;;4;4\r\n", 2));
+        string s = AddVars(p, "%22FEED%22.Temperature;K;3;1\r\n%22FEED%22.Pressure;Pa;1;2\r\n", 2);
+        Assert.Contains("nAdded = 1", s);
+        Assert.Contains("nRedundant = 1", s);
+        Assert.Contains("%22FEED%22.Temperature;;;;zzzzz;;3;1;", s);
+        Assert.Equal("", HostRun.Call(p, "DeleteVariables", HostRun.Pw, "2").Trim());
+        s = HostRun.Call(p, "GetVarList", HostRun.Pw, "0,0,0,0,0,0,0");
+        Assert.Contains("(2 rows)", s);
+        Assert.Contains("%22FEED%22.Pressure", s);
+        Assert.DoesNotContain("Conversion", s);
+        Assert.Contains("Invalid password", HostRun.Call(p, "DeleteVariables", "bad", "1"));
+    }
+
+    [Fact]
+    public void LinkageReportHasTheModelsTagsAndVariables()
+    {
+        string p = OnlineModel();
+        AddVars(p, "%22FEED%22.Temperature;K;3;1\r\n%22FEED%22.Pressure;Pa;1;2\r\n", 2);
+        HostRun.Call(p, "AddNewTags", HostRun.Pw, "", "TagName\r\nTI100\r\nPI100\r\nTI100OUT\r\n");
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 1, TargetTag = 3 WHERE VarID = 1");
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 2 WHERE VarID = 2");
+        string s = HostRun.Call(p, "GenDBRpt", "2", "", "", "");
+        Assert.Matches(@"1  %22FEED%22\.Temperature +TI100 +TI100OUT ", s);
+        Assert.Matches(@"2  %22FEED%22\.Pressure +PI100 +\.\.\.", s);
+        Assert.Contains("Total linked points:    2", s);
+        Assert.Equal(s.Substring(s.IndexOf("sFileContent = ") + 15).Replace("\r", "").Trim(),
+            File.ReadAllText(Path.Combine(p, "xvarlnk.rpt")).Replace("\r", "").Trim());
+    }
+}
