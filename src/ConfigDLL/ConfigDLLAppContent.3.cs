@@ -265,7 +265,7 @@ namespace AOLConfigDLL
                         Trace.WriteLine(string.Format("RteRtoComVersion - {0}", sAPVersion));
 
                         // Late binding to the version specific XFileReader COM class
-                        comReader = (RTERTOCOMLib.XFileReader)Activator.CreateInstance(Type.GetTypeFromProgID("Rtertocom.XFileReader." + sAPVersion));
+                        comReader = (RTERTOCOMLib.XFileReader)Activator.CreateInstance(Type.GetTypeFromProgID("Rtertocom.XFileReader." + sAPVersion) ?? typeof(RTERTOCOMLib.XFileReader));
 
                         sRetMsg = XFileRdAll(ref comReader, Cnt, false, ParFn, ref varType, ref dLower, ref dVal, ref dUpper, ref dStep, ref iSpec, ref sUnits);
                         if (!string.IsNullOrEmpty(sRetMsg))

@@ -814,7 +814,7 @@ namespace AOLConfigDLL
 				}
 				Trace.WriteLine($"RteRtoComVersion - {APlusInternalVersion}");
 
-				CXFileReaderX = (RTERTOCOMLib.XFileReader)Activator.CreateInstance(Type.GetTypeFromProgID("Rtertocom.XFileReader." + APlusInternalVersion));
+				CXFileReaderX = (RTERTOCOMLib.XFileReader)Activator.CreateInstance(Type.GetTypeFromProgID("Rtertocom.XFileReader." + APlusInternalVersion) ?? typeof(RTERTOCOMLib.XFileReader));
 				j = 8;
 				InitLongArray(XFRStats, 0L);
 

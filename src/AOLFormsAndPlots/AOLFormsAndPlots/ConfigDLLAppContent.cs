@@ -136,7 +136,7 @@ namespace AOLConfigDLL
                     goto Finish;
                 }
                 System.Diagnostics.Trace.WriteLine(String.Format("RteRtoComVersion - {0}", aplusinternalversion));
-                xrd = (XFileReader)Activator.CreateInstance(System.Type.GetTypeFromProgID("Rtertocom.XFileReader." + aplusinternalversion));
+                xrd = (XFileReader)Activator.CreateInstance(System.Type.GetTypeFromProgID("Rtertocom.XFileReader." + aplusinternalversion) ?? typeof(XFileReader));
                 ArrayUtils.InitLongArray(lDpCntTbl, 0);
 
                 strRet = XFileRdAll(ref xrd, sdwNVars, false, mpctrlFilePathNew, ref lDpCntTbl, ref dblArVarVar, ref dblArDV, ref dblArHighLim, ref dblArLowLimit, ref iArVarType, ref sNames);
@@ -359,7 +359,7 @@ namespace AOLConfigDLL
                 errmsg = GetAPlusInternalVersion(out aplusinternalversion);
                 if (!string.IsNullOrEmpty(errmsg)) goto Finish;
                 System.Diagnostics.Trace.WriteLine(String.Format("RteRtoComVersion - {0}", aplusinternalversion));
-                xrd = (XFileReader)Activator.CreateInstance(System.Type.GetTypeFromProgID("Rtertocom.XFileReader." + aplusinternalversion));
+                xrd = (XFileReader)Activator.CreateInstance(System.Type.GetTypeFromProgID("Rtertocom.XFileReader." + aplusinternalversion) ?? typeof(XFileReader));
                 ArrayUtils.InitLongArray(lDpCntTbl, 0);
 
                 errmsg = XFileRdAll(ref xrd, sdwNVars, false, mpctrlFilePathNew, ref lDpCntTbl, ref dblArVarVar, ref dblArDV, ref dblArHighLim, ref dblArLowLimit, ref iArVarType, ref sNames);

@@ -38,7 +38,7 @@ namespace AOLConfigDLL
                     goto CleanUpAndExit;
                 ErrorIndicator = 1;
 
-                m_APEOCom = (APEngConnect)Activator.CreateInstance(Type.GetTypeFromProgID("APConnect.APEngConnect." + sInternalVer));
+                m_APEOCom = (APEngConnect)Activator.CreateInstance(Type.GetTypeFromProgID("APConnect.APEngConnect." + sInternalVer) ?? typeof(APEngConnect));
 
                 m_APProcessID = m_APEOCom.ProcessHandle;
 
