@@ -35,8 +35,11 @@ public static class Host
         finally { ConfigDLLAppContent.CloseCfgDBCn(); }
     }
 
+    static TextWriter s_w = Console.Out;
+
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)
     {
+        s_w = w;
         foreach (object oTarget in new object[] { oConfig, TheConfig.m_ConfigDLLAppContent })
         {
             Type t = oTarget.GetType();
@@ -66,11 +69,13 @@ public static class Host
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
-    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig.
+    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig,
+// a call-back agent (ICallBackAgent, any other value) prints the task's messages as "message: ...".
     public static object Convert(string s, Type t, TheConfig oConfig)
     {
         if (s == "null") return null;
         if (t.IsInterface && t.IsInstanceOfType(oConfig)) return oConfig;
+        if (t == typeof(AOLUtils.ICallBackAgent)) return new AOLUtils.CallBackAgent(m => s_w.WriteLine("message: " + m));
         if (t == typeof(string) || t == typeof(object)) return s;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t.IsArray) return ToArray(s, t.GetElementType(), oConfig);

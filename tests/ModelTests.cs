@@ -70,4 +70,25 @@ public class ModelTests
         Assert.Equal(s.Substring(s.IndexOf("sFileContent = ") + 15).Replace("\r", "").Trim(),
             File.ReadAllText(Path.Combine(p, "xvarlnk.rpt")).Replace("\r", "").Trim());
     }
+
+    [Fact]
+    public void AspenPlusEOModelIsRefusedItsLicence()
+    {
+        string p = HostRun.NewProject(), off = Path.Combine(p, "Offline");
+        Directory.CreateDirectory(off);
+        File.WriteAllText(Path.Combine(off, "ap.bkp"), "B1.T;300;K\r\n");
+        File.SetLastWriteTimeUtc(Path.Combine(off, "ap.bkp"), System.DateTime.UtcNow.AddHours(-1));
+        File.WriteAllText(Path.Combine(off, "ap.inp"), "B1.T;300;K\r\n");
+        File.WriteAllText(Path.Combine(off, "ap.appdf"), "B1.T;300;K\r\n");
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Models (MID, ModelName, ModelPath, OnLinePath, APRunType) VALUES (1, 'ap.bkp', '"
+            + off + "', '" + Path.Combine(p, "Online") + "', 2)");
+        string s = HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "1", "true", "100", "0", "false", "agent");
+        Assert.Contains("Failed to load file ap.appdf.", s);
+        Assert.Contains("Routine=ConfigDLLAppContent.System.String APEOOffToOn(", s);
+        // the same model run by the sequential-modular engine gets its own variable list
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Models SET APRunType = 1");
+        Assert.DoesNotContain("Routine=", HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "1", "true", "100", "0", "false", "agent"));
+        Assert.True(File.Exists(Path.Combine(p, "Online", "ap_APSM_VarList.mdf")));
+        Assert.Contains("bVarMDBExists = True", HostRun.Call(p, "VarMDBExists", "1"));
+    }
 }

@@ -1,19 +1,20 @@
 namespace AOLUtils
 {
     // Model types; members sharing a value are the names older and newer code use for the same simulator.
+    // The numbers follow the first-commit code that switches on them: Aspen Plus 1 (also 2, 9: the cases that look at
+    // ApRunType in OffToOn; "<= 2" with the EO solve type), the custom modeler 4 (AUOffToOn), HYSYS EO subflowsheet cases 5
+    // and 10; the other simulators of the Cxs path in 3, 6, 7, 8.
     public enum ModelTypeEnum : short
     {
         MT_CUSTOM = 0,
-        Hysys = 1, MT_HYSYS = Hysys, HYSYSNormalModel = Hysys, eFlow = Hysys,
-        HysysHeatExchanger = 2,
+        eAspenPlus = 1, MT_ASPENPLUS = eAspenPlus,
         HYSYSDynamicModel = 3, eFlowDynamic = HYSYSDynamicModel,
-        eHybrid = 4,
-        eFlowSheetType = 5,
-        eAspenPlus = 6, MT_ASPENPLUS = eAspenPlus,
-        EOSteadyState = 7,
-        HEONormalModel = 8, HEOSimRTO = HEONormalModel,
-        HEODynamicModel = 9, HEODynamic = HEODynamicModel,
-        MPC = 10, MPCModel = MPC,
+        EOSteadyState = 4,
+        HEONormalModel = 5, HEOSimRTO = HEONormalModel,
+        Hysys = 6, MT_HYSYS = Hysys, HYSYSNormalModel = Hysys, eFlow = Hysys,
+        HysysHeatExchanger = 7,
+        eFlowSheetType = 8,
+        HEODynamicModel = 10, HEODynamic = HEODynamicModel,
         Gproms = 11, GprOMSBasic = 12, GprOMSFIBC = 13,
         HPOBASIC = 14, HPOFIBC = 15,
         ROMeo = 16, Extrusion = 17,
@@ -21,7 +22,8 @@ namespace AOLUtils
         MT_FOUNDATION1 = 24, MT_FOUNDATION2 = 25,
         ASCNormalModel = 26, NGLNormalModel = 27, OPCModel = 28, OTSModel = 29, PIPESIMModel = 30, SimCentModel = 31,
         SimMFile = 32, SimMLFile = 33, VisualBasicModel = 34, MtrxModel = 35, EricssonFDNModel = 36,
-        CCC = 37, Cxs_IBSurrogateUnit = 38, EDR_Flowsheet = 39, RTEOnly = 40, RTEOnlyWithBiasUpdate = 41
+        CCC = 37, Cxs_IBSurrogateUnit = 38, EDR_Flowsheet = 39, RTEOnly = 40, RTEOnlyWithBiasUpdate = 41,
+        eHybrid = 42, MPC = 43, MPCModel = MPC
     }
 
     // Which data points a data-conditioning step uses.
