@@ -59,8 +59,8 @@ public class ModelTests
     public void LinkageReportHasTheModelsTagsAndVariables()
     {
         string p = OnlineModel();
-        AddVars(p, "%22FEED%22.Temperature;K;3;1\r\n%22FEED%22.Pressure;Pa;1;2\r\n", 2);
-        HostRun.Call(p, "AddNewTags", HostRun.Pw, "", "TagName\r\nTI100\r\nPI100\r\nTI100OUT\r\n");
+        AddVars(p, "%22FEED%22.Temperature;K;3;1\r\n%22FEED%22.Pressure;Pa;1;2\r\n%22REACTOR%22.Conversion;;4;4\r\n", 3);
+        HostRun.Call(p, "AddNewTags", HostRun.Pw, "", "TagName\r\nTI100\r\nPI100\r\nTI100OUT\r\nFI999\r\n");
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 1, TargetTag = 3 WHERE VarID = 1");
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 2 WHERE VarID = 2");
         string s = HostRun.Call(p, "GenDBRpt", "2", "", "", "");
@@ -69,6 +69,13 @@ public class ModelTests
         Assert.Contains("Total linked points:    2", s);
         Assert.Equal(s.Substring(s.IndexOf("sFileContent = ") + 15).Replace("\r", "").Trim(),
             File.ReadAllText(Path.Combine(p, "xvarlnk.rpt")).Replace("\r", "").Trim());
+        // the tag no variable uses, the variable no tag feeds
+        s = HostRun.Call(p, "GenDBRpt", "9", "", "", "");
+        Assert.Matches(@"\n +1 FI999 ", s);
+        Assert.Contains("Total Unlinked Tags =     1", s);
+        s = HostRun.Call(p, "GenDBRpt", "10", "", "", "");
+        Assert.Matches(@"\n +1 +%22REACTOR%22\.Conversion", s);
+        Assert.Contains("Total unlinked plant measurements:    1", s);
     }
 
     [Fact]
