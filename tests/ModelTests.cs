@@ -69,6 +69,10 @@ public class ModelTests
         Assert.Contains("Total linked points:    2", s);
         Assert.Equal(s.Substring(s.IndexOf("sFileContent = ") + 15).Replace("\r", "").Trim(),
             File.ReadAllText(Path.Combine(p, "xvarlnk.rpt")).Replace("\r", "").Trim());
+        string z = string.Join(",", new string[40]).Replace(",", "0,") + "0";
+        s = HostRun.Call(p, "GetDBRptRSs", "11", HostRun.Pw, "false", "0", z, z, "false", "0", z, "0", "0");
+        Assert.Contains("rsVars =  (3 rows)", s);
+        Assert.Matches(@"\n1\t%22FEED%22\.Temperature\tTrue\t1\tFalse\t0\tFalse\t3\t", s);
         // the tag no variable uses, the variable no tag feeds
         s = HostRun.Call(p, "GenDBRpt", "9", "", "", "");
         Assert.Matches(@"\n +1 FI999 ", s);
