@@ -13,10 +13,10 @@ public class ModelTests
     public static string OnlineModel(string sModel = Model)
     {
         string p = HostRun.NewProject();
-        Directory.CreateDirectory(Path.Combine(p, "Offline"));
-        File.WriteAllText(Path.Combine(p, "Offline", "plant.hsc"), sModel);
+        Directory.CreateDirectory(Path.Combine(p, "offline"));
+        File.WriteAllText(Path.Combine(p, "offline", "plant.hsc"), sModel);
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Models (MID, ModelName, ModelPath, OnLinePath, APRunType) VALUES (1, 'plant.hsc', '"
-            + Path.Combine(p, "Offline") + "', '" + Path.Combine(p, "Online") + "', 1)");
+            + Path.Combine(p, "offline") + "', '" + Path.Combine(p, "online") + "', 1)");
         Assert.StartsWith("\nxObj = null", HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "1", "true", "100", "0", "false", "null").Replace("\r", ""));
         return p;
     }
@@ -28,7 +28,7 @@ public class ModelTests
     public void OffToOnListsTheModelsVariables()
     {
         string p = OnlineModel();
-        Assert.True(File.Exists(Path.Combine(p, "Online", "plant_HYSYS_VarList.mdf")));
+        Assert.True(File.Exists(Path.Combine(p, "online", "plant_HYSYS_VarList.mdf")));
         string s = HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "\"FEED\"", "", "-1", "9999", "c1");
         Assert.Contains("4;2;Pressure;Pa;;", s);
         Assert.Contains("%22FEED%22.Temperature", s);
@@ -85,21 +85,45 @@ public class ModelTests
     [Fact]
     public void AspenPlusEOModelIsRefusedItsLicence()
     {
-        string p = HostRun.NewProject(), off = Path.Combine(p, "Offline");
+        string p = HostRun.NewProject(), off = Path.Combine(p, "offline");
         Directory.CreateDirectory(off);
         File.WriteAllText(Path.Combine(off, "ap.bkp"), "B1.T;300;K\r\n");
         File.SetLastWriteTimeUtc(Path.Combine(off, "ap.bkp"), System.DateTime.UtcNow.AddHours(-1));
         File.WriteAllText(Path.Combine(off, "ap.inp"), "B1.T;300;K\r\n");
         File.WriteAllText(Path.Combine(off, "ap.appdf"), "B1.T;300;K\r\n");
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Models (MID, ModelName, ModelPath, OnLinePath, APRunType) VALUES (1, 'ap.bkp', '"
-            + off + "', '" + Path.Combine(p, "Online") + "', 2)");
+            + off + "', '" + Path.Combine(p, "online") + "', 2)");
         string s = HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "1", "true", "100", "0", "false", "agent");
         Assert.Contains("Failed to load file ap.appdf.", s);
         Assert.Contains("Routine=ConfigDLLAppContent.System.String APEOOffToOn(", s);
         // the same model run by the sequential-modular engine gets its own variable list
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Models SET APRunType = 1");
         Assert.DoesNotContain("Routine=", HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "1", "true", "100", "0", "false", "agent"));
-        Assert.True(File.Exists(Path.Combine(p, "Online", "ap_APSM_VarList.mdf")));
+        Assert.True(File.Exists(Path.Combine(p, "online", "ap_APSM_VarList.mdf")));
         Assert.Contains("bVarMDBExists = True", HostRun.Call(p, "VarMDBExists", "1"));
+    }
+
+    [Fact]
+    public void XDiffComparesTwoXFilesOfAnEOModel()
+    {
+        string p = OnlineModel(), on = Path.Combine(p, "online");
+        string x = Model.Substring(Model.IndexOf("FEED.T"));
+        File.WriteAllText(Path.Combine(on, "a.x"), x);
+        File.WriteAllText(Path.Combine(on, "b.x"), x.Replace(";300;", ";310;").Replace(";CONST", ";CALC"));
+        AddVars(p, "%22FEED%22.Temperature;C;3;1\r\n", 1);
+        string root = Path.Combine(p, "aspen"); // where the X-file reader of Aspen Plus 38.0 is installed
+        foreach (string d in new[] { "Aspen Plus 38.0/Engine/Xeq", "APrSystem 38.0/Engine/Xeq", "Aspen Plus 38.0/Engine/OOMF/Xeq" })
+            Directory.CreateDirectory(Path.Combine(root, d));
+        System.Environment.SetEnvironmentVariable("ASPENTECH_ROOT", root);
+        try
+        {
+            Assert.Contains("Only EO model is allowed", HostRun.Call(p, "GetXDiff", "a.x", "b.x", "false", "", "1", "10", "", ""));
+            HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Models SET APRunType = 2");
+            string s = HostRun.Call(p, "GetXDiff", "a.x", "b.x", "false", "", "1", "10", "", "").Replace("\r", "");
+            Assert.Contains("\nFEED.Pressure\tFixed\tFree\n", s);
+            Assert.Matches(@"\nFEED\.Temperature\t26\.85[0-9]*\t36\.85[0-9]*\t10\t27\.137", s);
+            Assert.DoesNotContain("MassFlow", s);
+        }
+        finally { System.Environment.SetEnvironmentVariable("ASPENTECH_ROOT", null); }
     }
 }
