@@ -36,6 +36,11 @@ public class ModelTests
         s = HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "", "", "4", "9999", "c1");
         Assert.Contains("%22REACTOR%22.Conversion", s);
         Assert.DoesNotContain("FEED", s);
+        s = HostRun.Call(p, "GetVariableInfo", HostRun.Pw, "plant.hsc", "1", "Pressure");
+        Assert.Contains("sVarFullName = %22FEED%22.Pressure", s);
+        Assert.Contains("sUnits = Pa", s);
+        Assert.Contains("iSpecType = 1", s);
+        Assert.Contains("no variable whose path ends with Flow", HostRun.Call(p, "GetVariableInfo", HostRun.Pw, "plant.hsc", "1", "Flow"));
     }
 
     [Fact]

@@ -199,7 +199,7 @@ namespace AOLUtils
             {
                 iNodeID = ++m_ID;
                 int iThisXID = 0;
-                string sUnitsType = "", sUnitCol = "NULL";
+                string sUnitsType = "", sUnitCol = "0";
                 if (iNodeType == (short)ETreeNodeType.VAR_TYPE_DATA)
                 {
                     iThisXID = ++iXID;
