@@ -44,6 +44,22 @@ public class ModelTests
     }
 
     [Fact]
+    public void AllModelsGoOnlineAndAMissingOneIsSaid()
+    {
+        string p = OnlineModel(), off = Path.Combine(p, "offline");
+        File.WriteAllText(Path.Combine(off, "second.hsc"), "U1.Flow;5;kg/s\r\n");
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Models (MID, ModelName, ModelPath, OnLinePath, APRunType) VALUES (2, 'second.hsc', '"
+            + off + "', '" + Path.Combine(p, "online") + "', 1)");
+        string s = HostRun.Call(p, "OffToOnForAllModels", "c1", "false", "false", "1", "agent");
+        Assert.Contains("SECOND.HSC = (second.hsc, 6)", s);
+        Assert.Contains("numVar = 1", HostRun.Call(p, "GetVDBInfo", "2", "2020-01-01", "0", "0"));
+        File.Delete(Path.Combine(off, "second.hsc"));
+        Assert.Contains("Model file " + Path.Combine(off, "second.hsc") + " does not exist.",
+            HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "2", "true", "100", "0", "false", "null"));
+        Assert.Contains("Model not found for the given model ID.", HostRun.Call(p, "OffToOn", "", "true", "false", "", "", "false", "9", "true", "100", "0", "false", "null"));
+    }
+
+    [Fact]
     public void VariablesAreAddedOnceAndDeleted()
     {
         string p = OnlineModel();
