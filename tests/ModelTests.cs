@@ -74,6 +74,9 @@ public class ModelTests
         Assert.Contains("%22FEED%22.Pressure", s);
         Assert.DoesNotContain("Conversion", s);
         Assert.Contains("Invalid password", HostRun.Call(p, "DeleteVariables", "bad", "1"));
+        string z = string.Join(",", new string[40]).Replace(",", "0,") + "0";
+        s = HostRun.Call(p, "GetRSForAVariablesView", HostRun.Pw, "0", "true", "false", "2", "Name,SourceTag,XID", z, "0", z, z, "c1");
+        Assert.Contains("sVariableTexts = \"VarID\";\"Name\";\"NameUserEntered\";\"SourceTag\";\"SourceTagUserEntered\";\"MID\"\n3;%22FEED%22.Pressure;1;0;0;1\n1;%22FEED%22.Temperature;1;0;0;1\n", s.Replace("\r", ""));
     }
 
     [Fact]

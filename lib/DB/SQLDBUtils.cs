@@ -544,7 +544,8 @@ namespace AOLUtils
             {
                 Directory.CreateDirectory(sWorkDir);
                 if (!string.IsNullOrEmpty(sSchemaIni)) File.WriteAllText(Path.Combine(sWorkDir, AOLConstants.kSchemaIni), sSchemaIni);
-                string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand;
+                // [BBBBB] in a command stands for the configuration database it is run on
+                string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand.Replace("[BBBBB]", "[" + cn.Database + "]");
                 return ExportQuery(cn, sSQL, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
             }
             catch (Exception ex)
