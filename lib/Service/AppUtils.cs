@@ -52,7 +52,11 @@ namespace AOLUtils
             string sFile = Path.Combine(sOnDir, sVarDBFileName);
             string sDBName;
             string sErr = SQLDBUtils.GetDBNameByProjectNameDataFileFullName(sProjectName, sFile, out sDBName);
+            bool bNew = !File.Exists(sFile);
             if (sErr == "") sErr = SQLDBUtils.CreateSqlDBFromDBNameUExistingFiles(sDBName, sFile, Path.ChangeExtension(sFile, ".ldf"));
+            // a new list has its VarList time-stamp row, its number of variables not counted yet (-1)
+            if (sErr == "" && bNew && (sErr = SQLDBUtils.ConnectToDBByProjectNameDataFilePathName(sProjectName, sFile, out System.Data.SqlClient.SqlConnection cn)) == "")
+                using (cn) sErr = SQLDBUtils.ExecuteNonQuery(cn, "INSERT INTO XFileTimeStamp (Name, NumVar) VALUES ('VarList', -1)");
             return sErr == "" ? "" : Fail(sErr, MethodBase.GetCurrentMethod());
         }
 
