@@ -104,6 +104,9 @@ public class ModelTests
         s = HostRun.Call(p, "GenDBRpt", "10", "", "", "");
         Assert.Matches(@"\n +1 +%22REACTOR%22\.Conversion", s);
         Assert.Contains("Total unlinked plant measurements:    1", s);
+        // a variable fed by a tag that is not there
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 99 WHERE VarID = 3");
+        Assert.Contains("sRpt = %22REACTOR%22.Conversion: SourceTag 99 does not exist.", HostRun.Call(p, "ChkDanglingVarRef", "c1", "false"));
     }
 
     [Fact]
