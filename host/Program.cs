@@ -57,8 +57,11 @@ public static class Host
         }
     }
 
+    static TextWriter s_w = Console.Out;
+
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)
     {
+        s_w = w;
         Exception exArg = null;
         IEnumerable<object> targets = new object[] { oConfig, TheConfig.m_ConfigDLLAppContent, typeof(TimestampOnplotClass) };
         int iDot = sMember.IndexOf('.');
@@ -117,7 +120,7 @@ public static class Host
     {
         if (s == "null") return null;
         if (t.IsInterface && t.IsInstanceOfType(oConfig)) return oConfig;
-        if (t == typeof(ICallBackAgent)) return new CallBackAgent(Console.WriteLine);
+        if (t == typeof(ICallBackAgent)) return new CallBackAgent(m => s_w.WriteLine("message: " + m));
         if (t == typeof(AOLClientForConfig)) return new AOLClientForConfig { PID = int.Parse(s) };
         if (t.IsArray && t.GetArrayRank() == 2) return Array.CreateInstance(t.GetElementType(), 0, 0);
         if (t == typeof(string) || t == typeof(object)) return s;

@@ -21,7 +21,7 @@ public class DatabaseTests
         HostRun.Call(p, "CommitCliRS", HostRun.Pw, "SELECT TID, TagName, Description FROM Tags", "TID\tTagName\tDescription\n7\tLI107\tlevel");
         HostRun.Call(p, "ChangeAndConfirm", HostRun.Pw, "DELETE FROM Tags WHERE TID = 2", "SELECT COUNT(*) FROM Tags", "3");
         Assert.Contains("7\tLI107\tlevel", Sql(p, "SELECT TID, TagName, Description FROM Tags"));
-        Assert.StartsWith("2\n", HostRun.Call(p, "GetRSCount", HostRun.Pw, "SELECT * FROM Tags WHERE TagType IS NOT NULL", "").Replace("\r", ""));
+        Assert.StartsWith("2\n", HostRun.Call(p, "GetRSCount", HostRun.Pw, "SELECT * FROM Tags WHERE TagType > 0", "").Replace("\r", ""));
         Assert.Contains("nRsCount = 3", HostRun.Call(p, "CountRs", HostRun.Pw, "SELECT COUNT(*) FROM Tags"));
         Assert.StartsWith("LI107", HostRun.Call(p, "GetConfigInfo", HostRun.Pw, "SELECT TagName FROM Tags WHERE Description = 'level'"));
         Assert.StartsWith("8", HostRun.Call(p, "GetNextID", "Tags", "TID"));

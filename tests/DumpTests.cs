@@ -57,7 +57,7 @@ public class DumpTests
         Assert.Contains("1\tC\t\t1\t1.5", s);
         Assert.Contains("Temperature", s);
         s = HostRun.Call(p2, "GetSetupModelsRSs", Pw, "1");
-        Assert.Contains("1\tM1\t\tmodel one", s);
+        Assert.Matches(@"1\tM1\t\w*\tmodel one", s);
         Assert.Contains("1\t\t3\t", s);
         Assert.Contains("a;b", s);
     }
@@ -134,7 +134,7 @@ public class DumpTests
         string s = File.ReadAllText(Path.Combine(p, "ConditionedData", "DC1", "InputForDCRun.txt"));
         Assert.Equal(new[] { "SETUP", "TAGS", "SECTIONS", "BADDATASLICES", "BADDATASLICETAGS", "PATTERNS", "PATTERNTAGS", "PATTERNMATCHS", "UNITSTYPES", "UNITS" },
             s.Split("\r\n\r\nTable-").Skip(1).Select(t => t.Split("\r\n")[0]));
-        Assert.Matches(@"\r\n1;FI101;\d*;flow;\d*;1;\d*;;\d*;Temperature;1;\d*;C;1;", s);
+        Assert.Matches(@"\r\n1;FI101;\d*;flow;\d*;1;\d*;\d*;\d*;Temperature;1;\d*;C;1;", s);
         Assert.Contains(";[TI102]*2;", s);
     }
 

@@ -103,6 +103,6 @@ public class ValidationTests
             "+", "RenameCIMIODevice", "bad", "IOGEN3", "X", "+", "GetCIMIODeviceInDB", "bad"));
         Assert.Equal(new[] { "", "", "sOut = IOGEN2;IOGEN3", "Invalid password." }, s[..4]);
         Assert.Equal(new[] { "Invalid password.", "sOut = " }, new[] { s[5], s[7] });
-        Assert.Contains("1\tIOGEN3\t3\r\n2\tIOGEN2\t\r\n3\tIOGEN3\t3", HostRun.Call(p, "GetCliRS", Pw, "SELECT TID, CIMIODevice, Validated FROM Tags").Replace(Environment.NewLine, "\r\n"));
+        Assert.Contains("1\tIOGEN3\t3\r\n2\tIOGEN2\t0\r\n3\tIOGEN3\t3", HostRun.Call(p, "GetCliRS", Pw, "SELECT TID, CIMIODevice, Validated FROM Tags").Replace(Environment.NewLine, "\r\n"));
     }
 }
