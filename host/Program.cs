@@ -66,11 +66,13 @@ public static class Host
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
-    // lists and arrays comma-separated, "null" for null, an interface that TheConfig implements gets TheConfig.
+    // lists and arrays comma-separated, dictionaries as k=v,k=v, "null" for null, an interface that TheConfig implements gets TheConfig,
+    // a callback agent (ICallBackAgent) given as any text but "null" is a fresh CallBackAgent.
     public static object Convert(string s, Type t, TheConfig oConfig)
     {
         if (s == "null") return null;
         if (t.IsInterface && t.IsInstanceOfType(oConfig)) return oConfig;
+        if (t == typeof(AOLUtils.ICallBackAgent)) return new AOLUtils.CallBackAgent(null);
         if (t == typeof(string) || t == typeof(object)) return s;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t.IsArray) return ToArray(s, t.GetElementType(), oConfig);
@@ -79,6 +81,13 @@ public static class Host
             IList l = (IList)Activator.CreateInstance(t);
             foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) l.Add(o);
             return l;
+        }
+        if (t.IsGenericType && typeof(IDictionary).IsAssignableFrom(t))
+        {
+            IDictionary d = (IDictionary)Activator.CreateInstance(t);
+            foreach (string kv in s == "" ? new string[0] : s.Split(','))
+                d[Convert(kv.Split('=')[0], t.GetGenericArguments()[0], oConfig)] = Convert(kv.Substring(kv.IndexOf('=') + 1), t.GetGenericArguments()[1], oConfig);
+            return d;
         }
         if (t == typeof(DateTime)) return DateTime.Parse(s, CultureInfo.InvariantCulture);
         return System.Convert.ChangeType(s, Nullable.GetUnderlyingType(t) ?? t, CultureInfo.InvariantCulture);
