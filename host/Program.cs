@@ -114,7 +114,9 @@ public static class Host
         else if (o is IDictionary dic)
         {
             w.WriteLine(sLabel + "(" + dic.Count + " items)");
-            foreach (DictionaryEntry e in dic) w.WriteLine("  " + Text(e.Key) + " = " + Text(e.Value));
+            foreach (DictionaryEntry e in dic)
+                if (e.Value is IEnumerable && !(e.Value is string)) Print(w, "  " + Text(e.Key) + " = ", e.Value);
+                else w.WriteLine("  " + Text(e.Key) + " = " + Text(e.Value));
         }
         else if (o is IEnumerable en && !(o is string))
         {

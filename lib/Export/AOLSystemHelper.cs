@@ -330,7 +330,8 @@ namespace AOLUtils
 
         public static string GetConfigTablesForDumpDCRunInput(out string[] arrTables)
         {
-            arrTables = m_arrCdTables.Take(3).Concat(m_arrPlantDataTables).Concat(m_arrCdTables.Skip(3)).Select(t => t.ToUpperInvariant()).ToArray();
+            // Setup, Tags, Sections first: GetDCRunInputs reads the first three sections in that order
+            arrTables = new[] { "Setup", "Tags", "Sections" }.Concat(m_arrPlantDataTables).Concat(m_arrCdTables.Skip(3)).Select(t => t.ToUpperInvariant()).ToArray();
             return "";
         }
 

@@ -762,8 +762,8 @@ namespace AOLUtils
 
         private const string kTableSectionStart = "Table-", kSectionSeparator = "\r\n\r\n";
 
-        // The text tables of a dump (sFolder/<table>.txt) as one text of sections "Table-<table>" + lines, separated by
-        // a blank line; tables without a file are left out of arrTable. sDelimiter separates the fields within a line.
+        // The text tables of a dump (sFolder/<table>.txt) as one text: the dump header (version, delimiter, culture), then
+        // sections "Table-<table>" + lines, separated by a blank line; tables without a file are left out of arrTable. sDelimiter separates the fields within a line.
         public static string GetWholeDump(string sFolder, ref string[] arrTable, string sDelimiter, out string textDB)
         {
             textDB = "";
@@ -780,6 +780,8 @@ namespace AOLUtils
                 lstSection.Add(kTableSectionStart + t + AOLConstants.StringArrayNewLine[0] + s.TrimEnd('\r', '\n'));
             }
             arrTable = lstTable.ToArray();
+            AOLSystemHelper.GetDumpFileHeader(out string sHeader);
+            lstSection.Insert(0, sHeader);
             textDB = string.Join(kSectionSeparator, lstSection);
             return "";
         }
