@@ -53,13 +53,14 @@ namespace AOLUtils
             return "";
         }
 
-        // Makes the database file from the schema file when it does not exist yet (the log file is SQL Server's own and is not made here).
+        // Makes the database file from the schema file when it does not exist yet or is an empty template (the product's
+        // Distance.mdf is shipped empty); the log file is SQL Server's own and is not made here.
         public static string CreateSqlDBFromDBNameUExistingFiles(string sDBName, string sDataFilePathName, string sLogFilePathName)
         {
             string sRet = "";
             try
             {
-                if (File.Exists(sDataFilePathName)) return "";
+                if (File.Exists(sDataFilePathName) && new FileInfo(sDataFilePathName).Length > 0) return "";
                 string sSchemaFile = Path.Combine(AppContext.BaseDirectory, "AOLConfigDB.sql");
                 if (!File.Exists(sSchemaFile)) return string.Format(Resources.RequiredFileDoesNotExist, sSchemaFile);
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sDataFilePathName)));
@@ -457,12 +458,15 @@ namespace AOLUtils
             return sDelimiter == AOLConstants.StringSemicolon ? s.Replace(AOLConstants.SemicolonReplacement, AOLConstants.StringSemicolon) : s;
         }
 
-        static string WriteTextTable(DataTable rs, string sFilePathName, string sDelimiter, string sHeader)
+        // sHeader (or, when it is empty and bColumnNames, the column names) as first line; then a line per record.
+        static string WriteTextTable(DataTable rs, string sFilePathName, string sDelimiter, string sHeader, bool bColumnNames = true)
         {
-            StringBuilder sb = new StringBuilder();
-            sb.Append(string.IsNullOrEmpty(sHeader) ? string.Join(sDelimiter, rs.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) : sHeader);
+            List<string> lstLine = new List<string>();
+            if (!string.IsNullOrEmpty(sHeader) || bColumnNames)
+                lstLine.Add(string.IsNullOrEmpty(sHeader) ? string.Join(sDelimiter, rs.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) : sHeader);
             foreach (DataRow r in rs.Rows)
-                sb.Append("\r\n").Append(string.Join(sDelimiter, r.ItemArray.Select(v => ToTextField(v, sDelimiter))));
+                lstLine.Add(string.Join(sDelimiter, r.ItemArray.Select(v => ToTextField(v, sDelimiter))));
+            StringBuilder sb = new StringBuilder(string.Join("\r\n", lstLine));
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sFilePathName)));
             File.WriteAllText(sFilePathName, sb.ToString(), Encoding.UTF8);
             return "";
@@ -518,12 +522,13 @@ namespace AOLUtils
             return InsertRows(cn, mInto.Groups[1].Value, rs, lstSrc, lstDest);
         }
 
+        // The records of sSQL to a text file, as a bulk copy out writes them: a line per record, no column line (sHeader, if any, first).
         public static string ExecuteExportTableInfo2TxtFile(SqlConnection cn, string sSQL, string sFilePathName, string sDelimiter, string sHeader)
         {
             try
             {
                 string sRet = GetCliRS(cn, sSQL, out DataTable rs);
-                return sRet != "" ? sRet : WriteTextTable(rs, sFilePathName, sDelimiter, sHeader);
+                return sRet != "" ? sRet : WriteTextTable(rs, sFilePathName, sDelimiter, sHeader, false);
             }
             catch (Exception ex)
             {
@@ -539,7 +544,8 @@ namespace AOLUtils
                 Directory.CreateDirectory(sWorkDir);
                 if (!string.IsNullOrEmpty(sSchemaIni)) File.WriteAllText(Path.Combine(sWorkDir, AOLConstants.kSchemaIni), sSchemaIni);
                 string sSQL = string.IsNullOrWhiteSpace(sCommand) ? "SELECT * FROM " + sTableName : sCommand;
-                return ExecuteExportTableInfo2TxtFile(cn, sSQL, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
+                string sRet = GetCliRS(cn, sSQL, out DataTable rs);
+                return sRet != "" ? sRet : WriteTextTable(rs, Path.Combine(sWorkDir, sTableName + ".txt"), SchemaIniDelimiter(sSchemaIni, AOLConstants.StringSemicolon), sFileContentHeader);
             }
             catch (Exception ex)
             {
