@@ -40,7 +40,8 @@ namespace AOLUtils
     // Spec column of the VarList table; AOL_SPEC_ALL selects every spec.
     public enum AOLSpecEnum { AOL_SPEC_ALL = -1 }
 
-    public enum SnapshotTypeEnum { PreRun = 0, PostRun = 1 }
+    // SnapshotType column of the Snapshots table: pre-run snapshots are type 1 (GetPreRunSnapshotID, CleanupSnapshots).
+    public enum SnapshotTypeEnum { PreRun = 1, PostRun = 2 }
 
     public enum UOMPurposeEnum { Unit = 0 }
 
