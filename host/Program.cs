@@ -2,11 +2,13 @@
 // usage: AOLConfigHost [-p password] [-n projectName] <projectFolder> <Member> [arg ...]
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using AOLConfigDLL;
 
 public static class Host
@@ -30,9 +32,10 @@ public static class Host
         oConfig.ProjectPath = sFolder;
         oConfig.ProjectPassword = sPw;
         oConfig.ProjectName = sName ?? new DirectoryInfo(sFolder).Name;
+        AOLUtils.SQLDBUtils.CreateRunInfoDB(oConfig.ProjectName, sFolder); // the service keeps the run-info database open too
         string[] argv = args.Skip(i + 2).ToArray();
         try { return Call(oConfig, args[i + 1], argv, w); }
-        finally { ConfigDLLAppContent.CloseCfgDBCn(); }
+        finally { ConfigDLLAppContent.CloseCfgDBCn(); AOLUtils.SQLDBUtils.CloseDBConnection(ref AOLUtils.RunInfoDBUtils.m_cnRunInfoDBSQL, true); }
     }
 
     static int Call(TheConfig oConfig, string sMember, string[] argv, TextWriter w)
@@ -66,13 +69,13 @@ public static class Host
     }
 
     // numbers, booleans and dates as text (invariant culture), enums by name or number,
-    // lists and arrays comma-separated, dictionaries as k=v,k=v, "null" for null, an interface that TheConfig implements gets TheConfig,
-    // a callback agent (ICallBackAgent) given as any text but "null" is a fresh CallBackAgent.
+    // lists, sets and arrays comma-separated, dictionaries as key=value;key=value, tuples as a|b|c,
+    // "null" for null, an interface that TheConfig implements gets TheConfig.
     public static object Convert(string s, Type t, TheConfig oConfig)
     {
         if (s == "null") return null;
         if (t.IsInterface && t.IsInstanceOfType(oConfig)) return oConfig;
-        if (t == typeof(AOLUtils.ICallBackAgent)) return new AOLUtils.CallBackAgent(null);
+        if (t == typeof(AOLUtils.ICallBackAgent)) return new AOLUtils.CallBackAgent(null); // a progress callback: any text but "null"
         if (t == typeof(string) || t == typeof(object)) return s;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t.IsArray) return ToArray(s, t.GetElementType(), oConfig);
@@ -82,13 +85,21 @@ public static class Host
             foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) l.Add(o);
             return l;
         }
+        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(HashSet<>))
+        {
+            object h = Activator.CreateInstance(t);
+            foreach (object o in ToArray(s, t.GetGenericArguments()[0], oConfig)) t.GetMethod("Add").Invoke(h, new[] { o });
+            return h;
+        }
         if (t.IsGenericType && typeof(IDictionary).IsAssignableFrom(t))
         {
             IDictionary d = (IDictionary)Activator.CreateInstance(t);
-            foreach (string kv in s == "" ? new string[0] : s.Split(','))
-                d[Convert(kv.Split('=')[0], t.GetGenericArguments()[0], oConfig)] = Convert(kv.Substring(kv.IndexOf('=') + 1), t.GetGenericArguments()[1], oConfig);
+            foreach (string e in s.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                d[Convert(e.Substring(0, e.IndexOf('=')), t.GetGenericArguments()[0], oConfig)] = Convert(e.Substring(e.IndexOf('=') + 1), t.GetGenericArguments()[1], oConfig);
             return d;
         }
+        if (typeof(ITuple).IsAssignableFrom(t))
+            return Activator.CreateInstance(t, s.Split('|').Zip(t.GetGenericArguments(), (x, tx) => Convert(x, tx, oConfig)).ToArray());
         if (t == typeof(DateTime)) return DateTime.Parse(s, CultureInfo.InvariantCulture);
         return System.Convert.ChangeType(s, Nullable.GetUnderlyingType(t) ?? t, CultureInfo.InvariantCulture);
     }

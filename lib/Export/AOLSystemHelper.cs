@@ -330,7 +330,7 @@ namespace AOLUtils
 
         public static string GetConfigTablesForDumpDCRunInput(out string[] arrTables)
         {
-            // Setup, Tags, Sections first: GetDCRunInputs reads the first three sections in that order
+            // file order that the reader of a run's input takes: Setup, Tags, Sections, then the plant-data tables and units
             arrTables = new[] { "Setup", "Tags", "Sections" }.Concat(m_arrPlantDataTables).Concat(m_arrCdTables.Skip(3)).Select(t => t.ToUpperInvariant()).ToArray();
             return "";
         }

@@ -88,6 +88,14 @@ namespace AOLUtils
             return sErr != "" ? null : sContent.Split(AOLConstants.StringArrayNewLine, StringSplitOptions.None);
         }
 
+        // A file of the folder by name, its case ignored as on the product's file system.
+        public static string FileInFolder(string sFolder, string sFileName)
+        {
+            string s = Path.Combine(sFolder, sFileName);
+            return File.Exists(s) || !Directory.Exists(sFolder) ? s
+                : Directory.EnumerateFiles(sFolder).FirstOrDefault(f => string.Equals(Path.GetFileName(f), sFileName, StringComparison.OrdinalIgnoreCase)) ?? s;
+        }
+
         private static string WriteLines(string sPathName, IEnumerable<string> lines)
         {
             return PutFileContent(sPathName, string.Join(AOLConstants.StringArrayNewLine[0], lines));
@@ -762,15 +770,17 @@ namespace AOLUtils
 
         private const string kTableSectionStart = "Table-", kSectionSeparator = "\r\n\r\n";
 
-        // The text tables of a dump (sFolder/<table>.txt) as one text: the dump header (version, delimiter, culture), then
-        // sections "Table-<table>" + lines, separated by a blank line; tables without a file are left out of arrTable. sDelimiter separates the fields within a line.
+        // The text tables of a dump (sFolder/<table>.txt) as one text: the header line (version, delimiter, culture, build), then
+        // sections "Table-<table>" + lines, separated by a blank line; tables without a file are left out of arrTable.
+        // sDelimiter separates the fields within a line.
         public static string GetWholeDump(string sFolder, ref string[] arrTable, string sDelimiter, out string textDB)
         {
             textDB = "";
-            List<string> lstTable = new List<string>(), lstSection = new List<string>();
+            List<string> lstTable = new List<string>(), lstSection = new List<string> { "Version=" + VersionHelper.InternalVersion + "\tDelimiter=" + sDelimiter
+                + "\tCulture=" + System.Threading.Thread.CurrentThread.CurrentCulture.Name + "\tBuildNumber=" + VersionHelper.BuildNumberInt.ToString(CultureInfo.InvariantCulture) };
             foreach (string t in arrTable)
             {
-                string sFile = Path.Combine(sFolder, t + ".txt");
+                string sFile = FileInFolder(sFolder, t + ".txt");
                 if (!File.Exists(sFile))
                     continue;
                 string sErr = GetFileContent(out string s, sFile);
@@ -780,8 +790,6 @@ namespace AOLUtils
                 lstSection.Add(kTableSectionStart + t + AOLConstants.StringArrayNewLine[0] + s.TrimEnd('\r', '\n'));
             }
             arrTable = lstTable.ToArray();
-            AOLSystemHelper.GetDumpFileHeader(out string sHeader);
-            lstSection.Insert(0, sHeader);
             textDB = string.Join(kSectionSeparator, lstSection);
             return "";
         }
