@@ -53,14 +53,13 @@ namespace AOLUtils
             return "";
         }
 
-        // Makes the database file from the schema file when it does not exist yet or is an empty template (the product's
-        // Distance.mdf is shipped empty); the log file is SQL Server's own and is not made here.
+        // Makes the database file from the schema file when it does not exist yet (the log file is SQL Server's own and is not made here).
         public static string CreateSqlDBFromDBNameUExistingFiles(string sDBName, string sDataFilePathName, string sLogFilePathName)
         {
             string sRet = "";
             try
             {
-                if (File.Exists(sDataFilePathName) && new FileInfo(sDataFilePathName).Length > 0) return "";
+                if (File.Exists(sDataFilePathName)) return "";
                 string sSchemaFile = Path.Combine(AppContext.BaseDirectory, "AOLConfigDB.sql");
                 if (!File.Exists(sSchemaFile)) return string.Format(Resources.RequiredFileDoesNotExist, sSchemaFile);
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sDataFilePathName)));
@@ -90,6 +89,8 @@ namespace AOLUtils
         public static string CreateSqlDBFromProjectNameDCRNameExistingFiles(string sProjectName, string sDCRName, string sDataFilePathName, string sLogFilePathName)
         {
             GetDBNameByProjectNameDataFileFullName(sProjectName + "_" + sDCRName, sDataFilePathName, out string sDBName);
+            // the product's Distance.mdf template is shipped empty: the database is made from the schema in its place
+            if (File.Exists(sDataFilePathName) && new FileInfo(sDataFilePathName).Length == 0) File.Delete(sDataFilePathName);
             string sRet = CreateSqlDBFromDBNameUExistingFiles(sDBName, sDataFilePathName, sLogFilePathName);
             return sRet != "" ? sRet : AttachDB(sDBName, sDataFilePathName, sLogFilePathName);
         }
