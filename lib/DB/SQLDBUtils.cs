@@ -96,6 +96,8 @@ namespace AOLUtils
         public static string CreateSqlDBFromProjectNameDCRNameExistingFiles(string sProjectName, string sDCRName, string sDataFilePathName, string sLogFilePathName)
         {
             GetDBNameByProjectNameDataFileFullName(sProjectName + "_" + sDCRName, sDataFilePathName, out string sDBName);
+            // the product's Distance.mdf template is shipped empty: the database is made from the schema in its place
+            if (File.Exists(sDataFilePathName) && new FileInfo(sDataFilePathName).Length == 0) File.Delete(sDataFilePathName);
             string sRet = CreateSqlDBFromDBNameUExistingFiles(sDBName, sDataFilePathName, sLogFilePathName);
             return sRet != "" ? sRet : AttachDB(sDBName, sDataFilePathName, sLogFilePathName);
         }
@@ -464,12 +466,15 @@ namespace AOLUtils
             return sDelimiter == AOLConstants.StringSemicolon ? s.Replace(AOLConstants.SemicolonReplacement, AOLConstants.StringSemicolon) : s;
         }
 
-        static string WriteTextTable(DataTable rs, string sFilePathName, string sDelimiter, string sHeader)
+        // sHeader (or, when it is empty and bColumnNames, the column names) as first line; then a line per record.
+        static string WriteTextTable(DataTable rs, string sFilePathName, string sDelimiter, string sHeader, bool bColumnNames = true)
         {
-            StringBuilder sb = new StringBuilder();
-            sb.Append(string.IsNullOrEmpty(sHeader) ? string.Join(sDelimiter, rs.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) : sHeader);
+            List<string> lstLine = new List<string>();
+            if (!string.IsNullOrEmpty(sHeader) || bColumnNames)
+                lstLine.Add(string.IsNullOrEmpty(sHeader) ? string.Join(sDelimiter, rs.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) : sHeader);
             foreach (DataRow r in rs.Rows)
-                sb.Append("\r\n").Append(string.Join(sDelimiter, r.ItemArray.Select(v => ToTextField(v, sDelimiter))));
+                lstLine.Add(string.Join(sDelimiter, r.ItemArray.Select(v => ToTextField(v, sDelimiter))));
+            StringBuilder sb = new StringBuilder(string.Join("\r\n", lstLine));
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(sFilePathName)));
             File.WriteAllText(sFilePathName, sb.ToString(), Encoding.UTF8);
             return "";
@@ -525,18 +530,19 @@ namespace AOLUtils
             return InsertRows(cn, mInto.Groups[1].Value, rs, lstSrc, lstDest);
         }
 
+        // The records of sSQL to a text file, as a bulk copy out writes them: a line per record, no column line (sHeader, if any, first);
         // the query is given as the server's export command quotes it: '' stands for '
         public static string ExecuteExportTableInfo2TxtFile(SqlConnection cn, string sSQL, string sFilePathName, string sDelimiter, string sHeader)
         {
-            return ExportQuery(cn, sSQL.Replace("''", "'"), sFilePathName, sDelimiter, sHeader);
+            return ExportQuery(cn, sSQL.Replace("''", "'"), sFilePathName, sDelimiter, sHeader, false);
         }
 
-        static string ExportQuery(SqlConnection cn, string sSQL, string sFilePathName, string sDelimiter, string sHeader)
+        static string ExportQuery(SqlConnection cn, string sSQL, string sFilePathName, string sDelimiter, string sHeader, bool bColumnNames = true)
         {
             try
             {
                 string sRet = GetCliRS(cn, sSQL, out DataTable rs);
-                return sRet != "" ? sRet : WriteTextTable(rs, sFilePathName, sDelimiter, sHeader);
+                return sRet != "" ? sRet : WriteTextTable(rs, sFilePathName, sDelimiter, sHeader, bColumnNames);
             }
             catch (Exception ex)
             {
