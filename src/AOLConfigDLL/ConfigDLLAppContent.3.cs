@@ -384,7 +384,7 @@ namespace AOLConfigDLL
                 }
 
                 DirectoryInfo info = new DirectoryInfo(sDCRunFolderPathName);
-                FileInfo[] arrFileInfo = info.GetFiles(sSearhPattern);
+                FileInfo[] arrFileInfo = info.GetFiles(sSearhPattern); Array.Sort(arrFileInfo, (a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name));
 
                 if (arrFileInfo.Length == 0)
                 {

@@ -107,7 +107,7 @@ namespace AOLConfigDLL
             {
                 foreach (string str2 in Directory.GetFiles(Path.Combine(AppContentBase.ProjectPath, "SnapShots"), "*.txt").ToList<string>())
                 {
-                    string str3 = str2.Substring(str2.LastIndexOf("\\") + 1);
+                    string str3 = str2.Substring(str2.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                     str3 = str3.Substring(0, str3.Length - 4);
                     lstSnapNames.Add(str3);
                 }
