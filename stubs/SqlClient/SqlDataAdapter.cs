@@ -22,13 +22,15 @@ namespace System.Data.SqlClient
             return Fill(dt);
         }
 
+        public int Fill(DataTable dt) => Opened(() => FillOpen(dt));
+
         // As ADO.NET: a closed connection is opened for the call and closed again after it.
-        public int Fill(DataTable dt)
+        int Opened(Func<int> f)
         {
             SqlConnection cn = SelectCommand.Connection;
             bool bOpened = cn != null && cn.State == ConnectionState.Closed;
             if (bOpened) cn.Open();
-            try { return FillOpen(dt); }
+            try { return f(); }
             finally { if (bOpened) cn.Close(); }
         }
 
@@ -60,14 +62,7 @@ namespace System.Data.SqlClient
 
         public int Update(DataSet ds) => Update(ds.Tables[0]);
 
-        public int Update(DataTable dt)
-        {
-            SqlConnection cn0 = SelectCommand.Connection;
-            bool bOpened = cn0 != null && cn0.State == ConnectionState.Closed;
-            if (bOpened) cn0.Open();
-            try { return UpdateOpen(dt); }
-            finally { if (bOpened) cn0.Close(); }
-        }
+        public int Update(DataTable dt) => Opened(() => UpdateOpen(dt));
 
         int UpdateOpen(DataTable dt)
         {
