@@ -50,7 +50,6 @@ namespace AOLConfigDLL
             return AppUtils.CheckWorkDir(sAOLSysWorkDir);
         }
 
-        public static string GetCliRS(SqlConnection cn, string sSQL, out DataTable rs) => SQLDBUtils.GetCliRS(cn, sSQL, out rs);
         // adds sContent at the end of the file: the report routines write their lines one by one
         public static string PutFileContent(string sFilePathName, string sContent)
         {
