@@ -20,7 +20,7 @@ namespace AOLUtils
                     sRet = SQLDBUtils.CreateRunInfoDB(AppContentBase.ProjectName, AppContentBase.ProjectTopDir);
                     if (sRet != "") goto Done;
                 }
-                string sName2 = sName.Replace("'", "''");
+                string sName2 = StringUtils.ToDBReadyString(sName);
                 string sTS = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
                 sRet = SQLDBUtils.ExecuteNonQuery(m_cnRunInfoDBSQL, "UPDATE XFileTimeStamp SET [TimeStamp] = '" + sTS + "' WHERE Name = '" + sName2 + "'", out int n);
                 if (sRet == "" && n == 0)

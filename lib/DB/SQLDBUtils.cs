@@ -34,7 +34,6 @@ namespace AOLUtils
         public const string kDTFormat = "yyyy-MM-dd HH:mm:ss.fff";
 
         static string Err(Exception ex) { return ex.Message + "\r\n" + ex.StackTrace; }
-        static string Q(string s) { return (s ?? "").Replace("'", "''"); }
 
         #region databases and connections
         public static string GetConnectionString(string sDataFilePathName)
@@ -813,8 +812,8 @@ namespace AOLUtils
                 List<string> lstCmd = new List<string>();
                 foreach (DataRow r in rs.Rows)
                     if (dic.TryGetValue(r["Name"].ToString(), out DataRow v))
-                        lstCmd.Add("UPDATE Variables SET XID = " + Convert.ToInt32(v["XID"]).ToString() + ", UnitsInModel = '" + Q(S(v, "Units")) + "', UnitsTypeInModel = '"
-                            + Q(S(v, "UnitsType")) + "' WHERE VarID = " + r["VarID"].ToString());
+                        lstCmd.Add("UPDATE Variables SET XID = " + Convert.ToInt32(v["XID"]).ToString() + ", UnitsInModel = '" + StringUtils.ToDBReadyString(S(v, "Units")) + "', UnitsTypeInModel = '"
+                            + StringUtils.ToDBReadyString(S(v, "UnitsType")) + "' WHERE VarID = " + r["VarID"].ToString());
                 return ExecuteCommands(cn, lstCmd.ToArray());
             }
             finally
@@ -826,9 +825,9 @@ namespace AOLUtils
         public static string UpdateModelsForFieldsMigratedFromSetup(SqlConnection cn, string sRTOModelName, List<Tuple<string, string>> lstFieldNameValueFromSetupToModels)
         {
             if (lstFieldNameValueFromSetupToModels == null || lstFieldNameValueFromSetupToModels.Count == 0) return "";
-            string sWhere = string.IsNullOrEmpty(sRTOModelName) ? "" : " WHERE ModelName = '" + Q(sRTOModelName) + "'";
+            string sWhere = string.IsNullOrEmpty(sRTOModelName) ? "" : " WHERE ModelName = '" + StringUtils.ToDBReadyString(sRTOModelName) + "'";
             return ExecuteCommands(cn, lstFieldNameValueFromSetupToModels.Select(t => "UPDATE Models SET [" + t.Item1 + "] = "
-                + (t.Item2 == null ? "NULL" : "'" + Q(t.Item2) + "'") + sWhere).ToArray());
+                + (t.Item2 == null ? "NULL" : "'" + StringUtils.ToDBReadyString(t.Item2) + "'") + sWhere).ToArray());
         }
 
         public static int m_MaxModelNameLength = 64;
@@ -869,8 +868,8 @@ namespace AOLUtils
         public static string AddCRJXRecordsForAModel(SqlConnection cn, string sModelName)
         {
             return ExecuteCommands(cn, m_CRJXTables.Where(t => t != "ReadSupScripts").Select(t => "INSERT INTO " + t + " (MID) SELECT MID FROM Models WHERE ModelName = '"
-                + Q(sModelName) + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").Concat(m_ReadSupScriptNames.Select(n => "INSERT INTO ReadSupScripts"
-                + " (MID, Name) SELECT MID, '" + n + "' FROM Models WHERE ModelName = '" + Q(sModelName) + "' AND MID NOT IN (SELECT MID FROM ReadSupScripts WHERE Name = '"
+                + StringUtils.ToDBReadyString(sModelName) + "' AND MID NOT IN (SELECT MID FROM " + t + " WHERE MID IS NOT NULL)").Concat(m_ReadSupScriptNames.Select(n => "INSERT INTO ReadSupScripts"
+                + " (MID, Name) SELECT MID, '" + n + "' FROM Models WHERE ModelName = '" + StringUtils.ToDBReadyString(sModelName) + "' AND MID NOT IN (SELECT MID FROM ReadSupScripts WHERE Name = '"
                 + n + "' AND MID IS NOT NULL)")).ToArray());
         }
 
@@ -904,7 +903,7 @@ namespace AOLUtils
         public static string AddSigTIDMIDsRecordsForAModel(SqlConnection cn, string sModelName)
         {
             return ExecuteNonQuery(cn, "INSERT INTO SigTIDMIDs (SIGNAME, TID, IsOutput, MID) SELECT SigTIDs.SIGNAME, SigTIDs.TID, SigTIDs.IsOutput, Models.MID"
-                + " FROM SigTIDs, Models WHERE Models.ModelName = '" + Q(sModelName) + "' AND NOT EXISTS (SELECT 1 FROM SigTIDMIDs WHERE SigTIDMIDs.MID = Models.MID"
+                + " FROM SigTIDs, Models WHERE Models.ModelName = '" + StringUtils.ToDBReadyString(sModelName) + "' AND NOT EXISTS (SELECT 1 FROM SigTIDMIDs WHERE SigTIDMIDs.MID = Models.MID"
                 + " AND SigTIDMIDs.SIGNAME = SigTIDs.SIGNAME)");
         }
 
@@ -935,7 +934,7 @@ namespace AOLUtils
         {
             string sRet = GetModelRow(cn, "MID = " + sMID, out DataRow r);
             if (sRet != "") return sRet;
-            string sName = Q(S(r, "ModelName"));
+            string sName = StringUtils.ToDBReadyString(S(r, "ModelName"));
             return ExecuteCommands(cn, new[] {
                 "UPDATE Models SET JouInit = '" + sName + ".jou', JournalLevel = 1 WHERE MID = " + sMID,
                 "INSERT INTO Journals (MID) SELECT " + sMID + " WHERE NOT EXISTS (SELECT 1 FROM Journals WHERE MID = " + sMID + ")",
@@ -982,7 +981,7 @@ namespace AOLUtils
         public static string GetUnitsInfoByName(SqlConnection cn, string sUnitsName, out int lUnitRow, out int lUnitCol, out double Offset)
         {
             lUnitRow = 0; lUnitCol = 0; Offset = 0;
-            string sRet = GetCliRS(cn, "SELECT UnitRow, UnitCol, Offset FROM Units WHERE Name = '" + Q(sUnitsName) + "'", out DataTable rs);
+            string sRet = GetCliRS(cn, "SELECT UnitRow, UnitCol, Offset FROM Units WHERE Name = '" + StringUtils.ToDBReadyString(sUnitsName) + "'", out DataTable rs);
             if (sRet != "") return sRet;
             if (rs.Rows.Count == 0) return string.Format(Resources.NotFound, sUnitsName);
             DataRow r = rs.Rows[0];
@@ -999,7 +998,7 @@ namespace AOLUtils
             if (sRet != "" || rs.Rows.Count == 0) return sRet;
             int iTID = GetNextID(cn, "Tags", "TID");
             return ExecuteCommands(cn, rs.Rows.Cast<DataRow>().Select((r, i) => "INSERT INTO Tags (TID, TagName, TagType) VALUES (" + (iTID + i).ToString()
-                + ", '" + Q(r["SIGNAME"].ToString()) + "', " + ((int)eAOLTagTypes.gcllTAGS_SIGNAL).ToString() + ")").ToArray());
+                + ", '" + StringUtils.ToDBReadyString(r["SIGNAME"].ToString()) + "', " + ((int)eAOLTagTypes.gcllTAGS_SIGNAL).ToString() + ")").ToArray());
         }
 
         // Signals whose TID names no tag get their tag (added if missing) by name.

@@ -97,7 +97,7 @@ namespace AOLUtils
                 if (sRet != "") goto Done;
                 if (dicAOLMWModelNameUSigNameTagNameU != null && dicAOLMWModelNameUSigNameTagNameU.TryGetValue((sMappedModelName ?? "").ToUpperInvariant(), out var dicMW))
                 {
-                    sRet = SQLDBUtils.GetCliRS(cn, "SELECT MID FROM Models WHERE ModelName = '" + (sMappedModelName ?? "").Replace("'", "''") + "'", out rsModel);
+                    sRet = SQLDBUtils.GetCliRS(cn, "SELECT MID FROM Models WHERE ModelName = '" + StringUtils.ToDBReadyString(sMappedModelName) + "'", out rsModel);
                     if (sRet != "") goto Done;
                     if (rsModel.Rows.Count == 1)
                         sRet = CheckSignals(cn, "SigTIDMIDs", " AND MID = " + Convert.ToInt32(rsModel.Rows[0]["MID"]).ToString(), dicMW, hsSigTagnameUInAOLNotInUse, dicTID, dicNameUTID, lstMessage, out bMWSigTagRenamed);
@@ -138,7 +138,7 @@ namespace AOLUtils
                     continue;
                 if (dicNameUTID.TryGetValue(t.Item1, out int iNewTID))
                 {
-                    lstCmd.Add("UPDATE " + sTable + " SET TID = " + iNewTID.ToString() + " WHERE SigName = '" + sSig.Replace("'", "''") + "'" + sAndMID);
+                    lstCmd.Add("UPDATE " + sTable + " SET TID = " + iNewTID.ToString() + " WHERE SigName = '" + StringUtils.ToDBReadyString(sSig) + "'" + sAndMID);
                     lstMessage.Add(String.Format("Signal {0} now uses tag {1} (was {2}).", sSig, t.Item1, sLocalU));
                 }
                 else

@@ -228,7 +228,7 @@ namespace AOLUtils
             }
         }
 
-        static string Q(string s) { return "'" + (s ?? "").Replace("'", "''") + "'"; }
+        static string Q(string s) { return "'" + StringUtils.ToDBReadyString(s) + "'"; }
         static string N(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
 
         // Writes the batched rows to VarList.

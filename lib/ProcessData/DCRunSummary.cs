@@ -33,10 +33,10 @@ namespace AOLUtils
                 sRet = FileFolderUtils.PutFileContent(sFilePathName, sFileContent);
                 if (sRet != "") goto ExitRoutine;
 
-                string sName = DCRName.Replace("'", "''");
+                string sName = StringUtils.ToDBReadyString(DCRName);
                 string sValues = string.Format(AOLConstants.Culture_enUS,
                     "Description='{0}', StartTime={1}, EndTime={2}, Duration={3}, PercentAtSteadyState={4}, PercentGood={5}, Status={6}, NameUserEntered={7}",
-                    Description.Replace("'", "''"), StartTime.ToOADate(), EndTime.ToOADate(), (EndTime - StartTime).TotalHours,
+                    StringUtils.ToDBReadyString(Description), StartTime.ToOADate(), EndTime.ToOADate(), (EndTime - StartTime).TotalHours,
                     PercentAtSteadyState, PercentGood, bCompleted ? 1 : 2,
                     string.Equals(DCRName, sDCRunDefaultName, StringComparison.OrdinalIgnoreCase) ? 0 : 1);
                 if (Convert.ToInt32(xConfigObj.GetConfigInfo(sPw, "SELECT COUNT(*) FROM DCRuns WHERE Name='" + sName + "'")) == 0)
