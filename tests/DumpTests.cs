@@ -187,6 +187,13 @@ public class DumpTests
         Assert.Contains("FI101\t120\tTrue", HostRun.Call(p, "GetCliRS", Pw, "SELECT TagName, AveragePeriod, AveragePeriodUserEntered FROM Tags"));
         Assert.Equal("", HostRun.Call(p, "ReinitializeBeforeImportingData").Trim());
         Assert.Equal("", HostRun.Call(p, "ExecuteUpdateOnLineCommand", p, "M1", "null").Split('\n')[0].Trim());
+        File.WriteAllText(Path.Combine(p, "upd.sh"), "#!/bin/sh\npwd > ran.txt\n");
+        File.SetUnixFileMode(Path.Combine(p, "upd.sh"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        HostRun.Call(p, "ExecuteNonQuery", Pw, "UPDATE Models SET UpdateOnlineCmd = 'upd.sh'");
+        Assert.Contains("Update command upd.sh executed successfully.", HostRun.Call(p, "ExecuteUpdateOnLineCommand", p, "M1", "agent"));
+        Assert.Equal(p, File.ReadAllText(Path.Combine(p, "ran.txt")).Trim());
+        HostRun.Call(p, "ExecuteNonQuery", Pw, "UPDATE Models SET UpdateOnlineCmd = 'none.sh'");
+        Assert.Contains("none.sh does not exist.", HostRun.Call(p, "ExecuteUpdateOnLineCommand", p, "M1", "agent"));
         File.WriteAllText(Path.Combine(p, "msg.txt"), "one\r\ntwo\r\nthree\r\n");
         s = HostRun.Call(p, "GetNewMessage", Path.Combine(p, "msg.txt"), "one", "2000-01-01T00:00:00");
         Assert.Contains("lstMessage = (2 items)\n  two\n  three", s.Replace("\r", ""));

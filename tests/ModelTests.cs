@@ -150,6 +150,10 @@ public class ModelTests
             Assert.Contains("\nFEED.Pressure\tFixed\tFree\n", s);
             Assert.Matches(@"\nFEED\.Temperature\t26\.85[0-9]*\t36\.85[0-9]*\t10\t27\.137", s);
             Assert.DoesNotContain("MassFlow", s);
+            string up = Directory.CreateDirectory(Path.Combine(p, "Online2")).FullName; // a folder with capitals
+            File.Copy(Path.Combine(on, "a.x"), Path.Combine(up, "a.x"));
+            File.Copy(Path.Combine(on, "b.x"), Path.Combine(up, "b.x"));
+            Assert.Contains("\nFEED.Pressure\tFixed\tFree\n", HostRun.Call(p, "GetXDiff", Path.Combine(up, "a.x"), Path.Combine(up, "b.x"), "false", "", "1", "10", "", "").Replace("\r", ""));
         }
         finally { System.Environment.SetEnvironmentVariable("ASPENTECH_ROOT", null); }
     }

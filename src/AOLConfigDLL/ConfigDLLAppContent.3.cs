@@ -256,7 +256,6 @@ namespace AOLConfigDLL
                     fName2 = fName;
                 }
 
-                fName2 = Strings.LCase(fName2);
                 if (!File.Exists(fName2))
                 {
                     functionReturnValue = string.Format(AOLLocalization.Properties.Resources.NotFound, fName2);

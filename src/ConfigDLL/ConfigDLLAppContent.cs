@@ -474,11 +474,11 @@ namespace AOLConfigDLL
                     sSavedCurFolder = Microsoft.VisualBasic.FileSystem.CurDir();
                     sSavedCurDrive = System.IO.Path.GetPathRoot(sSavedCurFolder);
                     bChangedCurFolder = true;
-                    Microsoft.VisualBasic.FileSystem.ChDrive(Path.GetPathRoot(sOffDir));
+                    if (OperatingSystem.IsWindows()) Microsoft.VisualBasic.FileSystem.ChDrive(Path.GetPathRoot(sOffDir));
                     Microsoft.VisualBasic.FileSystem.ChDir(sOffDir);
                     CallBackAgent.SendMessageBack(xObj, string.Format(Resources.InvokingUpdateCommand, sUpdateOnlCmd));
                     Process pocUpdateOnlScript = new Process();
-                    pocUpdateOnlScript.StartInfo.FileName = "\"" + sUpdateOnlCmd + "\"";
+                    pocUpdateOnlScript.StartInfo.FileName = sUpdateOnlinePath;
                     pocUpdateOnlScript.StartInfo.Arguments = "";
                     pocUpdateOnlScript.StartInfo.UseShellExecute = false;
                     pocUpdateOnlScript.StartInfo.CreateNoWindow = true;

@@ -657,7 +657,7 @@ namespace AOLConfigDLL
 				returnStr = GetDataConditioningRunNames(out lstDCRName);
 				if (returnStr != "")
 					goto EndRoutine;
-				bExistsAlready = lstDCRName.Contains(sDCRName.ToUpper());
+				bExistsAlready = lstDCRName.Exists(s => s.ToUpper() == sDCRName.ToUpper());
 			}
 			catch (Exception e)
 			{
