@@ -34,7 +34,7 @@ public class ModelTests
         Assert.Contains("%22FEED%22.Temperature", s);
         Assert.DoesNotContain("Conversion", s);
         s = HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "", "", "4", "9999", "c1");
-        Assert.Contains("%22REACTOR%22.Conversion", s);
+        Assert.Contains(";4;4;%22REACTOR%22.Conversion;", s); // XID 4: numbered over the whole model, as its X files
         Assert.DoesNotContain("FEED", s);
         s = HostRun.Call(p, "GetVariableInfo", HostRun.Pw, "plant.hsc", "1", "Pressure");
         Assert.Contains("sVarFullName = %22FEED%22.Pressure", s);

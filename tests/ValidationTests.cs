@@ -69,10 +69,13 @@ public class ValidationTests
             "+", "ValidateATagFromDataSource", "FI101", "HIST9", "", "", "", "0", "+", "ValidateATagFromDataSource", "FI101", "", "", "", "", "0"));
         Assert.Equal(new[] { "", "sDescription = Feed (hist)", "sUnit = T/D", "sADSAInfo = ", "iValidationStatus = 4", "Specified tag name ZZ999 not found." }, s[..6]);
         Assert.Equal(new[] { "sDescription = d", "iValidationStatus = 1", "HIST9 does not exist." }, new[] { s[7], s[10], s[11] });
-        Assert.Equal("Data source cannot be blank.", s[18]);
-        string t = HostRun.Call(p, "ValidateTagsADSA", "AOLConfigApp", "H\r\n1\tFI101\tHIST1\t\t\r\n2\tZZ999\tHIST1\t\t", "x", "false");
-        Assert.Contains("1\tFI101\tHIST1\t\tTrue\r\n2\tZZ999\tHIST1\t\tFalse", t);
-        Assert.Contains("1\t4\r\n2\t1", HostRun.Call(p, "GetCliRS", Pw, "SELECT TID, ADSAValidated FROM Tags").Replace(Environment.NewLine, "\r\n"));
+        Assert.Equal("Data source cannot be blank.", s[17]);
+        // by table, with a second data source and one that does not exist
+        File.AppendAllText(Path.Combine(p, "plant.txt"), "DATASOURCE\tHIST2\nTAG\tHIST2\tTI104\tC\tTemp\t80\tGood\n");
+        HostRun.Call(p, "AddNewTags", Pw, "", "TagName\r\nTI104\r\n");
+        string t = HostRun.Call(p, "ValidateTagsADSA", "AOLConfigApp", "H\r\n1\tFI101\tHIST1\t\t\r\n2\tZZ999\tHIST1\t\t\r\n3\tXI103\tHISTZ\t\t\r\n4\tTI104\tHIST2\t\t", "x", "false");
+        Assert.Contains("1\tFI101\tHIST1\t\tTrue\r\n2\tZZ999\tHIST1\t\tFalse\r\n3\tXI103\tHISTZ\t\tFalse\r\n4\tTI104\tHIST2\t\tTrue", t);
+        Assert.Contains("1\t4\r\n2\t1\r\n3\t1\r\n4\t4", HostRun.Call(p, "GetCliRS", Pw, "SELECT TID, ADSAValidated FROM Tags").Replace(Environment.NewLine, "\r\n"));
     }
 
     // Live values: from the device, from the data source as backup, a tag with no quality is bad, an unknown tag,

@@ -140,16 +140,14 @@ namespace AOLUtils
                         }
                         iPID = iID;
                     }
-                    // HYSYS: variables of a top EO subflowsheet are named and numbered within it (its X files).
+                    // HYSYS: variables of a top EO subflowsheet are named within it; XIDs run over the whole model (its X files).
                     string sLongName = v.Name;
                     int iSF = bHYSYS ? AOLCxsNode.m_lstTopHEOSubflowsheet.FindIndex(s => s.Equals(v.Name.Split('.')[0], StringComparison.OrdinalIgnoreCase)) : -1;
-                    int iXID = iSF >= 0 ? AOLCxsNode.m_lstPreviousXID[iSF] : m_APEO_XID;
                     if (iSF >= 0)
                         sLongName = AOLCxsNode.m_lstHEOVarPrefix[iSF] + v.Name.Substring(AOLCxsNode.m_lstTopHEOSubflowsheet[iSF].Length);
                     int iNodeID = 0;
                     sErr = AddANodeEO(xUnitsGroup, iPID, (short)ETreeNodeType.VAR_TYPE_DATA, v.ShortName, v.Value, v.UOM, PhysicalTypeID(xUnitsGroup, v.PhysicalType),
-                        2, (short)v.BoundType, (short)v.Spec, v.Upper, v.Lower, v.Step, ref iNodeID, ref iXID, sLongName);
-                    if (iSF >= 0) AOLCxsNode.m_lstPreviousXID[iSF] = iXID; else m_APEO_XID = iXID;
+                        2, (short)v.BoundType, (short)v.Spec, v.Upper, v.Lower, v.Step, ref iNodeID, ref m_APEO_XID, sLongName);
                     nVars++;
                 }
                 if (sErr != "") goto Done;

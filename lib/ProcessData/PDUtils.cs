@@ -23,9 +23,8 @@ namespace AOLUtils
         public static string GetProcessDataHelper(string sDataSource, out ProcessDataHelperBase xHelper)
         {
             xHelper = null;
-            string sRet = PlantDataFile.Read(out PlantDataFile oFile);
+            string sRet = PlantDataFile.Read(out _);
             if (sRet != "") return sRet + "\r\nRoutine=PDUtils.GetProcessDataHelper";
-            if (!oFile.IsDataSource(sDataSource)) return string.Format(AOLLocalization.Properties.Resources.DoesNotExist, sDataSource) + "\r\nRoutine=PDUtils.GetProcessDataHelper";
             xHelper = new ProcessDataHelperBase();
             return "";
         }

@@ -573,7 +573,7 @@ namespace AOLUtils
             return sErr != "" ? sErr : WriteLines(sFile, lines.Where(l => l.Length > 0 && !l.Split(AOLConstants.CharArraySemicolon)[0].Equals(sModelFilePathName, StringComparison.OrdinalIgnoreCase)).Append(""));
         }
 
-        // Renames the model (MID iMID, or any model when bIfOnlyOneModel) in the Models section of
+        // Renames the model (MID iMID, or any model when bIfOnlyOneModel) in the Models and Variables sections of
         // every model-run input and snapshot file of the project.
         public static string UpdateModelNameForModelRunInputsAndSnapshots(int iMID, string sOldModelName, string sNewModelName, bool bIfOnlyOneModel)
         {
@@ -589,6 +589,7 @@ namespace AOLUtils
                         return sErr;
                     bool bChanged = false;
                     int iMIDCol = -1, iNameCol = -1;
+                    string sOld = sOldModelName;
                     for (int i = 0; i < lines.Length; i++)
                     {
                         string[] arr = lines[i].Split(AOLConstants.CharArraySemicolon);
@@ -596,14 +597,17 @@ namespace AOLUtils
                             iMIDCol = iNameCol = -1;
                         else if (iNameCol < 0)
                         {
-                            iMIDCol = Array.FindIndex(arr, f => f.Trim().Equals("MID", StringComparison.OrdinalIgnoreCase));
-                            iNameCol = Array.FindIndex(arr, f => f.Trim().Equals("ModelName", StringComparison.OrdinalIgnoreCase));
-                            if (iMIDCol < 0) iNameCol = -1;
+                            iMIDCol = Array.FindIndex(arr, f => f.Trim().Trim('"').Equals("MID", StringComparison.OrdinalIgnoreCase));
+                            iNameCol = Array.FindIndex(arr, f => f.Trim().Trim('"').Equals("ModelName", StringComparison.OrdinalIgnoreCase));
+                            // Variables: the MID column holds the model's name
+                            iNameCol = iMIDCol < 0 ? -1 : iNameCol < 0 ? iMIDCol : iNameCol;
                         }
-                        else if (arr.Length > Math.Max(iMIDCol, iNameCol)
-                            && (bIfOnlyOneModel || arr[iMIDCol].Trim() == iMID.ToString(CultureInfo.InvariantCulture))
-                            && (string.IsNullOrEmpty(sOldModelName) || arr[iNameCol].Trim().Equals(sOldModelName, StringComparison.OrdinalIgnoreCase)))
+                        else if (arr.Length > Math.Max(iMIDCol, iNameCol) && (iNameCol == iMIDCol
+                            ? bIfOnlyOneModel || arr[iNameCol].Trim().Equals(sOld, StringComparison.OrdinalIgnoreCase)
+                            : (bIfOnlyOneModel || arr[iMIDCol].Trim() == iMID.ToString(CultureInfo.InvariantCulture))
+                            && (string.IsNullOrEmpty(sOldModelName) || arr[iNameCol].Trim().Equals(sOldModelName, StringComparison.OrdinalIgnoreCase))))
                         {
+                            if (iNameCol != iMIDCol) sOld = arr[iNameCol].Trim();
                             arr[iNameCol] = sNewModelName;
                             lines[i] = string.Join(AOLConstants.StringSemicolon, arr);
                             bChanged = true;
