@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class DatabaseTests
@@ -43,6 +44,19 @@ public class DatabaseTests
         Assert.False(File.Exists(sCopy) || File.Exists(Path.Combine(q, "AOLConfig.ldf")));
     }
 
+    // job 2: a full read of GetTable (a new client: every field by position, then added and deleted)
+    [Fact]
+    public void GetTableReadsTagsAndModelsInFull()
+    {
+        string p = NewProjectWithTags();
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Models (MID, ModelName) VALUES (1, 'Crude')");
+        Assert.Contains("rs =  (3 rows)", GetTable(p, 9, 78));
+        Assert.Contains("rs =  (1 rows)", GetTable(p, 2, 103));
+    }
+
+    static string GetTable(string p, int iTableID, int nFields) => HostRun.Call(p, "GetTable", HostRun.Pw, iTableID.ToString(),
+        string.Join(",", Enumerable.Repeat("false", nFields + 2)), string.Join(",", Enumerable.Repeat("0", nFields + 2)), "null");
+
     // mistakes the code checks: wrong password, counts not as expected, no model filter, unknown operator
     [Fact]
     public void DatabaseMistakesAreAnsweredWithTheCodesMessages()
@@ -55,6 +69,8 @@ public class DatabaseTests
             HostRun.Call(p, "ConfirmRSCount", "1", HostRun.Pw, "Tags", "2", "false"));
         Assert.StartsWith("Model filter must be specified.", HostRun.Call(p, "GetVIDByNameEx", "", "0", "A", ">=", "0"));
         Assert.StartsWith("Unexpected operator: ?.", HostRun.Call(p, "GetTIDByNameEx", "", "127", "A", "?", "0"));
+        Assert.StartsWith("Invalid password.", HostRun.Call(p, "GetWholeTables", "bad", "null,null", "0,0", ","));
+        Assert.StartsWith("-1", HostRun.Call(p, "GetNextID", "NoSuchTable", "ID"));
         Assert.Contains("(3 rows)", Sql(p, "SELECT * FROM Tags"));
     }
 
@@ -82,12 +98,15 @@ public class DatabaseTests
     {
         string p = NewProjectWithTags();
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "INSERT INTO Forms (FID, FormName, Description) VALUES (1, 'Main', 'overview'), (2, 'Copy', NULL);"
+            + " INSERT INTO ButtonDisplay (ButtonID, FID) VALUES (1, 1); INSERT INTO ButtonCondDisp (CondID, ButtonID) VALUES (1, 1);"
             + " INSERT INTO LabelDisplay (LabelID, FID) VALUES (1, 1); INSERT INTO GridDisplay (GridID, FID) VALUES (1, 1);"
             + " INSERT INTO GridRow (RowID, GridID) VALUES (1, 1); INSERT INTO TagDisplay (ID, FID, TID) VALUES (1, 1, 3);"
             + " INSERT INTO Models (MID, ModelName) VALUES (1, 'Crude')");
         Assert.Equal("", HostRun.Call(p, "CloneAForm", HostRun.Pw, "Main", "1", "Copy", "2").Trim());
         Assert.Contains("2\tCopy\tFalse\toverview", HostRun.Call(p, "GetFormList", HostRun.Pw, "true", "0,0,0,0", "0"));
         Assert.Contains("2\t2\n", Sql(p, "SELECT LabelID, FID FROM LabelDisplay").Replace("\r", ""));
+        Assert.Contains("CondID\tButtonID\tFID\n1\t1\t1\n2\t2\t2\n", Sql(p, "SELECT ButtonCondDisp.*, FID FROM ButtonCondDisp INNER JOIN ButtonDisplay"
+            + " ON ButtonCondDisp.ButtonID = ButtonDisplay.ButtonID ORDER BY CondID").Replace("\r", ""));
         Assert.Contains("2\t2\n", Sql(p, "SELECT RowID, GridID FROM GridRow").Replace("\r", ""));
         Assert.Contains("2\t2\t3", Sql(p, "SELECT * FROM TagDisplay"));
         HostRun.Call(p, "AddCRJXRecordsForAModel", HostRun.Pw, "Crude");

@@ -305,7 +305,7 @@ namespace AOLUtils
             try
             {
                 using (SqlCommand cmd = new SqlCommand(sSQL, cn))
-                    vFld = cmd.ExecuteScalar();
+                    vFld = cmd.ExecuteScalar() ?? DBNull.Value;
                 return "";
             }
             catch (Exception ex)
@@ -392,10 +392,11 @@ namespace AOLUtils
             return string.IsNullOrEmpty(sSQLConfirm) ? "" : ConfirmCount(cn, sSQLConfirm, nExpected);
         }
 
+        // -1 when the table or field is not there.
         public static int GetNextID(SqlConnection cn, string sTableName, string sFieldName)
         {
             string sRet = GetConfigInfo(cn, "SELECT MAX(" + sFieldName + ") FROM " + sTableName, out object v);
-            if (sRet != "") throw new Exception(sRet);
+            if (sRet != "") return -1;
             return (v == null || v == DBNull.Value) ? 1 : Convert.ToInt32(v) + 1;
         }
 

@@ -458,11 +458,11 @@ namespace AOLConfigDLL
             }
 
             ExitRoutine:
-            if (sErr.Length > 0)
+            if (errString.Length > 0)
             {
                 errString += "\r\nRoutine=" + System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name + "." + System.Reflection.MethodBase.GetCurrentMethod().ToString();
             }
-            return string.Empty;
+            return errString;
         }
 
         public static string GetWholeTable(string sPw, string TableName, short iIndex, string sOrderFld, out DataTable rs, ref double TimeStamp)
