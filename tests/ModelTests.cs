@@ -79,14 +79,21 @@ public class ModelTests
         Assert.Contains("sVariableTexts = \"VarID\";\"Name\";\"NameUserEntered\";\"SourceTag\";\"SourceTagUserEntered\";\"MID\"\n3;%22FEED%22.Pressure;1;0;0;1\n1;%22FEED%22.Temperature;1;0;0;1\n", s.Replace("\r", ""));
     }
 
-    [Fact]
-    public void LinkageReportHasTheModelsTagsAndVariables()
+    // the online model's three variables, two of them linked to tags (TI100 -> Temperature -> TI100OUT, PI100 -> Pressure)
+    static string LinkedModel()
     {
         string p = OnlineModel();
         AddVars(p, "%22FEED%22.Temperature;K;3;1\r\n%22FEED%22.Pressure;Pa;1;2\r\n%22REACTOR%22.Conversion;;4;4\r\n", 3);
         HostRun.Call(p, "AddNewTags", HostRun.Pw, "", "TagName\r\nTI100\r\nPI100\r\nTI100OUT\r\nFI999\r\n");
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 1, TargetTag = 3 WHERE VarID = 1");
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 2 WHERE VarID = 2");
+        return p;
+    }
+
+    [Fact]
+    public void LinkageReportHasTheModelsTagsAndVariables()
+    {
+        string p = LinkedModel();
         string s = HostRun.Call(p, "GenDBRpt", "2", "", "", "");
         Assert.Matches(@"1  %22FEED%22\.Temperature +TI100 +TI100OUT ", s);
         Assert.Matches(@"2  %22FEED%22\.Pressure +PI100 +\.\.\.", s);
@@ -97,6 +104,7 @@ public class ModelTests
         s = HostRun.Call(p, "GetDBRptRSs", "11", HostRun.Pw, "false", "0", z, z, "false", "0", z, "0", "0");
         Assert.Contains("rsVars =  (3 rows)", s);
         Assert.Matches(@"\n1\t%22FEED%22\.Temperature\tTrue\t1\tFalse\t0\tFalse\t3\t", s);
+        Assert.Contains("rsTags =  (4 rows)", HostRun.Call(p, "GetDBRptRSs", "10", HostRun.Pw, "false", "0", z, z, "false", "0", z, "0", "0"));
         // the tag no variable uses, the variable no tag feeds
         s = HostRun.Call(p, "GenDBRpt", "9", "", "", "");
         Assert.Matches(@"\n +1 FI999 ", s);
@@ -104,9 +112,32 @@ public class ModelTests
         s = HostRun.Call(p, "GenDBRpt", "10", "", "", "");
         Assert.Matches(@"\n +1 +%22REACTOR%22\.Conversion", s);
         Assert.Contains("Total unlinked plant measurements:    1", s);
+        // a bound tag, a tag with a parameter name
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET BoundsLower1Tag = 4 WHERE VarID = 2");
+        Assert.Matches(@"1  %22FEED%22\.Pressure +\w FI999 ", HostRun.Call(p, "GenDBRpt", "3", "", "", ""));
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Tags SET ParameterName = 'P_FEED', InputBeforeCase1 = 1 WHERE TID = 2");
+        Assert.Matches(@"1 PI100 +P_FEED +In +- ", HostRun.Call(p, "GenDBRpt", "12", "ALL", "", ""));
         // a variable fed by a tag that is not there
         HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET SourceTag = 99 WHERE VarID = 3");
         Assert.Contains("sRpt = %22REACTOR%22.Conversion: SourceTag 99 does not exist.", HostRun.Call(p, "ChkDanglingVarRef", "c1", "false"));
+    }
+
+    [Fact]
+    public void ImplementationOutputAndConnectionReportsNameTheTags()
+    {
+        string p = LinkedModel();
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET ImplementTarget = 3, SetPoint = 2 WHERE VarID = 1");
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Tags SET CIMIODevice = 'IOP1' WHERE TID = 3");
+        string s = HostRun.Call(p, "GenDBRpt", "7", "", "", "");
+        Assert.Matches(@"\n Flag: +Rtrg: TI100OUT +Rmov: ", s);
+        Assert.Matches(@"\n Sp  : PI100 ", s);
+        s = HostRun.Call(p, "GenDBRpt", "8", "IOP1", "", "");
+        Assert.Matches(@"1   TI100OUT +IOP1 +X Variable Parameter Output", s);
+        Assert.Matches(@"2   TI100OUT +IOP1 +Implementation target value", s);
+        s = HostRun.Call(p, "GenDBRpt", "11", "", "", "");
+        Assert.Matches(@"\n Src: TI100 +Targ: +Move: ", s);
+        Assert.Matches(@"\n Spnt: PI100 ", s);
+        Assert.Matches(@"\n Fopt: +Pout: TI100OUT ", s);
     }
 
     [Fact]

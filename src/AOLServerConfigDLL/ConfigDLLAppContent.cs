@@ -169,7 +169,7 @@ namespace AOLConfigDLL
                 functionReturnValue = eCS.Message + "\r\n" + eCS.StackTrace;
             }
 
-            if (rs != null)
+            if (functionReturnValue != "" && rs != null)
             {
                 rs.Clear();
                 rs.Dispose();
@@ -314,11 +314,11 @@ namespace AOLConfigDLL
                     foreach (DataRow dr in rsVariable.Rows)
                     {
                         bYes = false;
-                        for (int i = 0; i <= 30; i++)
+                        for (int i = 1; i <= 30; i++)
                         {
                             if (aDelField[i] == "")
                             {
-                                aDelField[i] = new string(' ', LNSTID);
+                                aHeading[i] = new string(' ', LNSTID);
                             }
                             else
                             {
@@ -340,12 +340,12 @@ namespace AOLConfigDLL
 
                                 if (iTarg == 0)
                                 {
-                                    aDelField[i] = new string(' ', LNSTID);
+                                    aHeading[i] = new string(' ', LNSTID);
                                 }
                                 else
                                 {
                                     sTemp = iTarg.ToString();
-                                    aDelField[i] = GetTagName(ref dicTags, sTemp, LNSTID);
+                                    aHeading[i] = GetTagName(ref dicTags, sTemp, LNSTID);
                                     if (!bYes && aHeading[i].Trim() != "")
                                     {
                                         bYes = true;
@@ -422,7 +422,7 @@ namespace AOLConfigDLL
             {                            
                 if (xDicTIDTagName.ContainsKey(sTID))
                 {
-                    AOLUtils.StringUtils.AOLFormatStr2(xDicTIDTagName[sTID],(short) 35,true);
+                    return AOLUtils.StringUtils.AOLFormatStr2(xDicTIDTagName[sTID],(short) 35,true);
                 }
             }
             catch (Exception eCS)
@@ -593,11 +593,11 @@ namespace AOLConfigDLL
                     foreach (DataRow dr in rsVariable.Rows)
                     {
                         bYes = false;
-                        for (int i = 0; i <= 30; i++)
+                        for (int i = 1; i <= 30; i++)
                         {
                             if (aDelField[i] == "")
                             {
-                                aDelField[i] = new string(' ', LNSTID);
+                                aHeading[i] = new string(' ', LNSTID);
                             }
                             else
                             {
@@ -609,14 +609,14 @@ namespace AOLConfigDLL
                                 //------------------------------------------------
                                 if (iValue == 0)
                                 {
-                                    aDelField[i] = new string(' ', LNSTID);
+                                    aHeading[i] = new string(' ', LNSTID);
                                 }
                                 else
                                 {
                                     drResults = rsTags.Select("TID=" + iValue.ToString());
                                     if (drResults.GetLength(0) == 0)
                                     {
-                                        aDelField[i] = new string(' ', LNSTID);
+                                        aHeading[i] = new string(' ', LNSTID);
                                     }
                                     else
                                     {
@@ -696,6 +696,8 @@ namespace AOLConfigDLL
                 rsVariable.Dispose();
                 rsVariable = null;
             }
+
+            AOLUtils.FileFolderUtils.GetFileContent(sCfgFile, out sFileContent);
 
             if (functionReturnValue.Length > 0) { functionReturnValue += "\r\nRoutine=" + System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name + "." + System.Reflection.MethodBase.GetCurrentMethod().ToString(); }
             return functionReturnValue;
@@ -919,7 +921,7 @@ namespace AOLConfigDLL
                             bool bChange = false;
                             foreach (DataRow dr1 in rsVariable.Rows)
                             {
-                                for (i = 0; i <= 30; i++)
+                                for (i = 1; i <= 30; i++)
                                 {
                                     if (bChange == true)
                                     {
@@ -935,7 +937,7 @@ namespace AOLConfigDLL
                                     if (aDelField[i] == "" || aDisplay[i] == "")
                                     {
                                         bChange = true;
-                                        break;
+                                        continue;
                                     }
                                     else if (i == 2 || i == 1)
                                     {
@@ -974,6 +976,8 @@ namespace AOLConfigDLL
             {
                 functionReturnValue = eCS.Message + "\r\n" + eCS.StackTrace;
             }
+
+            AOLUtils.FileFolderUtils.GetFileContent(sCfgFile, out sFileContent);
 
             if (functionReturnValue.Length > 0) { functionReturnValue += "\r\nRoutine=" + System.Reflection.MethodBase.GetCurrentMethod().ReflectedType.Name + "." + System.Reflection.MethodBase.GetCurrentMethod().ToString(); }
             return functionReturnValue;

@@ -215,6 +215,7 @@ namespace AOLConfigDLL
 				}
 				FileContentList.Add("\r\n        Total Unlinked Tags = " + NUnlink.ToString("####0").PadLeft(5));
 
+				File.Delete(RptPathName);
 				for (int i2 = 0; i2 < FileContentList.Count; i2++)
 				{
 					sErrMsg = PutFileContent(RptPathName, FileContentList[i2] + "\r\n");
@@ -557,6 +558,7 @@ namespace AOLConfigDLL
 				}
 				fileContMem.Add("\r\n" + "        " + Resources.TotalLinkedPoints + " " + colCnt.ToString("###0").PadLeft(4));
 
+				File.Delete(RptPathName);
 				for (int i = 0; i < fileContMem.Count; i++)
 				{
 					PutFileContent(RptPathName, fileContMem[i] + "\r\n");
