@@ -77,7 +77,6 @@ public static class Host
             Type t = oTarget as Type ?? oTarget.GetType(); // TimestampOnplotClass: its static members
             PropertyInfo p = t.GetProperty(sMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
             if (p != null && argv.Length == 0 && p.CanRead) { Print(w, "", p.GetValue(p.GetGetMethod().IsStatic ? null : oTarget)); return 0; }
-            if (p != null && argv.Length == 1 && p.CanWrite) { p.SetValue(oTarget, Convert(argv[0], p.PropertyType, oConfig)); return 0; }
             FieldInfo f = t.GetField(sMember, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
             if (f != null && argv.Length == 0) { Print(w, "", f.GetValue(f.IsStatic ? null : oTarget)); return 0; }
             // of the overloads taking that many arguments, the first whose arguments convert
@@ -197,7 +196,6 @@ public static class Host
             w.WriteLine(sLabel + "(" + a2.GetLength(0) + " x " + a2.GetLength(1) + ")");
             for (int r = 0; r < a2.GetLength(0); r++) w.WriteLine("  " + string.Join("\t", Enumerable.Range(0, a2.GetLength(1)).Select(c => Text(a2.GetValue(r, c)))));
         }
-        else if (o is DataSet ds) foreach (DataTable d in ds.Tables) Print(w, sLabel, d);
         else if (o is IDictionary dic)
         {
             w.WriteLine(sLabel + "(" + dic.Count + " items)");

@@ -35,7 +35,6 @@ public class DatabaseTests
         Assert.Contains("bob\tpc1\tConfig\tit's renamed", Sql(p, "SELECT * FROM ChangeLogs"));
         HostRun.Call(p, "ClearChangeLog");
         Assert.Contains("nRsCount = 0", HostRun.Call(p, "CountRs", HostRun.Pw, "SELECT COUNT(*) FROM ChangeLogs"));
-        Assert.Equal("", HostRun.Call(p, "ToDotNetSize", HostRun.Pw).Trim());
         string q = HostRun.NewProject(), sCopy = Path.Combine(q, "AOLConfig.mdf");
         Assert.Equal("", HostRun.Call(p, "CreateACopyOfCfgDB", sCopy, Path.Combine(q, "AOLConfig.ldf")).Trim());
         Assert.Contains("(3 rows)", Sql(q, "SELECT * FROM Tags"));

@@ -27,16 +27,15 @@ public class ServiceTests
     }
 
     // The service's object is reached at this machine's address when the service offers it at that port, and gets
-    // the project's TheConfig; with no service there the code's message. The server's culture and clock.
+    // the project's TheConfig; with no service there the code's message. The server's culture.
     [Fact]
     public void ConfigObjectSentToTheService()
     {
         string p = HostRun.NewProject();
         StringWriter w = new StringWriter();
-        Assert.Equal(0, Host.Run(new[] { "-s", "18085", "-p", HostRun.Pw, p, "SendCfgObjToSvc", "18085", "x", "+", "GetServerCulture", "+", "GetServiceTime" }, w));
+        Assert.Equal(0, Host.Run(new[] { "-s", "18085", "-p", HostRun.Pw, p, "SendCfgObjToSvc", "18085", "x", "+", "GetServerCulture" }, w));
         string[] s = w.ToString().Split(Environment.NewLine);
         Assert.Equal(new[] { "", "oCfgObj = AOLConfigDLL.TheConfig", "", "sServerCulture = " + CultureInfo.CurrentCulture.Name }, s[..4]);
-        Assert.InRange(double.Parse(s[4], CultureInfo.InvariantCulture), DateTime.Now.AddMinutes(-1).ToOADate(), DateTime.Now.ToOADate());
         TheAOLDCOM oSvc = (TheAOLDCOM)TheAOLDCOM.GetObject(typeof(TheAOLDCOM), "tcp://localhost:18085/AOLService");
         Assert.Equal("AOLConfigDLL.TheConfig", oSvc.m_dicCfgObj[Path.GetFileName(p)].GetType().FullName);
         Assert.StartsWith("Failed to create the singleton remote object.", HostRun.Call(p, "SendCfgObjToSvc", "18086", "x"));

@@ -8,11 +8,8 @@ namespace AOLUtils
     // (a "_Renamed" suffix dropped).
     public class AOLRecord
     {
-        public DataRow m_Row;
-
         public void SetFields(DataRow dr)
         {
-            m_Row = dr;
             foreach (FieldInfo fi in GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 string sCol = fi.Name.Replace("_Renamed", "");

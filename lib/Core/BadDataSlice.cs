@@ -3,7 +3,6 @@ namespace AOLUtils
     // A row of table BadDataSlices: a time slice whose data are bad
     public class BadDataSlice : AOLRecord
     {
-        public int AutoID;
-        public AOLField Name, StartTime, EndTime;
+        public AOLField StartTime, EndTime;
     }
 }

@@ -3,7 +3,7 @@ namespace AOLUtils
     // A row of table PatternMatchs: a match of pattern PatternID found in the data of tag TID
     public class PatternMatch : AOLRecord
     {
-        public int AutoID, PatternID, TID;
+        public int TID;
         public AOLField StartTime, EndTime;
     }
 }

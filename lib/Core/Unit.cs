@@ -4,6 +4,6 @@ namespace AOLUtils
     public class Unit : AOLRecord
     {
         public int UID, TypeID;
-        public AOLField Name, Factor, Offset, IsBaseUnits, Removable, UsedInAPlus, NameInHYSYS, NameInACM, NameInEDR;
+        public AOLField Name, Factor, Offset, Removable, UsedInAPlus;
     }
 }

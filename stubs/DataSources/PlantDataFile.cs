@@ -54,7 +54,7 @@ namespace PlantData
                     else if (sKind == "TAG" && arrF.Length == 7)
                     {
                         if (!oNew.Tags.ContainsKey(arrF[1])) oNew.Tags[arrF[1]] = new Dictionary<string, PlantTag>(StringComparer.OrdinalIgnoreCase);
-                        oNew.Tags[arrF[1]][arrF[2]] = new PlantTag { Source = arrF[1], Name = arrF[2], Units = arrF[3], Description = arrF[4], Value = arrF[5], Quality = arrF[6] };
+                        oNew.Tags[arrF[1]][arrF[2]] = new PlantTag { Units = arrF[3], Description = arrF[4], Value = arrF[5], Quality = arrF[6] };
                     }
                     else
                         return sPath + " line " + (i + 1) + ": expected DEVICE, DATASOURCE or TAG with their fields separated by TAB.";

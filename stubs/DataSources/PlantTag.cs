@@ -3,8 +3,6 @@ namespace PlantData
 {
     public class PlantTag
     {
-        public string Source = "";
-        public string Name = "";
         public string Units = "";
         public string Description = "";
         public string Value = "";

@@ -7,7 +7,5 @@ namespace ASCClassLib380
         public string Name { get; }
         public ASCBlockCollection Blocks { get; } = new ASCBlockCollection();
         public ASCVariableCollection Variables { get; } = new ASCVariableCollection();
-
-        public ASCBlock(string sName) { Name = sName; }
     }
 }

@@ -1,5 +1,4 @@
 // Stands in for ASCBlockCollection of the Aspen Plus EO class library (ASCClassLib380).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -11,7 +10,5 @@ namespace ASCClassLib380
 
         public int Count { get { return m_lst.Count; } }
         public IEnumerator GetEnumerator() { return m_lst.GetEnumerator(); }
-        public void Add(ASCBlock xBlock) { m_lst.Add(xBlock); }
-        public ASCBlock Find(string sName) { return m_lst.Find(b => string.Equals(b.Name, sName, StringComparison.OrdinalIgnoreCase)); }
     }
 }

@@ -7,7 +7,6 @@ namespace ASCClassLib380
     public class ASCVariable
     {
         public readonly SimVariable Source;
-        public ASCVariable(SimVariable v) { Source = v; }
 
         public string Name { get { return Source.Block == "" ? Source.Name : Source.Block.Substring(Source.Block.LastIndexOf('.') + 1) + "." + Source.ShortName; } }
         public object Value { get { return Source.NumericValue; } }

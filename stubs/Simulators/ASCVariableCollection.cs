@@ -1,7 +1,6 @@
 // Stands in for ASCVariableCollection of the Aspen Plus EO class library (ASCClassLib380): 1-based like the COM one.
 using System;
 using System.Collections.Generic;
-using AspenTech.CxSharp;
 
 namespace ASCClassLib380
 {
@@ -11,7 +10,6 @@ namespace ASCClassLib380
 
         public int Count { get { return m_lst.Count; } }
         public object this[int i] { get { return m_lst[i - 1]; } }
-        public void Add(SimVariable v) { m_lst.Add(new ASCVariable(v)); }
 
         // Attributes arrNames[k] of variables iFirst..iFirst+iCount-1, as result[i, k+1] with i from 1.
         public object GetAttributes(string[] arrNames, int iFirst, int iCount)

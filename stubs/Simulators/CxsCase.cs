@@ -28,7 +28,6 @@ namespace AspenTech.AspenCxs
 
         public List<SimVariable> Variables { get { Check(); return m_lstVariable; } }
         public CxsSolver Solver { get { Check(); return new CxsSolver(this); } }
-        public string SolveStatus { get; private set; } = "";
 
         public SimVariable Find(string sPath)
         {
@@ -37,8 +36,8 @@ namespace AspenTech.AspenCxs
         }
 
         // Values are kept: the stand-in has no equations to solve.
-        public void Solve(string sParadigm) { Check(); SolveStatus = sParadigm + " solved"; }
-        public void SynchronizeEO() { Check(); SolveStatus = "EO synchronized"; }
+        public void Solve(string sParadigm) { Check(); }
+        public void SynchronizeEO() { Check(); }
         public void Export(string sFilePathName) { Check(); ModelTextFile.Write(sFilePathName, m_lstVariable); }
 
         public void CloseCase() { m_bClosed = true; }

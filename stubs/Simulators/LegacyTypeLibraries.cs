@@ -1,7 +1,7 @@
 // Stands in for older simulator/utility COM type libraries that some files import but use nothing from:
 // ASCClassLib38 and ASCLibrary (earlier Aspen Plus EO class libraries), ASCLIB, AOLBDUTILSLib (the COM build of the
-// product's BD utilities). A namespace must hold a type to be imported, so each names its library version.
-namespace ASCClassLib38 { public static class TypeLibrary { public const string Name = "ASCClassLib 38"; } }
-namespace ASCLibrary { public static class TypeLibrary { public const string Name = "ASCLibrary"; } }
-namespace ASCLIB { public static class TypeLibrary { public const string Name = "ASCLIB"; } }
-namespace AOLBDUTILSLib { public static class TypeLibrary { public const string Name = "AOLBDUTILSLib"; } }
+// product's BD utilities). A namespace must hold a type to be imported, so each holds an empty one.
+namespace ASCClassLib38 { public static class TypeLibrary { } }
+namespace ASCLibrary { public static class TypeLibrary { } }
+namespace ASCLIB { public static class TypeLibrary { } }
+namespace AOLBDUTILSLib { public static class TypeLibrary { } }

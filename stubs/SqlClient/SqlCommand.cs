@@ -16,8 +16,6 @@ namespace System.Data.SqlClient
         SqlParameterCollection m_Parameters = new SqlParameterCollection();
         SqlTransaction m_Transaction;
 
-        public SqlCommand() { }
-        public SqlCommand(string sCmdText) { CommandText = sCmdText; }
         public SqlCommand(string sCmdText, SqlConnection cn) { CommandText = sCmdText; m_Connection = cn; }
         public SqlCommand(string sCmdText, SqlConnection cn, SqlTransaction tx) : this(sCmdText, cn) { m_Transaction = tx; }
 

@@ -23,7 +23,6 @@ namespace System.Data.SqlClient
         HashSet<string> m_hsAttached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string m_ConnectionString = "", m_FilePathName = "", m_Catalog = "";
 
-        public SqlConnection() { }
         public SqlConnection(string sConnectionString) { ConnectionString = sConnectionString; }
 
         public override string ConnectionString

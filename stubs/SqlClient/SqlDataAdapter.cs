@@ -12,15 +12,7 @@ namespace System.Data.SqlClient
         public SqlCommand SelectCommand;
         public SqlCommandBuilder m_CommandBuilder;
 
-        public SqlDataAdapter() { }
-        public SqlDataAdapter(SqlCommand cmd) { SelectCommand = cmd; }
         public SqlDataAdapter(string sSelect, SqlConnection cn) { SelectCommand = new SqlCommand(sSelect, cn); }
-
-        public int Fill(DataSet ds)
-        {
-            DataTable dt = ds.Tables.Count > 0 ? ds.Tables[0] : ds.Tables.Add("Table");
-            return Fill(dt);
-        }
 
         public int Fill(DataTable dt) => Opened(() => FillOpen(dt));
 
@@ -59,8 +51,6 @@ namespace System.Data.SqlClient
                 return n;
             }
         }
-
-        public int Update(DataSet ds) => Update(ds.Tables[0]);
 
         public int Update(DataTable dt) => Opened(() => UpdateOpen(dt));
 

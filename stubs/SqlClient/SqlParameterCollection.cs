@@ -9,7 +9,6 @@ namespace System.Data.SqlClient
     {
         List<SqlParameter> m_lst = new List<SqlParameter>();
         public SqlParameter AddWithValue(string sName, object oValue) { var p = new SqlParameter(sName, oValue); m_lst.Add(p); return p; }
-        public SqlParameter Add(SqlParameter p) { m_lst.Add(p); return p; }
         public override int Add(object value) { m_lst.Add((SqlParameter)value); return m_lst.Count - 1; }
         public override void AddRange(Array values) { foreach (object o in values) Add(o); }
         public override void Clear() => m_lst.Clear();

@@ -10,7 +10,6 @@ namespace System.Data.SqlClient
         public SqliteTransaction m_Inner;
         SqlConnection m_Connection;
         public SqlTransaction(SqlConnection cn, SqliteTransaction tx) { m_Connection = cn; m_Inner = tx; }
-        public new SqlConnection Connection => m_Connection;
         protected override DbConnection DbConnection => m_Connection;
         public override IsolationLevel IsolationLevel => m_Inner.IsolationLevel;
         public override void Commit() { m_Inner.Commit(); m_Connection.m_Transaction = null; }
