@@ -357,7 +357,7 @@ namespace AOLUtils
         {
             nCount = 0;
             string sRet = GetConfigInfo(cn, sSQL, out object v);
-            if (sRet == "" && v != null && v != DBNull.Value) nCount = Convert.ToInt32(v);
+            if (sRet == "" && v != DBNull.Value) nCount = Convert.ToInt32(v);
             return sRet;
         }
 
@@ -397,7 +397,7 @@ namespace AOLUtils
         {
             string sRet = GetConfigInfo(cn, "SELECT MAX(" + sFieldName + ") FROM " + sTableName, out object v);
             if (sRet != "") return -1;
-            return (v == null || v == DBNull.Value) ? 1 : Convert.ToInt32(v) + 1;
+            return v == DBNull.Value ? 1 : Convert.ToInt32(v) + 1;
         }
 
         public static string ConfirmRSCountsByCN(SqlConnection cn, string sVer, string sPw, string[] arrTable, int[] arrRSCount, bool bIsTextTable)

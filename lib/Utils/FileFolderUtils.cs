@@ -602,12 +602,16 @@ namespace AOLUtils
                             // Variables: the MID column holds the model's name
                             iNameCol = iMIDCol < 0 ? -1 : iNameCol < 0 ? iMIDCol : iNameCol;
                         }
-                        else if (arr.Length > Math.Max(iMIDCol, iNameCol) && (iNameCol == iMIDCol
-                            ? bIfOnlyOneModel || arr[iNameCol].Trim().Equals(sOld, StringComparison.OrdinalIgnoreCase)
-                            : (bIfOnlyOneModel || arr[iMIDCol].Trim() == iMID.ToString(CultureInfo.InvariantCulture))
-                            && (string.IsNullOrEmpty(sOldModelName) || arr[iNameCol].Trim().Equals(sOldModelName, StringComparison.OrdinalIgnoreCase))))
+                        else if (arr.Length > Math.Max(iMIDCol, iNameCol))
                         {
-                            if (iNameCol != iMIDCol) sOld = arr[iNameCol].Trim();
+                            string sName = arr[iNameCol].Trim();
+                            bool bRename = iNameCol == iMIDCol // Variables: the rows of the model renamed in the Models section
+                                ? bIfOnlyOneModel || sName.Equals(sOld, StringComparison.OrdinalIgnoreCase)
+                                : (bIfOnlyOneModel || arr[iMIDCol].Trim() == iMID.ToString(CultureInfo.InvariantCulture))
+                                    && (string.IsNullOrEmpty(sOldModelName) || sName.Equals(sOldModelName, StringComparison.OrdinalIgnoreCase));
+                            if (!bRename)
+                                continue;
+                            if (iNameCol != iMIDCol) sOld = sName;
                             arr[iNameCol] = sNewModelName;
                             lines[i] = string.Join(AOLConstants.StringSemicolon, arr);
                             bChanged = true;
