@@ -14,6 +14,7 @@ namespace AOLUtils
         public double GetDoubleValue()
         {
             if (IsNull) return 0;
+            if (Value is DateTime dt) return dt.ToOADate();
             if (Value is string s) return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d) ? d : (bool.TryParse(s, out bool b) && b ? 1 : 0);
             return Convert.ToDouble(Value, CultureInfo.InvariantCulture);
         }
