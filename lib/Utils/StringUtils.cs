@@ -60,7 +60,7 @@ namespace AOLUtils
 
         public static string DBStringFilterPhrase(string sFieldName, string sDBFilter)
         {
-            return sFieldName + " LIKE ''" + sDBFilter + "''"; // inside the export command's quoted query
+            return sFieldName + " LIKE ''" + ToDBReadyString(sDBFilter) + "''"; // inside the export command's quoted query
         }
 
         // Generic wildcard filter (* and ?) to a regular expression matching the whole name, ignoring case.
