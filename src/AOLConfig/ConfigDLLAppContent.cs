@@ -813,7 +813,7 @@ namespace AOLConfigDLL
                     }
                     bufferSize = 1024;
                     fs.Seek(fs.Length, System.IO.SeekOrigin.Begin);
-                    for (int i = 0; i < 772 && (fs.Position - bufferSize > 0 || i == 0); i++)
+                    for (int i = 0; i < 772 && (fs.Position > 0 || i == 0); i++)
                     {
                         // 读取尾部的时间
                         bufferSize = Math.Min(1024, (int)fs.Position);
@@ -834,8 +834,8 @@ namespace AOLConfigDLL
                                 }
                             }
                         }
-                        if (firstDT != DateTime.MinValue || fs.Position <= bufferSize) break;
-                        fs.Seek(Math.Max(fs.Position - bufferSize - dt2strAddresses.Last().Value, 0), System.IO.SeekOrigin.Begin);
+                        if (lastDT != DateTime.MinValue || fs.Position <= bufferSize) break;
+                        fs.Seek(Math.Max(fs.Position - bufferSize + dt2strAddresses.First().Value, 0), System.IO.SeekOrigin.Begin);
                     }
                     goto exitP;
                 }
