@@ -399,13 +399,13 @@ namespace AOLConfigDLL
 
                     if (string.IsNullOrEmpty(strData))
                     {
-                        goto Proc_Exit;
+                        continue;
                     }
 
                     var tempArray = strData.Split(AOLConstants.StringArrayNewLine, StringSplitOptions.RemoveEmptyEntries);
                     if (tempArray == null || tempArray.Length == 0)
                     {
-                        goto Proc_Exit;
+                        continue;
                     }
                     for (var i = 2; i < tempArray.Length; i++)
                     {
@@ -584,13 +584,13 @@ namespace AOLConfigDLL
 
                     if (string.IsNullOrEmpty(strData))
                     {
-                        goto Proc_Exit;
+                        continue;
                     }
 
                     var tempArray = strData.Split(AOLConstants.StringArrayNewLine, StringSplitOptions.RemoveEmptyEntries);
                     if (tempArray == null || tempArray.Length == 0)
                     {
-                        goto Proc_Exit;
+                        continue;
                     }
                     for (var i = 2; i < tempArray.Length; i++)
                     {
