@@ -89,7 +89,7 @@ namespace AOLConfigDLL
           var sQuery = "SELECT VarID";
           if (TSChanged[2])
           {
-            sQuery += ", Name, NameUserEntered";
+            sQuery += ", Variables.Name, Variables.NameUserEntered";
           }
           if (TSChanged[3])
           {
@@ -137,7 +137,7 @@ namespace AOLConfigDLL
           }
           if (TSChanged[14])
           {
-            sQuery += ", MID";
+            sQuery += ", Variables.MID";
           }
 
           var VarOrder = " FROM Variables ";
@@ -347,7 +347,7 @@ namespace AOLConfigDLL
           var sQuery = "SELECT VarID";
           if (TSChanged[2])
           {
-            sQuery += ", Name, NameUserEntered";
+            sQuery += ", Variables.Name, Variables.NameUserEntered";
           }
           if (TSChanged[3])
           {
@@ -415,7 +415,7 @@ namespace AOLConfigDLL
           }
           if (TSChanged[TimestampRecordLength])
           {
-            sQuery += ", MID";
+            sQuery += ", Variables.MID";
           }
 
           var VarOrder = " FROM Variables ";
