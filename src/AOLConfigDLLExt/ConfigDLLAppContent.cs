@@ -141,7 +141,7 @@ namespace AOLConfigDLL
                             rawDataInfo.IsPlot = true;
                             rawDataInfo.InfoToWrite = sInfoToWrite;
                             rawDataInfo.Quality = xExcelDataRow.m_lstTagValueQuality[nIndexXlsHeading].Quality;
-                            dicTimeRawData.Add(xExcelDatasetHeading.EndDateTime, rawDataInfo);
+                            dicTimeRawData[xExcelDatasetHeading.EndDateTime] = rawDataInfo;
                             lstTexts.Add(sTime);
                         }
                         else//Excel Dataset was not saved. Like scheduled task imported directly. Split one datetime to muliply timestamps
@@ -216,6 +216,7 @@ namespace AOLConfigDLL
                             File.SetAttributes(strTagPath, FileAttributes.Normal);
                         }
                         #endregion
+                        objTagPath_fs.SetLength(0);
                         int _write = 0;
                         using (var objSw = new StreamWriter(objTagPath_fs))
                         {
