@@ -590,10 +590,6 @@ public partial class ConfigDLLAppContent : ClientAppContent
                                 }                                
                             }
 
-                            File.Delete(strFilePathName);
-
-                            TimestampOnplotClass.MinusTimeStamp(timeStampList.ToArray());
-                            TimestampOnplotClass.Save();
                         }
                         lstOrgYWith = dicSortedTimeStamp.Keys.ToList();
                         isFileExist = File.Exists(fileRawDataFromExcelNoSSD);
@@ -605,7 +601,7 @@ public partial class ConfigDLLAppContent : ClientAppContent
 
                             if (isFileExist)
                             {
-                                dicSortedTimeStamp.Add(item.Time, value);
+                                dicSortedTimeStamp[item.Time] = value;
                                 listStr.Add(item.Time.ToString(AOLTime.RawdataDTFormat));
                             }
                             else
@@ -635,12 +631,20 @@ public partial class ConfigDLLAppContent : ClientAppContent
                                    {
                                        return objDic.Key;
                                    });
+                        if (dicExistedTags.ContainsKey(strTagFilesName))
+                        {
+                            File.Delete(strFilePathName);
+
+                            TimestampOnplotClass.MinusTimeStamp(timeStampList.ToArray());
+                            TimestampOnplotClass.Save();
+                        }
                         using (FileStream fs = new FileStream(strFilePathName, FileMode.OpenOrCreate))
                         {
                             if (File.GetAttributes(strFilePathName) != FileAttributes.Normal)
                             {
                                 File.SetAttributes(strFilePathName, FileAttributes.Normal);
                             }
+                            fs.SetLength(0);
                             int i = 0;
                             using (StreamWriter sw = new StreamWriter(fs))
                             {
