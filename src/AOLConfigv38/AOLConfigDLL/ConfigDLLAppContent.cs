@@ -976,7 +976,7 @@ namespace AOLConfigDLL
 
 			if (!string.IsNullOrEmpty(sError))
 			{
-				return "RpXDiff: EI = " + Convert.ToString(j) + ".  " + sError;
+				sError = "RpXDiff: EI = " + Convert.ToString(j) + ".  " + sError;
 			}
 
 			if (CXFileReaderX != null)
@@ -1011,7 +1011,7 @@ namespace AOLConfigDLL
 				dta = null;
 			}
 
-			return ("");
+			return (sError ?? "");
 		}
 	}
 }
