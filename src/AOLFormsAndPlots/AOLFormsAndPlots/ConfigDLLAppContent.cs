@@ -48,6 +48,7 @@ namespace AOLConfigDLL
             Int16 sdwCMType = 0;
             XFileReader xrd = null;
             DataTable tableCli = null;
+            StreamWriter sw = null;
             string varName = null;
             string aplusinternalversion = null;
             int x = 0;
@@ -60,7 +61,7 @@ namespace AOLConfigDLL
                 sFPath = Path.Combine(ProjectTopDir, sFName);
 
                 //'-- Produce Header
-                StreamWriter sw = new StreamWriter(sFPath);
+                sw = new StreamWriter(sFPath);
 
                 sHeader = "\r\n                             Parameter Input TAG Report\r\n                             --------------------------\r\n                                                                               AVG   SSD     Upper     Lower     PDF   C\r\nPV Desc                                  PV Tag                                Win   Win     Val Lim   Val Lim   Spec  R\r\n---------------------------------------- -----------------------------------  ----  ----     --------- --------- ----- -\r\n";
 
@@ -232,6 +233,7 @@ namespace AOLConfigDLL
                 tableCli = null;
             }
 
+            if (sw != null) sw.Close();
             FileFolderUtils.GetFileContent(sFPath, out sFileContent);
             {
                 if ((xrd != null)) xrd.ReleasePointers();
