@@ -438,7 +438,7 @@ namespace AOLConfigDLL
                     {
                         fs.Seek((long)(percentage * (double)fs.Length) / SingleRecordLength * SingleRecordLength, SeekOrigin.Begin);
                         fs.Read(b, 0, SingleRecordLength);
-                        timestamp = Convert.ToDateTime(Encoding.Default.GetString(b).Substring(0, TimestampRecordLength));
+                        timestamp = Convert.ToDateTime(Encoding.Default.GetString(b).Substring(0, TimestampRecordLength), AOLTime.RawdataDTFormat);
                     }
                 }
             }
@@ -509,7 +509,7 @@ namespace AOLConfigDLL
                                 {
                                     fs.Seek((long)(lowerPos + percentage * (upperPos - lowerPos)) / SingleRecordLength * SingleRecordLength, SeekOrigin.Begin);
                                     fs.Read(b, 0, SingleRecordLength);
-                                    timestamp = Convert.ToDateTime(Encoding.Default.GetString(b).Substring(0, TimestampRecordLength));
+                                    timestamp = Convert.ToDateTime(Encoding.Default.GetString(b).Substring(0, TimestampRecordLength), AOLTime.RawdataDTFormat);
                                 }
                             }
                         }
