@@ -888,10 +888,13 @@ namespace AOLConfigDLL
                         iTotalOut++;
 
                         sUpperDev = dr["CIMIODevice"].ToString();
-                        if (sDevice != "ALL" && sDev != sUpperDev.ToUpper() && iAve >= 50)
+                        if (sDevice != "ALL" && sDev != sUpperDev.ToUpper())
                         {
-                            iAve = 0;
-                            AOLUtils.AppUtils.SaveAppSettings(sCfgFile,"\r\n"+ esb);
+                            if (iAve >= 50)
+                            {
+                                iAve = 0;
+                                AOLUtils.AppUtils.SaveAppSettings(sCfgFile,"\r\n"+ esb);
+                            }
                         }
                         else
                         {
@@ -918,7 +921,7 @@ namespace AOLConfigDLL
                             //------------------------------------------------
                             // Find out which Tag Type will be out put 
                             //------------------------------------------------
-                            bool bChange = false;
+                            bool bChange = true;
                             foreach (DataRow dr1 in rsVariable.Rows)
                             {
                                 for (i = 1; i <= 30; i++)
@@ -936,7 +939,6 @@ namespace AOLConfigDLL
 
                                     if (aDelField[i] == "" || aDisplay[i] == "")
                                     {
-                                        bChange = true;
                                         continue;
                                     }
                                     else if (i == 2 || i == 1)
