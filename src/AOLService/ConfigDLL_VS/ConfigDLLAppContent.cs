@@ -195,6 +195,12 @@ namespace AOLConfigDLL
 
             try
             {
+                if (m_PwOnServer != sPw)
+                {
+                    sRet = AOLLocalization.Properties.Resources.InvalidPassword;
+                    goto finish;
+                }
+
                 if (TimeStamp[0] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Tag_Added"))) { bChanged[0] = true; }
                 if (TimeStamp[1] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Tag_Deleted"))) { bChanged[1] = true; }
 
@@ -323,6 +329,12 @@ namespace AOLConfigDLL
 
             try
             {
+                if (m_PwOnServer != sPw)
+                {
+                    sRet = AOLLocalization.Properties.Resources.InvalidPassword;
+                    goto finish;
+                }
+
                 if (TimeStamp[0] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Form_Added"))) { bChanged[0] = true; }
                 if (TimeStamp[1] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Form_Deleted"))) { bChanged[1] = true; }
                 if (bChanged[0])
