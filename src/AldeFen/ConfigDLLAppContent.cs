@@ -530,13 +530,15 @@ namespace AOLConfigDLL
                     tagQV = dicTagQuaValPairs[key].Values;
                     dNum = tagQV.Count();
 
+                    var validVals = tagQV.Where(x => x.val != 1e+35).Select(x => x.val).DefaultIfEmpty(1e+35).ToList();
+
                     dMin = tagQV.Min(x => x.val);
 
-                    dMax = tagQV.Max(x => x.val);
+                    dMax = validVals.Max();
 
-                    dAvg = tagQV.Sum(x => x.val) / dNum;
+                    dAvg = validVals.Average();
 
-                    dStd = Math.Sqrt(tagQV.Sum(x => Math.Pow(x.val - dAvg, 2)) / dNum);
+                    dStd = Math.Sqrt(validVals.Average(v => Math.Pow(v - dAvg, 2)));
 
                     dQCount = (double)tagQV.Count(x => x.qc == 'B' || x.val == 1e+35) / dNum;
 
@@ -556,9 +558,10 @@ namespace AOLConfigDLL
                         tagSummary2 = dicSummary[sTagName2];
                         var tagQV2 = dicTagQuaValPairs[sTagName2].Values;
 
-                        dCorr = tagQV.Zip(tagQV2, (x, y) => (x.val - tagSummary1.mean) * (y.value - tagSummary2.mean)).Sum();
-                        dCorr /= Math.Sqrt(tagQV.Sum(x => Math.Pow(x.val - tagSummary1.mean, 2))
-                                         * tagQV2.Sum(x => Math.Pow(x.value - tagSummary2.mean, 2)));
+                        var validPairs = tagQV.Zip(tagQV2, (x, y) => (a: x.val, b: y.value)).Where(p => p.a != 1e+35 && p.b != 1e+35).ToList();
+                        dCorr = validPairs.Sum(p => (p.a - tagSummary1.mean) * (p.b - tagSummary2.mean));
+                        dCorr /= Math.Sqrt(validPairs.Sum(p => Math.Pow(p.a - tagSummary1.mean, 2))
+                                         * validPairs.Sum(p => Math.Pow(p.b - tagSummary2.mean, 2)));
 
                         listRet.Add(dCorr);
                     }
