@@ -263,37 +263,37 @@ namespace AOLConfigDLL
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.Digital);
                         TmpType++;
                     }
-                    else if ((TagTypes & 2) != 0)
+                    if (TagTypes != 63 && (TagTypes & 2) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.Analog);
                         TmpType++;
                     }
-                    else if ((TagTypes & 4) != 0)
+                    if (TagTypes != 63 && (TagTypes & 4) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.PIDOutSP);
                         TmpType++;
                     }
-                    else if ((TagTypes & 8) != 0)
+                    if (TagTypes != 63 && (TagTypes & 8) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.DigiOut);
                         TmpType++;
                     }
-                    else if ((TagTypes & 16) != 0)
+                    if (TagTypes != 63 && (TagTypes & 16) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.MultiStateOut);
                         TmpType++;
                     }
-                    else if ((TagTypes & 32) != 0)
+                    if (TagTypes != 63 && (TagTypes & 32) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.AnalogOut);
                         TmpType++;
                     }
-                    else if ((TagTypes & 64) != 0)
+                    if (TagTypes != 63 && (TagTypes & 64) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.Other);
