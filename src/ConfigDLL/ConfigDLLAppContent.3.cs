@@ -95,6 +95,12 @@ namespace AOLConfigDLL
                 sMisc = "";
                 sRes = "";
 
+                if (!(sPw == m_PwOnServer))
+                {
+                    sRetMsg = string.Format(global::AOLLocalization.Properties.Resources.InvalidPassword);
+                    goto LReturn;
+                }
+
                 if (!IsSqlName(sOrder))
                     sOrder = "XID";
                 if (!string.Equals(sOrderDir, "DESC", StringComparison.OrdinalIgnoreCase))
@@ -323,7 +329,7 @@ namespace AOLConfigDLL
                         sRetMsg = SQLDBUtils.GetSQLSchemaForConfigTableBulkInsert(sTableName, AOLConstants.StringSemicolon, saa, false, out sSchema);
                         if (sRetMsg.Length > 0)
                             goto LReturn;
-                        saaa[Row] = String.Join(saa1, saa);
+                        saaa[Row] = String.Join(AOLConstants.StringSemicolon, saa);
                         saa[2] = "-1";
                         for (i = 0; i <= Cnt - 1; i++)
                         {
@@ -334,7 +340,7 @@ namespace AOLConfigDLL
                             saa[3] = Convert.ToString(dUpper[i]);
                             saa[4] = Convert.ToString(dLower[i]);
                             saa[5] = Convert.ToString(dStep[i]);
-                            saaa[Row] = String.Join(saa1, saa);
+                            saaa[Row] = String.Join(AOLConstants.StringSemicolon, saa);
                         }
                         sData = String.Join("\r\n", saaa);
 
@@ -381,6 +387,8 @@ namespace AOLConfigDLL
                         i = 0;
                         foreach (DataRow rr in CliRs.Rows)
                         {
+                            if (i >= saaa.Length) // More data than necessary -> done
+                                break;
                             saa[0] = Convert.ToString(i + 1);
                             saa[1] = Convert.ToString(rr["LongName"]);
                             if (Convert.IsDBNull(rr["Units"]))
