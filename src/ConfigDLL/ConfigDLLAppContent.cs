@@ -564,7 +564,7 @@ namespace AOLConfigDLL
                             nTmpLength = (Parent + "STR" + ".").Length;
                         }
 
-                        sShortName = sName.Substring(0, nTmpLength);
+                        sShortName = sName.Substring(nTmpLength);
                         int iPhyTypeID;
                         GetUTypeIDFromPhysicalTypeNameInModelForAPEODuringOffToOn(xvar.PhysicalType, out iPhyTypeID);
                         sErrMsg = ConfigUtils.AddANodeEO(xUnitsGroup, nBlkNodeID, (short)AOLUtils.ConfigUtils.ETreeNodeType.VAR_TYPE_DATA, sShortName,
