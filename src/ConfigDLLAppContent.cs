@@ -53,7 +53,7 @@ namespace AOLConfigDLL
                     sDCRTagsInfo_File = Path.Combine(sCDByTagNameDir2, sDCRTagName_For_FileName + ".txt");
                     FileFolderUtils.GetFileContent(out sDCRTagsInfo, sDCRTagsInfo_File);
                     if (sDCRTagsInfo.Length == 0)
-                        goto LABEL_END_OF_TRY;
+                        continue;
 
                     if (dicDCRTagsInfo.ContainsKey(sDCSTag) == false)
                         dicDCRTagsInfo.Add(sDCSTag, new Dictionary<DateTime, string>());
