@@ -250,7 +250,7 @@ namespace AOLConfigDLL
                 if (m_APInUse == true)
                 {
                     result = Resources.ConfigurationServerIsBusyPleaseTryAgainLater;
-                    goto CleanUpAndExit;
+                    return result;
                 }
 
                 m_APInUse = true;
