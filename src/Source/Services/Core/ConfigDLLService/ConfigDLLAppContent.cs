@@ -801,6 +801,10 @@ namespace AOLConfigDLL
                 {
                     errString = AOLUtils.SQLDBUtils.ConfirmCount(GetCfgDBCn(), myConfirm, nTagsDel);
                 }
+                if (errString.Length > 0)
+                {
+                    goto ExitRoutine;
+                }
 
                 //Stage 3
                 myCommand = "UPDATE Tags SET Dummy2 = ''";
