@@ -87,7 +87,6 @@ namespace AOLConfigDLL
 				xRefreshCollection = AppUtils.GetAllCIMIODeviceFromLocalMachine(ref dTimeStamp, ref ConfigDLLAppContent.m_arrDeviceInfo);
 				if (xRefreshCollection == "" && dTimeStamp > AOLSystemHelper.GetCfgClientTimeStampByIndex(lTimeStampIndex))
 				{
-					AOLSystemHelper.SetCfgClientTimeStampByIndex(lTimeStampIndex, dTimeStamp);
 					CollectionUtils.ClearMyCol(m_dicCIMIODevice);
 
 
@@ -110,6 +109,10 @@ namespace AOLConfigDLL
 							m_dicCIMIODevice.Add(xCIMIODevice, xCIMIODevice.m_DeviceName);
 
 						}
+					}
+					if (xRefreshCollection == "")
+					{
+						AOLSystemHelper.SetCfgClientTimeStampByIndex(lTimeStampIndex, dTimeStamp);
 					}
 				}
 			}
