@@ -311,7 +311,7 @@ namespace AOLConfigDLL
                             }
                             else
                             {
-                                sVarFieldNames += ", " + lstFieldName[i] + ", " + lstFieldName[i] + "UserEntered";
+                                sVarFieldNames += ", " + "Variables." + lstFieldName[i] + ", " + "Variables." + lstFieldName[i] + "UserEntered";
                                 lstHeader.Add(StringUtils.AddDoubleQuoteToLeftAndRight(lstFieldName[i]));
                                 lstHeader.Add(StringUtils.AddDoubleQuoteToLeftAndRight(lstFieldName[i] + "UserEntered"));
                             }
