@@ -28,6 +28,7 @@ public class DatabaseTests
         Assert.StartsWith("8", HostRun.Call(p, "GetNextID", "Tags", "TID"));
         Assert.Contains("lID = 3", HostRun.Call(p, "GetIDByNameEx", "Tags", "TID", "TagName", "PI103", "=", "false", "0"));
         Assert.Contains("lID = 1", HostRun.Call(p, "GetTIDByNameEx", "", "1", "", ">=", "0"));
+        Assert.Contains("lID = 3", HostRun.Call(p, "GetTIDByNameEx", "PI*", "3", "", ">=", "0"));
         string s = HostRun.Call(p, "GetRSArray", HostRun.Pw, "SELECT TagName FROM Tags WHERE TID = 1,SELECT MAX(TID) AS M FROM Tags", "null,null", "false");
         Assert.Contains("TagName\nFI101\n", s.Replace("\r", ""));
         Assert.Contains("M\n7\n", s.Replace("\r", ""));

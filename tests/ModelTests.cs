@@ -34,6 +34,7 @@ public class ModelTests
         Assert.Contains("%22FEED%22.Temperature", s);
         Assert.DoesNotContain("Conversion", s);
         s = HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "", "", "4", "9999", "c1");
+        Assert.DoesNotContain("Routine=", HostRun.Call(p, "GetModelVariableList", HostRun.Pw, "1", "", "O'*", "-1", "9999", "c1"));
         Assert.Contains(";4;4;%22REACTOR%22.Conversion;", s); // XID 4: numbered over the whole model, as its X files
         Assert.DoesNotContain("FEED", s);
         s = HostRun.Call(p, "GetVariableInfo", HostRun.Pw, "plant.hsc", "1", "Pressure");
@@ -134,6 +135,8 @@ public class ModelTests
         s = HostRun.Call(p, "GenDBRpt", "8", "IOP1", "", "");
         Assert.Matches(@"1   TI100OUT +IOP1 +X Variable Parameter Output", s);
         Assert.Matches(@"2   TI100OUT +IOP1 +Implementation target value", s);
+        HostRun.Call(p, "ExecuteNonQuery", HostRun.Pw, "UPDATE Variables SET TargetTag = 4 WHERE VarID = 2");
+        Assert.DoesNotContain("FI999", HostRun.Call(p, "GenDBRpt", "8", "IOP1", "", ""));
         s = HostRun.Call(p, "GenDBRpt", "11", "", "", "");
         Assert.Matches(@"\n Src: TI100 +Targ: +Move: ", s);
         Assert.Matches(@"\n Spnt: PI100 ", s);

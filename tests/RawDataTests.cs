@@ -40,9 +40,32 @@ public class RawDataTests
         Assert.Contains("FI101 = (10.5, 11.5, 0.5, 11, 0)", s);
         Assert.Contains("TI102 = (300, 310, 5, 305, 0.5)", s);
         Assert.Contains("TI102 = [1]", s);
+        Assert.Contains("FI101 = (10.5, 11.5, 0.5, 11, 0.33", Call(p, "AnalysisData", "FI101={2026-12-01T08:03:00=(G,10.5),2026-12-01T09:03:00=(G,1e+35),2026-12-01T10:03:00=(G,11.5)}"));
         Assert.Contains("FI101 = [FI101, Feed flow, t/h, FI, TimeStamp\tOnPlot\tQuality\tValue, 2026-12-01 08:00:00\tN\tGood\t10.5,", Call(p, "ReadTagRawDataForPlot", "FI101"));
         Assert.Contains("sFirstTimeStamp = 12/01/2026 08:00:00\nsLastTimeStamp = 12/01/2026 10:03:00",
             (Call(p, "UpdateFileFirstLastTimeStamps") + Call(p, "GetFirstLastTimeStamps")).Replace("\r", ""));
+    }
+
+    // a dataset imported again, with the end-time list kept, replaces its value and keeps the tag's file
+    [Fact]
+    public void ReimportedDatasetReplacesItsValueAndKeepsTheTagFile()
+    {
+        string p = NewProject();
+        Assert.Equal("", Call(p, "AveragePeriodIntervalToFile", Path.Combine(p, "RawData", "DataFiles", "RawDataFromExcel_and_NoSSD.txt"), "1", "1").Trim());
+        Assert.Equal("", ImportExcel(p));
+        Assert.Equal("", Call(p, "ExcelDatasetsToTagValueFiles", "ds2;2026-12-01 10:00:00;2026-12-01 11:00:00;0.05;n2;;;True\r\n", "FI101;Feed flow;t/h;FI;;12.5\tGood\r\n").Trim());
+        Assert.Equal("2026-12-01 11:00:00\tY\tGood\t12.5", File.ReadAllLines(Path.Combine(p, "RawData", "TagValues", "FI101.txt"))[^1]);
+    }
+
+    // the last on-plot record lies more than a read buffer before the end of the file
+    [Fact]
+    public void LastOnPlotTimestampFoundBehindOffPlotRecords()
+    {
+        string p = NewProject();
+        string s = "A\r\nd\r\nu\r\nt\r\nTimeStamp\tOnPlot\tQuality\tValue\r\n2026-12-01 08:00:00\tY\tGood\t1\r\n";
+        for (int i = 0; i < 60; i++) s += $"2026-12-01 09:{i:00}:00\tN\tGood\t1\r\n";
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(p, "RawData", "TagValues")).FullName, "A.txt"), s);
+        Assert.Contains("lastDT = 12/01/2026 08:00:00", Call(p, "GetTagFirstAndLastTimestamp", "A"));
     }
 
     [Fact]
