@@ -100,7 +100,7 @@ namespace AOLConfigDLL
 
                 string sSql = "SELECT VarID";
                 if (bNeedUpdate[2])
-                    sSql += ", Name, NameUserEntered";
+                    sSql += ", Variables.Name, Variables.NameUserEntered";
                 if (bNeedUpdate[3])
                     sSql += ", PhysicalTypeDisplayName";
                 if (bNeedUpdate[4])
@@ -124,7 +124,7 @@ namespace AOLConfigDLL
                 if (bNeedUpdate[13])
                     sSql += ", VariableType";
                 if (bNeedUpdate[14])
-                    sSql += ", MID";
+                    sSql += ", Variables.MID";
 
                 string sTable = String.Empty;
                 if (iOrder == AOLSystemHelper.GetOrderIndex("Variables", "VarID"))
@@ -296,7 +296,7 @@ namespace AOLConfigDLL
 
                 string sSql = "SELECT VarID";
                 if (bNeedUpdate[2])
-                    sSql += ", Name, NameUserEntered";
+                    sSql += ", Variables.Name, Variables.NameUserEntered";
                 if (bNeedUpdate[3])
                     sSql += ", PhysicalTypeDisplayName";
                 if (bNeedUpdate[4])
@@ -318,7 +318,7 @@ namespace AOLConfigDLL
                 if (bNeedUpdate[12])
                     sSql += ", VariableType";
                 if (bNeedUpdate[13])
-                    sSql += ", MID";
+                    sSql += ", Variables.MID";
 
                 string sTable = String.Empty;
                 if (iOrder == AOLSystemHelper.GetOrderIndex("Variables", "VarID"))
@@ -517,7 +517,7 @@ namespace AOLConfigDLL
                 if (bNeedUpdate[i - 2])
                     sSql += ", VariableType";
                 if (bNeedUpdate[i - 1])
-                    sSql += ", MID";
+                    sSql += ", Variables.MID";
 
                 string sTable = String.Empty;
                 if (iOrder == AOLSystemHelper.GetOrderIndex("Variables", "VarID"))

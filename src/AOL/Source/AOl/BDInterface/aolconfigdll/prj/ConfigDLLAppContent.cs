@@ -149,7 +149,7 @@ namespace AOLConfigDLL
                 // Build the list of fields to select
                 string UpdateFieldSQLCommandString = "SELECT VarID";
                 if (UpdateField[2])
-                    UpdateFieldSQLCommandString += ", Name, NameUserEntered";
+                    UpdateFieldSQLCommandString += ", Variables.Name, Variables.NameUserEntered";
                 if (UpdateField[3])
                     UpdateFieldSQLCommandString += ", PhysicalTypeDisplayName";
                 if (UpdateField[4])
@@ -187,7 +187,7 @@ namespace AOLConfigDLL
                 if (UpdateField[UpdateField.GetUpperBound(0) - 1])
                     UpdateFieldSQLCommandString += ", VariableType";
                 if (UpdateField[UpdateField.GetUpperBound(0)])
-                    UpdateFieldSQLCommandString += ", MID";
+                    UpdateFieldSQLCommandString += ", Variables.MID";
 
                 string SQLCommandString = string.Empty;
                 if (iOrder == AOLSystemHelper.GetOrderIndex("Variables", "VarID"))
@@ -468,7 +468,7 @@ namespace AOLConfigDLL
                 // Build the list of fields to select
                 string UpdateFieldSQLCommandString = "SELECT VarID";
                 if (UpdateField[2])
-                    UpdateFieldSQLCommandString += ", Name, NameUserEntered";
+                    UpdateFieldSQLCommandString += ", Variables.Name, Variables.NameUserEntered";
                 if (UpdateField[3])
                     UpdateFieldSQLCommandString += ", PhysicalTypeDisplayName";
                 if (UpdateField[4])
@@ -494,7 +494,7 @@ namespace AOLConfigDLL
                 if (UpdateField[14])
                     UpdateFieldSQLCommandString += ", VariableType";
                 if (UpdateField[15])
-                    UpdateFieldSQLCommandString += ", MID";
+                    UpdateFieldSQLCommandString += ", Variables.MID";
 
                 string SQLCommandString = string.Empty;
                 if (iOrder == AOLSystemHelper.GetOrderIndex("Variables", "VarID"))
