@@ -399,18 +399,18 @@ namespace AOLConfigDLL
                 int iFirsGoodIndex = -1;
                 string sFileName;
 
-                for (int skirmishMapCounter = 0; skirmishMapCounter < arrFileInfo.Length; skirmishMapCounter++)
+                for (int iIndex = 0; iIndex < arrFileInfo.Length; iIndex++)
                 {
-                    sFileName = arrFileInfo[skirmishMapCounter].Name;
+                    sFileName = arrFileInfo[iIndex].Name;
 
                     if (Regex.IsMatch(sFileName, sFileNamePattern))
                     {
-                        iFirsGoodIndex = skirmishMapCounter;
+                        iFirsGoodIndex = iIndex;
                         break;
                     }
                     else
                     {
-                        dicBadIndex.Add(skirmishMapCounter, skirmishMapCounter);
+                        dicBadIndex.Add(iIndex, iIndex);
                         continue;
                     }
                 }
@@ -420,18 +420,18 @@ namespace AOLConfigDLL
 
                 // Get the last good one and its index
                 int iLastGoodIndex = -1;
-                for (int skirmishMapCounter = arrFileInfo.Length - 1; skirmishMapCounter >= 0; skirmishMapCounter--)
+                for (int iIndex = arrFileInfo.Length - 1; iIndex >= 0; iIndex--)
                 {
-                    sFileName = arrFileInfo[skirmishMapCounter].Name;
+                    sFileName = arrFileInfo[iIndex].Name;
 
                     if (Regex.IsMatch(sFileName, sFileNamePattern))
                     {
-                        iLastGoodIndex = skirmishMapCounter;
+                        iLastGoodIndex = iIndex;
                         break;
                     }
                     else
                     {
-                        dicBadIndex.Add(skirmishMapCounter, skirmishMapCounter);
+                        dicBadIndex.Add(iIndex, iIndex);
                         continue;
                     }
                 }
@@ -565,9 +565,9 @@ namespace AOLConfigDLL
                 }
 
                 // Here we can add from iStartIndex to iEndIndex
-                for (int skirmishMapCounter2 = iStartIndex; skirmishMapCounter2 <= iEndIndex; skirmishMapCounter2++)
+                for (int iIndex = iStartIndex; iIndex <= iEndIndex; iIndex++)
                 {
-                    sFileName = arrFileInfo[skirmishMapCounter2].Name;
+                    sFileName = arrFileInfo[iIndex].Name;
                     sErrMsg = sFileName.Substring(0, 16);
                     functionReturnValue = AddToAvailableList(sDCRunName, sFileName, sErrMsg, sDatasetNamePattern, lstExistingDatasetU,
                         ref lstAvailableDataset, ref lstTimestamp, ref lstDCRunName, dicAppendixProperty, steadystate, goodToRun, perHour, perDay);
