@@ -313,7 +313,7 @@ namespace AOLConfigDLL
             if (TimeStamp[16] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Variables_OptCaseValidityLowerLimit"))) TSChanged[16] = true;
             if (TimeStamp[17] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Variables_OptCaseValidityUpperLimit"))) TSChanged[17] = true;
             if (TimeStamp[18] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Variables_VariableType"))) TSChanged[18] = true;
-            if (TimeStamp[TimestampRecordLength] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Variables_MID"))) TSChanged[TimestampRecordLength] = true;
+            if (TimeStamp[19] < AOLSystemHelper.GetCfgTimeStampByIndex(AOLSystemHelper.GetCfgTimeStampIndex("Variables_MID"))) TSChanged[19] = true;
           }
 
           // Check if timestamp is equal
@@ -413,7 +413,7 @@ namespace AOLConfigDLL
           {
             sQuery += ", VariableType";
           }
-          if (TSChanged[TimestampRecordLength])
+          if (TSChanged[19])
           {
             sQuery += ", Variables.MID";
           }

@@ -117,11 +117,11 @@ namespace AOLConfigDLL
                     iActiveFileNameIndex = 18;
                     if (RteVMask[3] != 0L) // Value
                         dVal[I] = DValArr[3];
-                    iActiveFileNameIndex = TimestampRecordLength;
+                    iActiveFileNameIndex = 19;
                     if (RteVMask[4] != 0L)// UPB
                         UPB[I] = DValArr[4];
 
-                    iActiveFileNameIndex = QualityFieldStartPosition;
+                    iActiveFileNameIndex = 20;
                     if (RteVMask[8] != 0L) // StP
                         STP[I] = DValArr[8];
                     iActiveFileNameIndex = 21;

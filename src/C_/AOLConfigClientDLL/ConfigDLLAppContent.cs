@@ -185,10 +185,10 @@ namespace AOLConfigDLL
             {
                 errItem = 10;
                 kSQLStmt = "SELECT MessageLevel FROM Setup";
-                errItem = QualityFieldStartPosition;
+                errItem = 20;
                 lock (m_cnCfgDBSQLLockObject)
                 {
-                    errItem = QualityFieldStartPosition;
+                    errItem = 20;
                     functionReturnValue = SQLDBUtils.GetConfigInfo(GetCfgDBCn(), kSQLStmt, out vTemp);
                     errItem = 30;
                 }

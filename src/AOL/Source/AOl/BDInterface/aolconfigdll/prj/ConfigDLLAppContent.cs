@@ -35,7 +35,7 @@ namespace AOLConfigDLL
             ref double UnitsTimeStamp, out DataTable rsUnits, ref double[] TagTS, out DataTable rsTags, ref double[] ModelTS, out DataTable rsModels)
         {
             string sReturn = string.Empty; // sReturn = 0 means OK, if <> 0 it's an error string
-            bool[] UpdateField = new bool[ConfigDLLAppContent.QualityFieldStartPosition + 2];
+            bool[] UpdateField = new bool[21 + 1];
 
             rs = null;
             rsModels = null;
