@@ -132,7 +132,7 @@ namespace AOLConfigDLL
             string[] arrTagsInputFields = null;
             string[] arrSetupInputFields = null;
             string[] arrCommands = null;
-            List<string> racCommands = new List<string>();
+            List<string> lstCommands = new List<string>();
             string sPreWorkDir, sSQL, sIn;
             List<string> lstSetupInputFields = null;
             List<string> lstTagsInputFields = null;
@@ -230,9 +230,9 @@ namespace AOLConfigDLL
                 }
                 if (lstIDs.Count > 0)
                 {
-                    racCommands.Clear();
-                    racCommands.Add("DELETE FROM textTags WHERE NOT TagName IN (" + String.Join(", ", lstIDs) + ")");
-                    sRet = xConfigObj.ExecuteCommands(Pw, racCommands.ToArray());
+                    lstCommands.Clear();
+                    lstCommands.Add("DELETE FROM textTags WHERE NOT TagName IN (" + String.Join(", ", lstIDs) + ")");
+                    sRet = xConfigObj.ExecuteCommands(Pw, lstCommands.ToArray());
                     if (sRet.Length > 0)
                         goto LABEL_END_OF_TRY;
                 }
@@ -246,9 +246,9 @@ namespace AOLConfigDLL
                         lstIDs.Add(iTID.ToString());
                     }
                     sIn = String.Join(", ", lstIDs);
-                    racCommands.Clear();
-                    racCommands.Add("DELETE FROM textBadDataSliceTags WHERE NOT TID2 IN (" + sIn + ")");
-                    sRet = xConfigObj.ExecuteCommands(Pw, racCommands.ToArray());
+                    lstCommands.Clear();
+                    lstCommands.Add("DELETE FROM textBadDataSliceTags WHERE NOT TID2 IN (" + sIn + ")");
+                    sRet = xConfigObj.ExecuteCommands(Pw, lstCommands.ToArray());
                     if (sRet.Length > 0)
                         goto LABEL_END_OF_TRY;
 
@@ -270,9 +270,9 @@ namespace AOLConfigDLL
                         lstIDs.Add(((int)aRow["SliceID2"]).ToString());
                     }
                     sIn = String.Join(", ", lstIDs);
-                    racCommands.Clear();
-                    racCommands.Add("DELETE FROM textBadDataSlices WHERE NOT AutoID IN (" + sIn + ")");
-                    sRet = xConfigObj.ExecuteCommands(Pw, racCommands.ToArray());
+                    lstCommands.Clear();
+                    lstCommands.Add("DELETE FROM textBadDataSlices WHERE NOT AutoID IN (" + sIn + ")");
+                    sRet = xConfigObj.ExecuteCommands(Pw, lstCommands.ToArray());
                     if (sRet.Length > 0)
                         goto LABEL_END_OF_TRY;
 

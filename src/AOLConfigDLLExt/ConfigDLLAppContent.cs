@@ -22,7 +22,7 @@ namespace AOLConfigDLL
         {
             string strRetMsg = "";
             ExcelDatasets xExcelDatasets;
-            List<double> enxPieces = null;
+            List<double> lstEndTimes = null;
             bool bIsRawDataFileExsting = false;
             List<string> lstTexts = new List<string>();
             try
@@ -120,7 +120,7 @@ namespace AOLConfigDLL
 
                     //add values from Excel
                     List<DateTime> list_ALLTimestamps = dicTimeRawData.Keys.ToList<DateTime>();
-                    enxPieces = new List<double>();
+                    lstEndTimes = new List<double>();
                     bIsRawDataFileExsting = File.Exists(sRawDataFile);
                     lstTexts.Clear();
 
@@ -135,7 +135,7 @@ namespace AOLConfigDLL
                             var rawDataInfo = new RawDataInfo();
                             string sInfoToWrite = string.Empty;
                             var sTime = xExcelDatasetHeading.EndDateTime.ToString(AOLTime.RawdataDTFormat);
-                            enxPieces.Add(xExcelDatasetHeading.EndDateTime.ToOADate());
+                            lstEndTimes.Add(xExcelDatasetHeading.EndDateTime.ToOADate());
                             sInfoToWrite = sTime + "\tY\t" + xExcelDataRow.m_lstTagValueQuality[nIndexXlsHeading].Quality + "\t"
                                            + xExcelDataRow.m_lstTagValueQuality[nIndexXlsHeading].ValueString + "\r\n";
                             rawDataInfo.IsPlot = true;
@@ -257,12 +257,12 @@ namespace AOLConfigDLL
 
                 if (bIsRawDataFileExsting && lstTexts.Count > 0)
                 {
-                    double[] enxPieces_array = enxPieces.ToArray();
-                    int[] nIndexers = new int[enxPieces_array.Length];
+                    double[] arrEndTimes = lstEndTimes.ToArray();
+                    int[] nIndexers = new int[arrEndTimes.Length];
                     for (int i = 0; i < nIndexers.Length; i++)
                         nIndexers[i] = i;
 
-                    strRetMsg = AOLUtils.AOLSort.ShellSortDoubles(ref enxPieces_array, ref nIndexers);
+                    strRetMsg = AOLUtils.AOLSort.ShellSortDoubles(ref arrEndTimes, ref nIndexers);
                     if (strRetMsg != "")
                         return AppendRoutine(strRetMsg, MethodBase.GetCurrentMethod());
 

@@ -336,7 +336,7 @@ public partial class ConfigDLLAppContent : ClientAppContent
                 {
                     //Diagnosis - start
                     List<string> lstFileInfo = new List<string>();
-                    List<string> routShape = new List<string>();
+                    List<string> lstDiagnosisLines = new List<string>();
                     lstFileInfo.Add("Idx");
                     lstFileInfo.Add("Time");
                     lstFileInfo.Add("Value");
@@ -346,7 +346,7 @@ public partial class ConfigDLLAppContent : ClientAppContent
                     lstFileInfo.Add("B");
                     lstFileInfo.Add("Char");
 
-                    routShape.Add(string.Join("\t", lstFileInfo));
+                    lstDiagnosisLines.Add(string.Join("\t", lstFileInfo));
                     for (int index = 0; index < lstTimeStamp_i.Count; index++)
                     {
                         lstFileInfo.Clear();
@@ -358,10 +358,10 @@ public partial class ConfigDLLAppContent : ClientAppContent
                         lstFileInfo.Add(lstK_i[index].ToString());
                         lstFileInfo.Add(lstB_i[index].ToString());
                         lstFileInfo.Add(lstCharacteristic_i[index].ToString());
-                        routShape.Add(string.Join("\t", lstFileInfo));
+                        lstDiagnosisLines.Add(string.Join("\t", lstFileInfo));
                     }
 
-                    string result1 = string.Join("\r\n", routShape);
+                    string result1 = string.Join("\r\n", lstDiagnosisLines);
                     //Diagnosis - stop
                 }
 
