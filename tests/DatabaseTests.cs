@@ -13,7 +13,7 @@ public class DatabaseTests
         return p;
     }
 
-    // job 2: records written, counted, read back, looked up by name, logged and copied
+    // records written, counted, read back, looked up by name, logged and copied
     [Fact]
     public void ConfigDatabaseIsReadAndWritten()
     {
@@ -44,7 +44,7 @@ public class DatabaseTests
         Assert.False(File.Exists(sCopy) || File.Exists(Path.Combine(q, "AOLConfig.ldf")));
     }
 
-    // job 2: a full read of GetTable (a new client: every field by position, then added and deleted)
+    // a full read of GetTable (a new client: every field by position, then added and deleted)
     [Fact]
     public void GetTableReadsTagsAndModelsInFull()
     {
@@ -74,7 +74,7 @@ public class DatabaseTests
         Assert.Contains("(3 rows)", Sql(p, "SELECT * FROM Tags"));
     }
 
-    // job 5: units listed (all, custom, by type, by name) and the distinct DCS/IMS units of the tags
+    // units listed (all, custom, by type, by name) and the distinct DCS/IMS units of the tags
     [Fact]
     public void UnitsAreListed()
     {
@@ -92,7 +92,7 @@ public class DatabaseTests
         Assert.Contains("(2 items)\n  degC\n  kg/h", HostRun.Call(p, "GetUniqueDcsImsUnits", HostRun.Pw).Replace("\r", ""));
     }
 
-    // job 12: a form cloned with its displays; journals and read scripts of a model defaulted and cleared
+    // a form cloned with its displays; journals and read scripts of a model defaulted and cleared
     [Fact]
     public void FormsClonedJournalsAndReadScriptsDefaultedAndCleared()
     {

@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// Jobs 6, 7, 8: a small HYSYS model of the test's own, brought online, its variables added, listed and deleted, reports.
+// A small HYSYS model of the test's own, brought online, its variables added, listed and deleted, reports.
 public class ModelTests
 {
     const string Model = "Solver.RunMode;Steady State\r\nFEED.Temperature;300;K;Temperature;MEAS;250;400\r\n"

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Job 10: project files and folders, as the host runs them.
+// Project files and folders, as the host runs them.
 public class ProjectFilesTests
 {
     static string Val(string sOut, string sName) =>

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Job 11: setup and settings, and the project-open path, as the host runs them.
+// Setup and settings, and the project-open path, as the host runs them.
 public class SetupTests
 {
     static readonly string F70 = string.Join(",", Enumerable.Repeat("false", 70));
