@@ -293,7 +293,7 @@ namespace AOLConfigDLL
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.AnalogOut);
                         TmpType++;
                     }
-                    if (TagTypes != 63 && (TagTypes & 64) != 0)
+                    if ((TagTypes & 64) != 0)
                     {
                         if (TmpType > 0) sOprOp0 = sOprOp0 + " OR ";
                         sOprOp0 = sOprOp0 + " TagType = " + Convert.ToString((Int16)eTagType.Other);
