@@ -9,7 +9,9 @@ namespace AOLUtils
         {
             if (string.IsNullOrWhiteSpace(sDataFileFullName))
                 return AOLLocalization.Properties.Resources.ConfigurationDatabasePathNameIsBlank;
-            string sDir = Path.GetDirectoryName(Path.GetFullPath(sDataFileFullName));
+            string sDir;
+            try { sDir = Path.GetDirectoryName(Path.GetFullPath(sDataFileFullName)); }
+            catch (System.ArgumentException ex) { return ex.Message; }
             if (!Path.IsPathRooted(sDataFileFullName) || !Directory.Exists(sDir))
                 return string.Format(AOLLocalization.Properties.Resources.FolderDoesNotExist, sDir);
             return "";

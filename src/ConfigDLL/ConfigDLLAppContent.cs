@@ -16,7 +16,7 @@ namespace AOLConfigDLL
 {
     public partial class ConfigDLLAppContent : ClientAppContent
     {
-        public static void OneTimeInitialization()
+        public static string OneTimeInitialization()
         {
             string sErrMsg = "";
             string sTmp = "";
@@ -24,12 +24,12 @@ namespace AOLConfigDLL
             {
                 if (Initialized)
                 {
-                    return;
+                    return sErrMsg;
                 }
                 sErrMsg = AOLUtils.AOLSystemHelper.InitializeAOLSignalInDB();
                 if (sErrMsg != "")
                 {
-                    return;
+                    return sErrMsg;
                 }
                 AOLUtils.CxsUtils.InitializeCxsAttributes();
                 AOLApplicationType = AOLAppTypeEnum.AOLConfigApp;
@@ -39,7 +39,7 @@ namespace AOLConfigDLL
                 sErrMsg = m_TheStaticProjInfo.LoadBuildInUnits();
                 if (sErrMsg.Length > 0)
                 {
-                    return;
+                    return sErrMsg;
                 }
                 AOLSystemHelper.ResetCfgClientTimeStamp(-1);
                 m_ChangeLogSize = -1;
@@ -59,6 +59,7 @@ namespace AOLConfigDLL
             {
                 sErrMsg = sErrMsg + "\r\n" + "Routine=" + MethodBase.GetCurrentMethod().ReflectedType.Name + "." + MethodBase.GetCurrentMethod().ToString();
             }
+            return sErrMsg;
         }
 
         public static string SetSaveModelAfterSuccRunFlagAfterProjectImport(string sPw)

@@ -25,12 +25,12 @@ namespace AOLConfigDLL
             {
                 m_CorrespondingAOLDBPathName = "";
                 m_ConfigDLLAppContent = new ConfigDLLAppContent();
-                ConfigDLLAppContent.OneTimeInitialization();
+                string sErrMsg = ConfigDLLAppContent.OneTimeInitialization();
                 ConfigDLLAppContent.m_NextClientID = 1;
                 ConfigDLLAppContent.m_APInUse = false;
                 ConfigUtils.m_ACMInUse = false;
                 ConfigDLLAppContent.m_CfgTimerEnabled = true;
-                ConfigDLLAppContent.Initialized = true;
+                ConfigDLLAppContent.Initialized = sErrMsg == "";
             }
             catch (Exception ex)
             {
