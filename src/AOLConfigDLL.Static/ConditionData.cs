@@ -302,7 +302,7 @@ namespace AOLConfigDLL
                         dataNameListtobeRemoved.Add(dataNameList.ElementAt(idx));
                         tsListtobeRemoved.Add(tsList.ElementAt(idx));
                         tstodelete.Add(tsListtodisplay.ElementAt(idx));
-                        tsStringtobedeleted.Add(tsList.ElementAt(idx).ToString());
+                        tsStringtobedeleted.Add(tsList.ElementAt(idx).ToString(CultureInfo.InvariantCulture));
                     }
                 }
 
